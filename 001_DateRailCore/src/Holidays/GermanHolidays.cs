@@ -58,7 +58,7 @@ public static class GermanHolidays
         if (In("BE") && year >= 2019 || In("MV") && year >= 2023)
             Add(new(year, 3, 8), "Internationaler Frauentag");
         Add(easter.AddDays(-2), "Karfreitag");
-        if (In("BB")) Add(easter, "");
+        if (In("BB")) Add(easter, "Ostersonntag");
         Add(easter.AddDays(1), "Ostermontag");
         Add(new(year, 5, 1), "Tag der Arbeit");
         Add(easter.AddDays(39), "Christi Himmelfahrt");
@@ -99,7 +99,7 @@ public static class GermanHolidays
     }
 
     /// <summary>Regionsschlüssel mit deutscher Bezeichnung.</summary>
-    public static readonly IReadOnlyList<(string Key, string Label)> Regions =
+    public static readonly IReadOnlyList<(string Code, string Name)> Regions =
     [
         ("DE", "Deutschland (bundesweit)"), ("BW", "Baden-Württemberg"), ("BY", "Bayern"),
         ("BE", "Berlin"), ("BB", "Brandenburg"), ("HB", "Bremen"), ("HH", "Hamburg"),

@@ -145,38 +145,38 @@ public sealed class ApiClient
     /// <summary>
     /// Only these fields are sent; other Calendar properties are left out of the body.
     /// </summary>
-    public Task<Calendar> PutCalendarAsync(Calendar c, CancellationToken ct)
+    public Task<Calendar> PutCalendarAsync(Calendar c, CancellationToken ct = default)
         => GetAsync<Calendar>(HttpMethod.Put, "/calendars/" + E(c.Id),
             new { id = c.Id, name = c.Name, color = c.Color, description = c.Description, timezone = c.Timezone, family_share = c.FamilyShare }, ct);
-    public Task DeleteCalendarAsync(string id, CancellationToken ct)
+    public Task DeleteCalendarAsync(string id, CancellationToken ct = default)
         => SendAsync(HttpMethod.Delete, "/calendars/" + E(id), null, ct);
     /// <summary>Set or remove (role null / empty) one person's access; returns the refreshed calendar.</summary>
-    public Task<Calendar> ShareCalendarAsync(string id, string user, string? role, CancellationToken ct)
+    public Task<Calendar> ShareCalendarAsync(string id, string user, string? role, CancellationToken ct = default)
         => GetAsync<Calendar>(HttpMethod.Put, "/calendars/" + E(id) + "/shares", new { user, role }, ct);
     /// <summary>Remove one person's access (self-remove by anyone; admins may remove anyone).</summary>
-    public Task<Calendar> UnshareCalendarAsync(string id, string userId, CancellationToken ct)
+    public Task<Calendar> UnshareCalendarAsync(string id, string userId, CancellationToken ct = default)
         => GetAsync<Calendar>(HttpMethod.Delete, "/calendars/" + E(id) + "/shares/" + E(userId), null, ct);
     /// <summary>Turn the calendar's ICS import URL on or off (owner/admin). Returns the updated calendar.</summary>
-    public Task<Calendar> SetIcsTokenAsync(string id, bool enabled, CancellationToken ct)
+    public Task<Calendar> SetIcsTokenAsync(string id, bool enabled, CancellationToken ct = default)
         => GetAsync<Calendar>(HttpMethod.Post, "/calendars/" + E(id) + "/ics-token", new { enabled }, ct);
-    public Task<Family> CreateFamilyAsync(string id, string name, CancellationToken ct)
+    public Task<Family> CreateFamilyAsync(string id, string name, CancellationToken ct = default)
         => GetAsync<Family>(HttpMethod.Post, "/families", new { id, name }, ct);
-    public Task<Family> JoinFamilyAsync(string code, CancellationToken ct)
+    public Task<Family> JoinFamilyAsync(string code, CancellationToken ct = default)
         => GetAsync<Family>(HttpMethod.Post, "/families/join", new { code }, ct);
-    public Task<Family> RenameFamilyAsync(string id, string name, CancellationToken ct)
+    public Task<Family> RenameFamilyAsync(string id, string name, CancellationToken ct = default)
         => GetAsync<Family>(HttpMethod.Patch, "/families/" + E(id), new { name }, ct);
     /// <summary>
     /// An empty object still makes the POST carry a JSON body.
     /// </summary>
-    public Task<Family> NewFamilyCodeAsync(string id, CancellationToken ct)
+    public Task<Family> NewFamilyCodeAsync(string id, CancellationToken ct = default)
         => GetAsync<Family>(HttpMethod.Post, "/families/" + E(id) + "/code", new { }, ct);
     /// <summary>Set a family member's role ("admin"/"member"). Owner/admin only.</summary>
-    public Task<Family> SetMemberRoleAsync(string id, string userId, string role, CancellationToken ct)
+    public Task<Family> SetMemberRoleAsync(string id, string userId, string role, CancellationToken ct = default)
         => GetAsync<Family>(HttpMethod.Post, "/families/" + E(id) + "/members/" + E(userId) + "/role", new { role }, ct);
     /// <summary>Remove a member from a family (self-remove, or admin/owner removing anyone).</summary>
-    public Task RemoveMemberAsync(string id, string userId, CancellationToken ct)
+    public Task RemoveMemberAsync(string id, string userId, CancellationToken ct = default)
         => SendAsync(HttpMethod.Delete, "/families/" + E(id) + "/members/" + E(userId), null, ct);
-    public Task DeleteFamilyAsync(string id, CancellationToken ct)
+    public Task DeleteFamilyAsync(string id, CancellationToken ct = default)
         => SendAsync(HttpMethod.Delete, "/families/" + E(id), null, ct);
 
     public async Task<UserInfo?> LookupUserAsync(string q, CancellationToken ct)
