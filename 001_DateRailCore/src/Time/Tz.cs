@@ -29,6 +29,11 @@ public static class Tz
 
     public static string FormatDate(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
+    /// <summary>The one text form of a timed instance (OriginalStart, Exdates): UTC, "yyyy-MM-ddTHH:mm:ssZ".
+    /// All-day instances use <see cref="FormatDate"/>.</summary>
+    public static string FormatInstant(DateTimeOffset instant)
+        => instant.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+
     public static DateOnly ParseDate(string s) => DateOnly.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>Wall-clock time in <see cref="Display"/>.</summary>
