@@ -160,7 +160,7 @@ public sealed class MainView : UserControl, ICalHost
                 var insets = top.InsetsManager;
                 if (insets != null)
                 {
-                    insets.DisplayEdgeToEdge = true;
+                    insets.DisplayEdgeToEdgePreference = true;
                     insets.SystemBarColor = Palette.Current.Bg1;
                     void Pad()
                     {
@@ -168,7 +168,7 @@ public sealed class MainView : UserControl, ICalHost
                         // The keyboard height is measured from the window bottom. For example, a
                         // client height of 800 with the occluded rectangle starting at 500 gives
                         // 300. The bottom padding uses the larger of this and the safe-area inset.
-                        double keyboard = top.InputPane is { State: InputPaneState.Open }     
+                        double keyboard = top.InputPane is { State: Avalonia.Controls.Platform.InputPaneState.Open }     
                             ? Math.Max(0, top.ClientSize.Height - top.InputPane.OccludedRect.Top) : 0;
                         Padding = new Thickness(p.Left, p.Top, p.Right, Math.Max(p.Bottom, keyboard));
                     }
@@ -335,7 +335,7 @@ public sealed class MainView : UserControl, ICalHost
         var search = Tool(MaterialIconKind.Magnify, "Suchen", async () =>
         {
             var q = await Dialogs.InputAsync("Suchen", "Titel, Ort, Beschreibung oder Gast:", _search.Text ?? "",
-                required: false, okLabel: "Suchen");
+                required: false, confirmText: "Suchen");
             if (q != null) RunSearch(q);
         });
         search.Tag = "search";
@@ -948,7 +948,7 @@ public sealed class MainView : UserControl, ICalHost
         var dock = new DockPanel();
         if (c != null)
         {
-            var gear = Tool(MaterialIconKind.ShareSettings, "Einstellungen und Freigabe",
+            var gear = Tool(MaterialIconKind.CogOutline, "Einstellungen und Freigabe",
                 () => { CloseDrawer(); CalendarDialog.ShowAsync(c); });
             gear.Padding = new Thickness(4);
             gear.Opacity = 0.7;

@@ -20,7 +20,7 @@ namespace DateRail.App.Dialogs;
 /// </summary>
 public static class CalendarDialog
 {
-    public static Task ShowAsync(Calendar? cal)
+    public static Task ShowAsync(Calendar? cal = null)
         => cal?.Kind == "holidays" ? HolidaysAsync(cal) : new Form(cal).RunAsync();
 
     /// <summary>«Abonnieren» — add an iCalendar feed by URL.</summary>
@@ -31,7 +31,7 @@ public static class CalendarDialog
         // Picks the next palette color by cycling on the calendar count. With 10 calendars and a
         // palette of 8 colors, this gives index 2. The Form constructor uses the same rule for new
         // calendars.
-        var color = Format.Colors[Service.Store.Calendars.Count % Format.Colors.Length].Code;
+        var color = Format.Colors[Service.Store.Calendars.Count % Format.Colors.Length].Hex;
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, IsVisible = false, FontSize = 12.5 };
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("Danger"));
 
@@ -138,7 +138,7 @@ public static class CalendarDialog
                 Timezone = Tz.LocalId,
                 FamilyShare = "full",
                 OwnerId = Service.Store.Me?.Id ?? "",
-                Color = Format.Colors[Service.Store.Calendars.Count % Format.Colors.Length].Code,
+                Color = Format.Colors[Service.Store.Calendars.Count % Format.Colors.Length].Hex,
             };
             _isFamily = _cal.Kind == "family";
             _isSubscription = _cal.Kind == "subscription";
@@ -308,7 +308,7 @@ public static class CalendarDialog
             // The default calendar offers no delete button.
             if (!_cal.IsDefault)
             {
-                var del = new Button { Content = "Kalender löschen", HorizontalAlignment = HorizontalAlignment.Left }.Classed("danger");
+                var del = new Button { Content = "Kalender löschen", HorizontalAlignment = HorizontalAlignment.Left }.Clazz("danger");
                 del.Click += (_, _) => RemoveAsync("Kalender löschen",
                     "„" + _cal.Name + "“ und alle seine Termine werden gelöscht. Das lässt sich nicht rückgängig machen.", "Löschen");
                 p.Children.Add(del);

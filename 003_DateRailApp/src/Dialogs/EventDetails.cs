@@ -189,7 +189,7 @@ public static class EventDetails
         var all = DialogKit.Service.Store.ServerEvents;
         if (occ.Series != null)
         {
-            var scope = await SeriesScope.AskAsync("Termin löschen", destructive: true);
+            var scope = await SeriesScope.AskAsync("Termin löschen", allowFollowing: true);
             // Null means the scope prompt was cancelled, so nothing is deleted.
             if (scope is null) return;
             DialogKit.Service.Apply(SeriesEdit.ApplyDelete(occ, scope.Value, all));
@@ -199,7 +199,7 @@ public static class EventDetails
             var title = occ.Event.Title.Length > 0 ? occ.Event.Title : "(Ohne Titel)";
             if (await DialogKit.Host.ConfirmAsync("Termin löschen", $"„{title}“ wirklich löschen?",
                     "Löschen", "Abbrechen"))
-                DialogKit.Service.Apply(SeriesEdit.ApplyDelete(occ, EditScope.One, all));
+                DialogKit.Service.Apply(SeriesEdit.ApplyDelete(occ, EditScope.This, all));
         }
     }
 

@@ -8,6 +8,7 @@ using DateRail.Core.Time;
 using Material.Icons;
 using Peldevio.Ui;
 using UiKit = Peldevio.Ui.UiKit;
+using Calendar = DateRail.Core.Model.Calendar;
 
 namespace DateRail.App.Dialogs;
 
@@ -57,7 +58,7 @@ public static partial class EventEditor
         }
     }
 
-    public static async Task<bool> ShowAsync(CalEvent draft, Occurrence? occ)
+    public static async Task<bool> ShowAsync(CalEvent draft, Occurrence? occ = null)
     {
         // Only editable calendars are offered. With none, a warning is shown and false is
         // returned, so the form never sees an empty list.
@@ -274,14 +275,14 @@ public static partial class EventEditor
             // Width is checked on every pass, since the window may have been resized in between.
             var narrow = DialogKit.Host.IsNarrow;
             if (await DialogKit.Host.ShowAsync(_isNew ? "Neuer Termin" : "Termin bearbeiten", DialogKit.Mount(ref _holder, _content),
-                    ["Speichern", "Abbrechen"], 0, 1, null, MaterialIconKind.CalendarPlus, wide: 920, centerVertically: !narrow) != 0)
+                    ["Speichern", "Abbrechen"], 0, 1, null, MaterialIconKind.CalendarPlus, width: 920, centerVertically: !narrow) != 0)
                 return false;
 
             var edited = Build();
             if (_occ?.Series != null)
             {
                 // No scope chosen means back to the editor, not a cancel.
-                if (await SeriesScope.AskAsync("Serientermin ändern") is not { } scope) continue;
+                if (await SeriesScope.AskAsync("Serientermin ändern", true) is not { } scope) continue;
                 DialogKit.Service.Apply(SeriesEdit.ApplyEdit(_occ, edited, scope, DialogKit.Service.Store.ServerEvents));
             }
             else

@@ -30,7 +30,7 @@ public static class FamiliesDialog
         public Task RunAsync()
         {
             Render();
-            return DialogKit.Host.ShowAsync("Familien", _page, ["Schließen"], icon: MaterialIconKind.AccountGroup, minWidth: 540);
+            return DialogKit.Host.ShowAsync("Familien", _page, ["Schließen"], icon: MaterialIconKind.AccountGroup, width: 540);
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ public static class FamiliesDialog
             {
                 AddTool(MaterialIconKind.FormatListBulleted, "Umbenennen",
                     () => RenameAsync(f));
-                AddTool(MaterialIconKind.QrCode, "Neuer Code",
+                AddTool(MaterialIconKind.Qrcode, "Neuer Code",
                     () => NewCodeAsync(f));
             }
             AddTool(MaterialIconKind.DoorOpen, "Familie verlassen",

@@ -240,7 +240,7 @@ public static class RecurrenceDialog
 /// `null` = abgebrochen.</summary>
 public static class SeriesScope
 {
-    public static async Task<EditScope?> AskAsync(string title, bool allowFollowing)
+    public static async Task<EditScope?> AskAsync(string title, bool allowFollowing = true)
     {
         // Order is This, Following, All; "Following" appears only when allowFollowing is set.
         var options = new List<(EditScope Scope, string Text)> { (EditScope.This, "Nur diesen Termin") };

@@ -46,7 +46,7 @@ public interface IPlatform
 
     string? PushDevice => null;
 
-    void SyncPush(ApiClient api, bool signedIn)
+    void SyncPush(ApiClient api, bool recoverAuth)
     {
     }
 

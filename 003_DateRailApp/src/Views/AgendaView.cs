@@ -124,6 +124,6 @@ public sealed class AgendaView : CalView
 
     // Search/task results can reuse this list control.
     private List<Occurrence>? _fixed;
-    public void SetFixed(List<Occurrence> items, string title) { _fixed = items; _fixedTitle = title; Render(); }
+    public void SetFixed(List<Occurrence>? items, string title = "") { _fixed = items; _fixedTitle = title; Render(); }
     private string _fixedTitle = "";
 }

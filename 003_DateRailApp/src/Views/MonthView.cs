@@ -131,7 +131,7 @@ public sealed class MonthView : CalView
                     !(lane < maxLanes && !_items.Any(x => !ReferenceEquals(x, o) && Overlap(x, s, e) && Later(x, o))))
                 { for (int i = s; i <= e; i++) overflow[i]++; continue; }
 
-                var chip = _v.Chip(o, stackTime: true, ChipHeight);
+                var chip = _v.Chip(o, showTime: true, ChipHeight);
                 // Together with the 2 px left offset, this leaves a 2 px inset on both sides.
                 chip.Width = (e - s + 1) * cw - 4;
                 SetLeft(chip, s * cw + 2);
@@ -199,7 +199,7 @@ public sealed class MonthView : CalView
             cell.Child = num; // accent drawn first (clicks stay in the row), chips later (always on top)
             cell.PointerReleased += (_, e) =>
             { if (e.Handled || e.InitialPressMouseButton != MouseButton.Left) return;
-              _v.Host.CreateAt(day, preferAllDay: true); };
+              _v.Host.CreateAt(day, allDay: true); };
             SetLeft(cell, i * cw);
             Children.Add(cell);
         }

@@ -29,7 +29,7 @@ public sealed class YearView : CalView
         WrapPanel wrap = new() { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(8) };
         for (int m = 1; m <= 12; m++)
         {
-            MiniMonth mini = new(midnight: false) { Width = 210, Margin = new Thickness(14, 10) };
+            MiniMonth mini = new(navigation: false) { Width = 210, Margin = new Thickness(14, 10) };
             mini.Show(new DateTime(y, m, 1), Anchor, busy);
             mini.DayClicked += (_, d) => Host.ShowDay(d);
             wrap.Children.Add(mini);
