@@ -15,7 +15,7 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        Platform.Current = new WindowsPlatform();
+        Platform.Current = OperatingSystem.IsWindows() ? new WindowsPlatform() : new DesktopPlatform();
         // Runs before the UI starts; a file still locked by the exiting old process is skipped and
         // retried on the next start.
         WindowsPlatform.CleanupOldVersions();
