@@ -199,7 +199,7 @@ public static class EventDetails
             var title = occ.Event.Title.Length > 0 ? occ.Event.Title : "(Ohne Titel)";
             if (await DialogKit.Host.ConfirmAsync("Termin löschen", $"„{title}“ wirklich löschen?",
                     "Löschen", "Abbrechen"))
-                DialogKit.Service.Apply(SeriesEdit.ApplyDelete(occ, EditScope.One, all));
+                DialogKit.Service.Apply(SeriesEdit.ApplyDelete(occ, EditScope.This, all));
         }
     }
 
