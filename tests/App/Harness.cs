@@ -1,0 +1,95 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DateRail.App;
+using DateRail.App.Services;
+
+[assembly: AvaloniaTestApplication(typeof(DateRail.Tests.App.TestAppBuilder))]
+
+namespace DateRail.Tests.App;
+
+public class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Harness.Init();
+        return DateRailApp.Configure(AppBuilder.Configure<DateRailApp>())
+            .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+/// <summary>Folders in a temp directory; the browser fetches the sign-in address like the xdg-open stand-in.</summary>
+public sealed class TestPlatform(string root) : DesktopPlatform
+{
+    public static string User = "anna";
+    public override string DataDirectory => Path.Combine(root, "data");
+    public override string CacheDirectory => Path.Combine(root, "cache");
+
+    public override void OpenUrl(string url) => _ = Task.Run(async () =>
+    {
+        using var http = new HttpClient();
+        try { await http.GetAsync(url + (url.Contains('?') ? "&" : "?") + "login_hint=" + Uri.EscapeDataString(User)); } catch { }
+    });
+}
+
+/// <summary>Set up once per run, before anything touches CalendarService.Instance: platform, stand-in server, environment.</summary>
+public static class Harness
+{
+    public static string Root { get; private set; } = "";
+    public static string Server { get; private set; } = "";
+    static object? _app;
+
+    public static void Init()
+    {
+        Root = Directory.CreateTempSubdirectory("daterail-app-").FullName;
+        Platform.Current = new TestPlatform(Root);
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        Server = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
+        l.Stop();
+        var app = DateRail.Stubs.StubServer.Create(["--urls", Server, "--static", Directory.CreateDirectory(Path.Combine(Root, "static")).FullName, "--user", "anna"]);
+        app.StartAsync().GetAwaiter().GetResult();
+        _app = app;
+        foreach (var v in new[] { "DATERAIL_SERVER", "DATERAIL_AUTH", "DATERAIL_UPDATES" }) Environment.SetEnvironmentVariable(v, Server);
+    }
+}
+
+/// <summary>Finding, clicking and typing in the visual tree; waiting with the dispatcher running.</summary>
+public static class Ui
+{
+    public static IEnumerable<T> All<T>(Visual root) where T : Visual
+        => root.GetVisualDescendants().OfType<T>().Where(v => v.IsEffectivelyVisible);
+
+    public static TextBlock? Text(Visual root, string text) => All<TextBlock>(root).FirstOrDefault(t => t.Text == text);
+
+    public static Button? Button(Visual root, string text) => All<Button>(root).FirstOrDefault(b =>
+        b.Content as string == text || (b.Content as TextBlock)?.Text == text || ToolTip.GetTip(b) as string == text
+        || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    public static void Type(TextBox box, string text) { box.Focus(); box.Text = text; }
+
+    public static void Pump()
+    {
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static async Task<T> Until<T>(Func<T?> probe, double seconds = 30) where T : class
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            Pump();
+            if (probe() is { } found) return found;
+            if (DateTime.UtcNow > end) throw new TimeoutException("Nicht erschienen.");
+            await Task.Delay(20);
+        }
+    }
+}
