@@ -52,7 +52,7 @@ public static class Harness
         l.Start();
         Server = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
         l.Stop();
-        var app = DateRail.Stubs.StubServer.Create(["--urls", Server, "--static", Directory.CreateDirectory(Path.Combine(Root, "static")).FullName, "--user", "anna"]);
+        var app = DateRail.Stubs.StubServer.Create(["--urls", Server, "--static", Directory.CreateDirectory(Path.Combine(Root, "static")).FullName, "--user", "anna", "--Logging:LogLevel:Default", "Warning"]);
         app.StartAsync().GetAwaiter().GetResult();
         _app = app;
         foreach (var v in new[] { "DATERAIL_SERVER", "DATERAIL_AUTH", "DATERAIL_UPDATES" }) Environment.SetEnvironmentVariable(v, Server);
