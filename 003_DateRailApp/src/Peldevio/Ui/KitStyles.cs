@@ -57,9 +57,9 @@ public sealed class KitStyles : Styles
             (TemplatedControl.BorderBrushProperty, Brushes.Transparent), (TemplatedControl.BorderThicknessProperty, new Thickness(1)),
             (TemplatedControl.PaddingProperty, new Thickness(10, 5)), (TemplatedControl.CornerRadiusProperty, new CornerRadius(8)),
             (InputElement.CursorProperty, new Cursor(StandardCursorType.Hand))));
-        Add(S(x => Part(x.OfType<RadioButton>().Class("tab").Class(":pointerover")), (ContentPresenter.BackgroundProperty, R("AccentFaint"))));
-        Add(S(x => Part(x.OfType<RadioButton>().Class("tab").Class(":checked")),
-            (ContentPresenter.BackgroundProperty, R("AccentSoft")), (ContentPresenter.ForegroundProperty, R("Text"))));
+        Add(S(x => x.OfType<RadioButton>().Class("tab").Class(":pointerover"), (TemplatedControl.BackgroundProperty, R("AccentFaint"))));
+        Add(S(x => x.OfType<RadioButton>().Class("tab").Class(":checked"),
+            (TemplatedControl.BackgroundProperty, R("AccentSoft")), (TemplatedControl.ForegroundProperty, R("Text"))));
 
         // Mobil: größere Trefferflächen.
         Add(S(x => x.Class("touch").Descendant().Is<Button>().Class("tool"), (Layoutable.MinWidthProperty, 40.0), (Layoutable.MinHeightProperty, 40.0)));
