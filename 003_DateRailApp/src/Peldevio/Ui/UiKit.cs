@@ -73,7 +73,7 @@ public static class UiKit
 }
 
 /// <summary>Kurzformen für Klassen an Steuerelementen; jede gibt das Element mit seinem eigenen Typ zurück.</summary>
-public static class ControlExtensions
+public static class UiKitExtensions
 {
     public static T Dim<T>(this T c) where T : StyledElement => c.Clazz("dim");
     public static T Mute<T>(this T c) where T : StyledElement => c.Clazz("mute");
