@@ -8,8 +8,12 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DateRail.App;
 using DateRail.App.Services;
+using DateRail.Core.Auth;
+using DateRail.Core.Sync;
 
 [assembly: AvaloniaTestApplication(typeof(DateRail.Tests.App.TestAppBuilder))]
+// One app, one CalendarService and process-wide DATERAIL_* variables: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DateRail.Tests.App;
 
@@ -56,6 +60,40 @@ public static class Harness
         app.StartAsync().GetAwaiter().GetResult();
         _app = app;
         foreach (var v in new[] { "DATERAIL_SERVER", "DATERAIL_AUTH", "DATERAIL_UPDATES" }) Environment.SetEnvironmentVariable(v, Server);
+    }
+}
+
+/// <summary>The main window as the program opens it, signed in as one user; other users through the API.</summary>
+public static class Session
+{
+    static MainWindow? _window;
+    static readonly HttpClient Http = new();
+
+    /// <summary>Closes the previous window and opens a new one signed in as <paramref name="user"/>
+    /// through the login screen (another signed-in user is signed out first).</summary>
+    public static async Task<MainWindow> OpenAsync(string user = "anna")
+    {
+        _window?.Close();
+        var svc = CalendarService.Instance;
+        if (svc.IsSignedIn && svc.AccountUser != user) svc.SignOut();
+        TestPlatform.User = user;
+        var window = _window = new MainWindow(new MainView());
+        window.Show();
+        if (!svc.IsSignedIn) Ui.Click(await Ui.Until(() => Ui.Button(window, "Mit GalvoVel-Konto anmelden")));
+        await Ui.Until(() => svc.Store.DefaultCalendar);
+        await Ui.Until(() => Ui.Button(window, "Mit GalvoVel-Konto anmelden") == null ? window : null);
+        return window;
+    }
+
+    /// <summary>Another user's device: signed in at the stand-in, with its own store.</summary>
+    public static async Task<(ApiClient Api, CalendarStore Store)> DeviceAsync(string user)
+    {
+        var t = (await new OidcClient(Http).LoginWithLoopbackAsync(
+            u => _ = Http.GetAsync(u + "&login_hint=" + user), new CancellationTokenSource(20_000).Token))!;
+        var api = new ApiClient(Http, (_, _) => Task.FromResult(t.AccessToken), Harness.Server);
+        var store = new CalendarStore(Directory.CreateTempSubdirectory("daterail-device-").FullName);
+        await store.SyncAsync(api);
+        return (api, store);
     }
 }
 

@@ -11,12 +11,9 @@ public class StartTests
     [AvaloniaFact]
     public async Task SignInLeadsToWeekWithDefaultCalendar()
     {
-        var window = new MainWindow(new MainView());
-        window.Show();
-        Ui.Click(await Ui.Until(() => Ui.Button(window, "Mit GalvoVel-Konto anmelden")));
-
+        var window = await Session.OpenAsync();
         var svc = CalendarService.Instance;
-        var cal = await Ui.Until(() => svc.Store.DefaultCalendar);
+        var cal = svc.Store.DefaultCalendar!;
         await Ui.Until(() => Ui.Text(window, svc.NameOf(cal)));
         Assert.Single(Ui.All<TimeGridView>(window));
         Assert.True(Ui.All<RadioButton>(window).Single(r => r.Content as string == "Woche").IsChecked);
