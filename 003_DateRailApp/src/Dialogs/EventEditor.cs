@@ -282,7 +282,7 @@ public static partial class EventEditor
             if (_occ?.Series != null)
             {
                 // No scope chosen means back to the editor, not a cancel.
-                if (await SeriesScope.AskAsync("Serientermin ändern", true) is not { } scope) continue;
+                if (await SeriesScope.AskAsync("Serientermin ändern") is not { } scope) continue;
                 DialogKit.Service.Apply(SeriesEdit.ApplyEdit(_occ, edited, scope, DialogKit.Service.Store.ServerEvents));
             }
             else
