@@ -89,4 +89,86 @@ public class JobsCTests
         Assert.Equal(today.AddHours(16), Tz.ToDisplay(moved.Start));
         Assert.Equal(today.AddDays(-7).AddHours(15), Tz.ToDisplay(Svc.Store.Events.Single(e => e.Id == series.Id).Start));
     }
+
+    static void Key(Window w, Key k, PhysicalKey pk, string? s = null) { w.KeyPress(k, RawInputModifiers.None, pk, s); Ui.Pump(); }
+
+    static void Tap(Window w, Control c)
+    {
+        var p = At(c, c.Bounds.Width / 2, c.Bounds.Height / 2, w);
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Ui.Pump();
+    }
+
+    [AvaloniaFact]
+    public async Task ViewsNavigationShortcutsMiniMonthAndZoom()
+    {
+        var st = DateRailApp.Settings;
+        var (view, hours) = (st.View, st.HourHeight);
+        try
+        {
+            var w = await Session.OpenAsync();
+            var today = DateTime.Today;
+            void Title(string t) => Assert.Equal("DateRail – " + t, w.Title);
+            void Tab(string label) => Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == label));
+            int Days() => Ui.All<TimeGridView>(w).Single().DayList.Count;
+
+            Tab("Tag");
+            Title(Format.DayLong(today));
+            Assert.Equal(1, Days());
+            Ui.Click(Ui.Button(w, "Weiter")!);
+            Title(Format.DayLong(today.AddDays(1)));
+            Ui.Click(Ui.Button(w, "Zurück")!);
+            Ui.Click(Ui.Button(w, "Zurück")!);
+            Title(Format.DayLong(today.AddDays(-1)));
+            Ui.Click(Ui.Button(w, "Heute")!);
+            Title(Format.DayLong(today));
+            var day = today.Day == 1 ? today.AddDays(1) : today.AddDays(1 - today.Day);
+            Ui.Click(Ui.Button(await Ui.Until(() => Ui.All<MiniMonth>(w).SingleOrDefault()), Format.DayLong(day))!);
+            Title(Format.DayLong(day));
+
+            Tab("3 Tage");
+            Assert.Equal(3, Days());
+            Assert.Equal(day, Ui.All<TimeGridView>(w).Single().DayList[0]);
+            Tab("Woche");
+            Assert.Equal(st.ShowWeekends ? 7 : 5, Days());
+            Tab("Monat");
+            Title(Format.MonthYear(day));
+            Tab("Jahr");
+            Title(day.Year.ToString());
+            Tab("Terminübersicht");
+            Title("Ab " + Format.DayShort(day));
+            Assert.Single(Ui.All<AgendaView>(w));
+
+            Key(w, Avalonia.Input.Key.M, PhysicalKey.M, "m");
+            Key(w, Avalonia.Input.Key.Right, PhysicalKey.ArrowRight);
+            Title(Format.MonthYear(day.AddMonths(1)));
+            Key(w, Avalonia.Input.Key.T, PhysicalKey.T, "t");
+            Title(Format.MonthYear(today));
+            Key(w, Avalonia.Input.Key.Y, PhysicalKey.Y, "y");
+            Key(w, Avalonia.Input.Key.Left, PhysicalKey.ArrowLeft);
+            Title((today.Year - 1).ToString());
+            Key(w, Avalonia.Input.Key.T, PhysicalKey.T, "t");
+            Key(w, Avalonia.Input.Key.D, PhysicalKey.D, "d");
+            Title(Format.DayLong(today));
+            Key(w, Avalonia.Input.Key.X, PhysicalKey.X, "x");
+            Assert.Equal(3, Days());
+            Key(w, Avalonia.Input.Key.A, PhysicalKey.A, "a");
+            Assert.Single(Ui.All<AgendaView>(w));
+            Key(w, Avalonia.Input.Key.W, PhysicalKey.W, "w");
+            Assert.True(Ui.All<RadioButton>(w).Single(r => r.Content as string == "Woche").IsChecked);
+
+            var grid = Ui.All<TimeGridView>(w).Single();
+            var sv = Ui.All<ScrollViewer>(grid).First();
+            w.MouseWheel(At(sv, 200, 100, w), new Vector(0, 1), RawInputModifiers.Control);
+            Ui.Pump();
+            Assert.Equal(hours + 6, grid.HourHeight);
+            Assert.Equal(24 * (hours + 6), ((Control)sv.Content!).Bounds.Height);
+        }
+        finally
+        {
+            (st.View, st.HourHeight) = (view, hours);
+            st.Save();
+        }
+    }
 }
