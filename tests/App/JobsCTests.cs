@@ -171,4 +171,59 @@ public class JobsCTests
             st.Save();
         }
     }
+
+    /// <summary>Settings → "Nach Updates suchen" → download; the status it ends with.</summary>
+    static async Task<string> ManualUpdate(Window w)
+    {
+        Ui.Click(Ui.Button(w, "Einstellungen")!);
+        var host = DialogHost.Instance;
+        Ui.Click(await Ui.Until(() => Ui.Button(host, "Nach Updates suchen")));
+        await Ui.Until(() => Ui.Text(host, "Version 9.0.0 ist verfügbar."));
+        Ui.Click(Ui.Button(host, "Herunterladen und installieren")!);
+        var status = await Ui.Until(() => Ui.All<TextBlock>(host).Select(t => t.Text)
+            .FirstOrDefault(t => t is not null && (t.StartsWith("Fehlgeschlagen") || t.StartsWith("Update bereit"))));
+        Ui.Click(Ui.Button(host, "Schließen")!);
+        return status;
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateOfferedVerifiedAndSkipped()
+    {
+        var st = DateRailApp.Settings;
+        var skipped = st.SkippedUpdate;
+        var dir = Directory.CreateDirectory(Path.Combine(Harness.Root, "static", "download")).FullName;
+        var cached = Path.Combine(Directory.CreateDirectory(Platform.Current.CacheDirectory).FullName, "daterail-9.0.0.deb");
+        byte[] deb = [1, 2, 3, 4, 5];
+        File.WriteAllBytes(Path.Combine(dir, "x.deb"), deb);
+        void Manifest(string sha) => File.WriteAllText(Path.Combine(dir, "latest.json"), $$"""
+            {"DateRail-Linux": {"version": "9.0.0", "files": {"deb": {"url": "{{Harness.Server}}/download/x.deb", "sha256": "{{sha}}", "size": {{deb.Length}} } } } }
+            """);
+        try
+        {
+            Manifest(new string('0', 64));
+            st.SkippedUpdate = null;
+            await Session.OpenAsync();
+            await Ui.Until(() => Ui.Text(DialogHost.Instance, "Update verfügbar"));
+            Ui.Click(Ui.Button(DialogHost.Instance, "Diese Version überspringen")!);
+            Assert.Equal("9.0.0", AppSettings.Load().SkippedUpdate);
+
+            var opened = DateTime.UtcNow;
+            var w = await Session.OpenAsync();
+            Assert.Equal("Fehlgeschlagen: Die geladene Datei ist unvollständig oder beschädigt.", await ManualUpdate(w));
+            Assert.False(File.Exists(cached));
+            Manifest(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(deb)));
+            Assert.Equal("Update bereit. Die App startet gleich neu.", await ManualUpdate(w));
+            Assert.Equal(deb, File.ReadAllBytes(cached));
+            // The quiet check of the second start (after 4 s) stays silent for the skipped version.
+            await Ui.Until(() => DateTime.UtcNow > opened.AddSeconds(5.5) ? w : null);
+            Assert.Null(Ui.Text(DialogHost.Instance, "Update verfügbar"));
+        }
+        finally
+        {
+            foreach (var f in new[] { "latest.json", "x.deb" }) File.Delete(Path.Combine(dir, f));
+            File.Delete(cached);
+            st.SkippedUpdate = skipped;
+            st.Save();
+        }
+    }
 }
