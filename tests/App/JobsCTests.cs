@@ -2,7 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using System.IO.Compression;
 using Avalonia.Input;
+using Avalonia.Media;
 using DateRail.App;
 using DateRail.App.Services;
 using DateRail.App.Views;
@@ -225,5 +227,39 @@ public class JobsCTests
             st.SkippedUpdate = skipped;
             st.Save();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task CompanyBrandingGivesPaletteAndName()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "company")).FullName;
+        void Company(string id) => File.WriteAllText(Path.Combine(dir, "company.json"), $$"""{"id": "{{id}}", "feed": "https://127.0.0.1:1/"}""");
+        try
+        {
+            Company("acme");
+            using (var zip = ZipFile.Open(Path.Combine(dir, "theme.zip"), ZipArchiveMode.Create))
+            using (var s = new StreamWriter(zip.CreateEntry("theme.json").Open()))
+                s.Write("""{"schema": 1, "version": 1, "company": {"id": "acme", "name": "Acme GmbH"}, "colors": {"AccentColor": "#FF8800"}}""");
+            // The program reads company/ once at start (DateRailApp.Initialize), before any test can place it: redo that step.
+            CompanyBranding.Initialize();
+            DateRailApp.ApplyTheme();
+            var w = await Session.OpenAsync();
+            Ui.Click(Ui.Button(w, "Einstellungen")!);
+            var host = DialogHost.Instance;
+            await Ui.Until(() => Ui.Text(host, "Für Acme GmbH · Gebaut von GalvoVel"));
+            Assert.Equal("Firma", Ui.All<ComboBox>(host).First().SelectedItem);
+            Assert.Equal(("Firma", Color.Parse("#FF8800")), (Palette.Current.Name, Palette.Current.Accent));
+            Ui.Click(Ui.Button(host, "Schließen")!);
+        }
+        finally
+        {
+            // Another company's source is without effect: that drops the theme, which a start without company/ keeps.
+            Company("other");
+            CompanyBranding.Initialize();
+            Directory.Delete(dir, true);
+            CompanyBranding.Initialize();
+            DateRailApp.ApplyTheme();
+        }
+        Assert.Equal("DateRail Neon", Palette.Current.Name);
     }
 }
