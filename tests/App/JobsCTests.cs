@@ -166,6 +166,10 @@ public class JobsCTests
             Ui.Pump();
             Assert.Equal(hours + 6, grid.HourHeight);
             Assert.Equal(24 * (hours + 6), ((Control)sv.Content!).Bounds.Height);
+            w.MouseWheel(At(sv, 200, 100, w), new Vector(0, -2), RawInputModifiers.Control);
+            Ui.Pump();
+            Assert.Equal(hours - 6, grid.HourHeight);
+            Assert.Equal(24 * (hours - 6), ((Control)sv.Content!).Bounds.Height);
         }
         finally
         {

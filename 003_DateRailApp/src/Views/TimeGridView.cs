@@ -27,6 +27,7 @@ public sealed class TimeGridView : CalView
     { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
     private readonly DayCanvas _canvas;
     private readonly GridLines _lines;
+    private readonly HourLabels _hours;
     private readonly DispatcherTimer _clock;
     private DateTime _first;
     private List<DateTime> _dayList = [];
@@ -39,6 +40,7 @@ public sealed class TimeGridView : CalView
         _lines = new GridLines(this);
 
         var hours = new HourLabels(this) { Width = Gutter };
+        _hours = hours;
         var body = new Grid { ColumnDefinitions = new ColumnDefinitions($"{Gutter},*") };
         body.Children.Add(hours);
         Grid.SetColumn(_lines, 1); body.Children.Add(_lines);
@@ -118,6 +120,8 @@ public sealed class TimeGridView : CalView
         _canvas.SetItems(items.Where(o => !o.AllDay && o.End - o.Start < TimeSpan.FromHours(24)).ToList());
         _lines.InvalidateMeasure();
         _lines.InvalidateVisual();
+        // The hour column is measured from HourHeight too: without this it keeps its first height after a zoom.
+        _hours.InvalidateMeasure();
         // Jump to the current time only on the first render, so later re-renders keep the user's
         // scroll position. The jump is posted rather than run inline so the new content is in
         // place first.
