@@ -1,8 +1,8 @@
+using System.IO.Compression;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using System.IO.Compression;
 using Avalonia.Input;
 using Avalonia.Media;
 using DateRail.App;
@@ -50,6 +50,7 @@ public class JobsCTests
     /// <summary>Presses at (x, y) in the block, drags by (dx, dy) and lets go.</summary>
     static void Drag(Window w, Border b, double x, double y, double dx, double dy)
     {
+        // A headless tooltip opens under the resting pointer and would take the next press.
         ToolTip.SetServiceEnabled(w, false);
         Ui.Pump();
         var p = At(b, x, y, w);
