@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using DateRail.App;
 using DateRail.App.Services;
@@ -29,6 +31,26 @@ public class JobsDTests
 
     /// <summary>The gear of a calendar's row in the sidebar.</summary>
     static Task Gear(Visual w, string name) => Click(Ui.Button(w, name)!, "Einstellungen und Freigabe");
+
+    /// <summary>A mouse click in the middle of a control.</summary>
+    static void Tap(Window w, Control c)
+    {
+        c.BringIntoView();
+        Ui.Pump();
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Ui.Pump();
+    }
+
+    static async Task<string> NewCalendar(Window w, (ApiClient Api, CalendarStore Store) d, string name)
+    {
+        await Click(w, "Neuer Kalender");
+        Ui.Type(Box(Top, "Name"), name);
+        await Press("Speichern");
+        await AtServer(d, s => s.Calendars.Any(c => c.Name == name));
+        return d.Store.Calendars.First(c => c.Name == name).Id;
+    }
 
     static async Task AtServer((ApiClient Api, CalendarStore Store) d, Func<CalendarStore, bool> probe)
     {
@@ -59,11 +81,7 @@ public class JobsDTests
         var name = "Job9-" + Guid.NewGuid().ToString("N")[..6];
         Calendar? Cal(CalendarStore s) => s.Calendars.FirstOrDefault(c => c.Name == name);
 
-        await Click(w, "Neuer Kalender");
-        Ui.Type(Box(Top, "Name"), name + "x");
-        await Press("Speichern");
-        await AtServer(anna, s => s.Calendars.Any(c => c.Name == name + "x"));
-
+        await NewCalendar(w, anna, name + "x");
         await Gear(w, name + "x");
         Ui.Type(Box(Top, "Name"), name);
         await Click(Top, "Rot");
@@ -105,5 +123,37 @@ public class JobsDTests
         await Press("Löschen");
         await Wait(() => !DialogHost.Instance.HasOpenDialog && Ui.Button(w, name) == null);
         await AtServer(anna, s => Cal(s) == null);
+    }
+
+    [AvaloniaFact]
+    public async Task IcsImportAndExport()
+    {
+        var w = await Session.OpenAsync();
+        var anna = await Session.DeviceAsync("anna");
+        var name = "Job10-" + Guid.NewGuid().ToString("N")[..6];
+        var title = name + " Termin";
+        var id = await NewCalendar(w, anna, name);
+        string Exported(string file) => File.ReadAllText(Path.Combine(Harness.Root, "cache", file + ".ics"));
+
+        await Gear(w, name);
+        await Press("Importieren");
+        await Wait(() => Shows(w, "Importieren ist hier nicht möglich."));
+        // Headless has no file picker: the text goes to CalendarService.Import as the dialog's ImportAsync hands it on.
+        var t = DateTime.Today.AddHours(14);
+        Assert.Equal(1, Svc.Import($"BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:{name}\r\nDTSTART:{t:yyyyMMdd'T'HHmmss}\r\n"
+            + $"DTEND:{t.AddHours(1):yyyyMMdd'T'HHmmss}\r\nSUMMARY:{title}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", Svc.Store.FindCalendar(id)!));
+        await Wait(() => Shows(w, title));
+        await AtServer(anna, s => s.Events.Any(e => e.Title == title && e.CalendarId == id));
+
+        // Headless has no save dialog: ExportIcsAsync leaves the file it writes in the cache folder.
+        await Press("Exportieren");
+        await Wait(() => Shows(w, "Exportieren ist hier nicht möglich."));
+        Assert.Contains("SUMMARY:" + title, Exported(name));
+        await Press("Abbrechen");
+
+        Tap(w, await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => ToolTip.GetTip(b) is string s && s.StartsWith(title))));
+        await Press("Als .ics teilen");
+        await Wait(() => Shows(w, "Exportieren ist hier nicht möglich.") && File.Exists(Path.Combine(Harness.Root, "cache", title + ".ics")));
+        Assert.Contains("SUMMARY:" + title, Exported(title));
     }
 }
