@@ -156,4 +156,45 @@ public class JobsDTests
         await Wait(() => Shows(w, "Exportieren ist hier nicht möglich.") && File.Exists(Path.Combine(Harness.Root, "cache", title + ".ics")));
         Assert.Contains("SUMMARY:" + title, Exported(title));
     }
+
+    [AvaloniaFact]
+    public async Task SubscribeRefreshRemove()
+    {
+        var w = await Session.OpenAsync();
+        var name = "Job11-" + Guid.NewGuid().ToString("N")[..6];
+        var file = Path.Combine(Harness.Root, "static", name + ".ics");
+        var t = DateTime.Today.AddHours(16);
+        void Feed(string title) => File.WriteAllText(file, $"BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:{name}\r\nDTSTART:{t:yyyyMMdd'T'HHmmss}\r\n"
+            + $"DTEND:{t.AddHours(1):yyyyMMdd'T'HHmmss}\r\nSUMMARY:{title}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+        async Task Subscribe(string url)
+        {
+            await Click(w, "Kalender abonnieren (iCalendar-Adresse)");
+            Ui.Type(Box(Top, "https://… oder webcal://…"), url);
+            Ui.Type(Box(Top, "Name (optional)"), name);
+            await Press("Abonnieren");
+        }
+        Feed(name + " alt");
+
+        await Subscribe(Harness.Server + "/fehlt.ics");
+        await Wait(() => Shows(Top, "Der Kalender konnte nicht geladen werden: "));
+        await Press("OK");
+        await Press("Abbrechen");
+        Assert.Null(Ui.Button(w, name));
+
+        await Subscribe(Harness.Server + "/" + name + ".ics");
+        var block = await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => ToolTip.GetTip(b) is string s && s.StartsWith(name + " alt")));
+        Tap(w, block);
+        await Wait(() => Ui.Text(Top, name + " alt") != null);
+        Assert.Null(Ui.Button(Top, "Bearbeiten"));
+        Assert.Null(Ui.Button(Top, "Löschen"));
+        await Press("Schließen");
+
+        Feed(name + " neu");
+        await Gear(w, name);
+        await Press("Jetzt aktualisieren");
+        await Wait(() => Shows(w, name + " neu") && !Shows(w, name + " alt"));
+        await Press("Abo entfernen");
+        await Press("Entfernen");
+        await Wait(() => !DialogHost.Instance.HasOpenDialog && Ui.Button(w, name) == null && !Shows(w, name));
+    }
 }
