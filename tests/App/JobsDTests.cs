@@ -197,4 +197,37 @@ public class JobsDTests
         await Press("Entfernen");
         await Wait(() => !DialogHost.Instance.HasOpenDialog && Ui.Button(w, name) == null && !Shows(w, name));
     }
+
+    [AvaloniaFact]
+    public async Task HolidayRegions()
+    {
+        var w = await Session.OpenAsync();
+        try
+        {
+            Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == "Monat"));
+            var nov = new DateTime(DateTime.Today.Month < 12 ? DateTime.Today.Year : DateTime.Today.Year + 1, 11, 1);
+            while (Ui.Text(w, Format.MonthYear(nov)) == null) await Click(w, "Weiter");
+            void Pick(string item) => Ui.All<ComboBox>(Top).Single(c => c.Items.Contains(item)).SelectedItem = item;
+            Task Holidays(bool by, bool sn) => Wait(() => Shows(w, "Allerheiligen") == by && Shows(w, "Buß- und Bettag") == sn);
+
+            await Gear(w, "Feiertage");
+            Pick("Bayern");
+            await Holidays(true, false);
+            await Press("Schließen");
+
+            await Click(w, "Einstellungen");
+            Pick("Sachsen");
+            await Holidays(false, true);
+            Pick("Aus");
+            await Holidays(false, false);
+            Assert.False(Shows(w, "1. Weihnachtstag") || Shows(w, "Reformationstag"));
+            await Press("Schließen");
+        }
+        finally
+        {
+            DateRailApp.Settings.HolidayRegion = "DE";
+            DateRailApp.Settings.View = "Woche";
+            DateRailApp.Settings.Save();
+        }
+    }
 }
