@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
 using DateRail.App;
 using DateRail.App.Services;
@@ -50,6 +51,17 @@ public class JobsDTests
         await Press("Speichern");
         await AtServer(d, s => s.Calendars.Any(c => c.Name == name));
         return d.Store.Calendars.First(c => c.Name == name).Id;
+    }
+
+    /// <summary>Syncs the app until <paramref name="c"/> holds, giving each pull time to redraw.</summary>
+    static async Task Pulled(Func<bool> c)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); ;)
+        {
+            await Svc.SyncNowAsync();
+            try { await Ui.Until(() => c() ? "" : null, 0.5); return; }
+            catch (TimeoutException) when (DateTime.UtcNow < end) { }
+        }
     }
 
     static async Task AtServer((ApiClient Api, CalendarStore Store) d, Func<CalendarStore, bool> probe)
@@ -229,5 +241,77 @@ public class JobsDTests
             DateRailApp.Settings.View = "Woche";
             DateRailApp.Settings.Save();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task FamiliesCreateJoinManageLeaveDelete()
+    {
+        var w = await Session.OpenAsync();
+        var user = "fam" + Guid.NewGuid().ToString("N")[..6];
+        var bert = await Session.DeviceAsync(user);
+        var who = bert.Store.Me!.Display;
+        var name = "Job13-" + user;
+        string Code() => Ui.All<SelectableTextBlock>(Top).Single(t => t.FontSize == 32).Text!;
+        async Task Input(string text, string ok) { Ui.Type(await Ui.Until(() => Ui.All<TextBox>(Top).SingleOrDefault()), text); await Press(ok); }
+
+        await Click(w, "Familien verwalten");
+        await Press("Familie gründen");
+        await Input(name, "Gründen");
+        await Press("Code kopieren");
+        var code = await TopLevel.GetTopLevel(w)!.Clipboard!.TryGetTextAsync();
+        Assert.Equal(Code(), code);
+        var fid = (await bert.Api.JoinFamilyAsync(code!)).Id;
+        await Pulled(() => Svc.Store.Families.Single(f => f.Id == fid).Members.Count == 2 && Ui.Button(w, name) != null);
+        await Press("Zurück");
+        await Press(name);
+
+        await Press("Umbenennen");
+        await Input(name + "!", "OK");
+        await Press("Neuer Code");
+        await Press("Neuen Code erzeugen");
+        await Wait(() => Code() != code);
+        await AtServer(bert, s => s.Families.Any(f => f.Name == name + "!" && f.InviteCode == Code()));
+        await Press("Zum Verwalter machen");
+        await AtServer(bert, s => s.Families.Single(f => f.Id == fid).Members.All(m => m.IsAdmin));
+        await Press("Zum Mitglied machen");
+        await AtServer(bert, s => s.Families.Single(f => f.Id == fid).Members.Count(m => m.IsAdmin) == 1);
+
+        var cal = bert.Store.DefaultCalendar!.Clone();
+        await PutEvent(bert, cal.Id, user + " Termin");
+        async Task Share(string how) { cal.FamilyShare = how; await bert.Api.PutCalendarAsync(cal); }
+        await Share("none");
+        await Share("busy");
+        await Pulled(() => Ui.Button(w, who) is { } row && Ui.Text(row, "nur frei/belegt") != null && Shows(w, "Belegt") && !Shows(w, user));
+        await Share("full");
+        await Pulled(() => Shows(w, user + " Termin") && !Shows(w, "Belegt"));
+        await Share("none");
+        await Pulled(() => Ui.Button(w, who) == null && !Shows(w, user));
+        await Share("full");
+        await Pulled(() => Shows(w, user + " Termin"));
+
+        await Press("Aus der Familie entfernen");
+        await Press("Entfernen");
+        await AtServer(bert, s => s.Families.All(f => f.Id != fid));
+        await Pulled(() => Ui.Button(w, who) == null && !Shows(w, user));
+
+        var other = await bert.Api.CreateFamilyAsync(Guid.NewGuid().ToString("D"), name + "?");
+        await Press("Zurück");
+        await Press("Familie beitreten");
+        await Input("AAAA-AAAA", "Beitreten");
+        await Wait(() => Ui.Text(Top, "Der Einladungscode ist ungültig.") != null);
+        await Press("OK");
+        await Press("Familie beitreten");
+        await Input(other.InviteCode.ToLowerInvariant().Replace("-", " "), "Beitreten");
+        await Wait(() => Ui.Text(Top, name + "?") != null && Ui.Button(w, name + "?") != null);
+        await Press("Familie verlassen");
+        await Press("Verlassen");
+        await AtServer(bert, s => s.Families.Single().Members.Count == 1);
+        await Pulled(() => Ui.Button(w, name + "?") == null);
+
+        await Press(name + "!");
+        await Press("Familie löschen");
+        await Press("Endgültig löschen");
+        await Pulled(() => Svc.Store.Families.All(f => f.Id != fid) && Ui.Button(w, name) == null && Ui.Text(Top, "Familie gründen") != null);
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => bert.Api.RenameFamilyAsync(fid, "x"))).Status);
     }
 }
