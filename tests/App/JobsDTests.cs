@@ -28,6 +28,8 @@ public class JobsDTests
     /// <summary>Clicks a button of the topmost dialog.</summary>
     static Task Press(string text) => Click(Top, text);
 
+    static void Pick(string item) => Ui.All<ComboBox>(Top).Single(c => c.Items.Contains(item)).SelectedItem = item;
+
     static TextBox Box(Visual root, string hint) => Ui.All<TextBox>(root).First(t => t.PlaceholderText == hint);
 
     /// <summary>The gear of a calendar's row in the sidebar.</summary>
@@ -219,7 +221,6 @@ public class JobsDTests
             Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == "Monat"));
             var nov = new DateTime(DateTime.Today.Month < 12 ? DateTime.Today.Year : DateTime.Today.Year + 1, 11, 1);
             while (Ui.Text(w, Format.MonthYear(nov)) == null) await Click(w, "Weiter");
-            void Pick(string item) => Ui.All<ComboBox>(Top).Single(c => c.Items.Contains(item)).SelectedItem = item;
             Task Holidays(bool by, bool sn) => Wait(() => Shows(w, "Allerheiligen") == by && Shows(w, "Buß- und Bettag") == sn);
 
             await Gear(w, "Feiertage");
@@ -288,6 +289,17 @@ public class JobsDTests
         await Pulled(() => Ui.Button(w, who) == null && !Shows(w, user));
         await Share("full");
         await Pulled(() => Shows(w, user + " Termin"));
+
+        var mine = Svc.Store.DefaultCalendar!.Id;
+        foreach (var (label, access) in new[] { ("Nur frei/belegt", "busy"), ("Nicht freigeben", null) })
+        {
+            await Press("Zurück");
+            await Press("Sichtbarkeit meiner Termine");
+            Pick(label);
+            await Press("Speichern");
+            await AtServer(bert, s => s.FindCalendar(mine)?.Access == access);
+            await Press(name + "!");
+        }
 
         await Press("Aus der Familie entfernen");
         await Press("Entfernen");
