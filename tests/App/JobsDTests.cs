@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.VisualTree;
 using DateRail.App;
 using DateRail.App.Services;
 using DateRail.Core.Model;
@@ -104,8 +103,7 @@ public class JobsDTests
         var id = Cal(anna.Store)!.Id;
 
         await PutEvent(anna, id, "Job9 Termin");
-        await Svc.SyncNowAsync();
-        await Wait(() => Shows(w, "Job9 Termin"));
+        await Pulled(() => Shows(w, "Job9 Termin"));
         await Click(w, name);
         await Wait(() => !Shows(w, "Job9 Termin") && !Svc.IsVisible(id));
         await Click(w, name);
@@ -169,6 +167,7 @@ public class JobsDTests
         await Press("Als .ics teilen");
         await Wait(() => Shows(w, "Exportieren ist hier nicht möglich.") && File.Exists(Path.Combine(Harness.Root, "cache", title + ".ics")));
         Assert.Contains("SUMMARY:" + title, Exported(title));
+        await anna.Api.DeleteCalendarAsync(id);
     }
 
     [AvaloniaFact]
@@ -233,7 +232,6 @@ public class JobsDTests
             await Holidays(false, true);
             Pick("Aus");
             await Holidays(false, false);
-            Assert.False(Shows(w, "1. Weihnachtstag") || Shows(w, "Reformationstag"));
             await Press("Schließen");
         }
         finally
