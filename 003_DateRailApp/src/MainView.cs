@@ -964,7 +964,7 @@ public sealed class MainView : UserControl, ICalHost
         row.Padding = new Thickness(6, 5);
         // Visibility is read again at click time, so the toggle stays correct even if the row was
         // built earlier.
-        row.Click += (_, e) => { if (e.Source == row) Svc.SetVisible(id, !Svc.IsVisible(id)); };
+        row.Click += (_, _) => Svc.SetVisible(id, !Svc.IsVisible(id));
         return row;
     }
 }

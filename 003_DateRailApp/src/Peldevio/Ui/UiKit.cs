@@ -17,7 +17,8 @@ public static class UiKit
         b.Classes.Add("tool");
         ToolTip.SetTip(b, tooltip ?? text);
         Avalonia.Automation.AutomationProperties.SetName(b, text);
-        b.Click += (_, _) => onClick();
+        // Handled here, so a tool inside a clickable row does not also click the row.
+        b.Click += (_, e) => { e.Handled = true; onClick(); };
         return b;
     }
 
