@@ -1,0 +1,125 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using DateRail.App;
+using DateRail.App.Services;
+using DateRail.App.Views;
+using DateRail.Core.Model;
+using DateRail.Core.Recurrence;
+using DateRail.Core.Sync;
+using Peldevio.Ui;
+
+namespace DateRail.Tests.App;
+
+public class JobsBTests
+{
+    static CalendarService Svc => CalendarService.Instance;
+    static Grid? Top => DialogHost.Instance.Children.OfType<Grid>().LastOrDefault();
+    static string Tag(string s) => s + " " + Guid.NewGuid().ToString("N")[..6];
+
+    static Task<Grid> Dialog(string title) => Ui.Until(() => Top is { } g && Ui.Text(g, title) != null ? g : null);
+    static void Press(Visual v, string text) => Ui.Click(Ui.Button(v, text) ?? throw new InvalidOperationException(text));
+    static TextBox Box(Visual v, string hint) => Ui.All<TextBox>(v).First(t => t.PlaceholderText == hint);
+    static List<ComboBox> Times(Visual d) => Ui.All<ComboBox>(d).Where(c => c.GetType().Name == "TimeBox").ToList();
+    static void Mode(Window w, string m) { Ui.All<RadioButton>(w).First(r => r.Content as string == m).IsChecked = true; Ui.Pump(); }
+
+    /// <summary>A mouse click as the user makes it, at a point of the control (its middle by default).</summary>
+    static void Tap(Window w, Control c, Point? at = null)
+    {
+        c.BringIntoView();
+        Ui.Pump();
+        var p = c.TranslatePoint(at ?? new Point(c.Bounds.Width / 2, Math.Min(c.Bounds.Height / 2, 8)), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Ui.Pump();
+    }
+
+    static Task<Border> Block(Window w, string title)
+        => Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => b.Tag is Occurrence o && o.Event.Title == title));
+
+    /// <summary>Clicks the event's block in the time grid; returns the details sheet.</summary>
+    static async Task<Grid> Details(Window w, string title) { Tap(w, await Block(w, title)); return await Dialog(title); }
+
+    static async Task<Grid> NewEvent(Window w, string title, int hour)
+    {
+        Press(w, "Erstellen");
+        var d = await Dialog("Neuer Termin");
+        Ui.Type(Box(d, "Titel hinzufügen"), title);
+        Ui.All<CalendarDatePicker>(d).First().SelectedDate = DateTime.Today;
+        Times(d)[0].SelectedItem = $"{hour:00}:00";
+        return d;
+    }
+
+    /// <summary>Syncs the device's store until its events satisfy <paramref name="ok"/>.</summary>
+    static async Task Server((ApiClient Api, CalendarStore Store) dev, Func<IReadOnlyList<CalEvent>, bool> ok)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            await dev.Store.SyncAsync(dev.Api);
+            if (ok(dev.Store.Events)) return;
+            if (DateTime.UtcNow > end) throw new TimeoutException("Nicht am Server.");
+            Ui.Pump();
+            await Task.Delay(100);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CreateEventFromEveryEntryPoint()
+    {
+        var bert = await Session.DeviceAsync("bert");
+        var w = await Session.OpenAsync();
+        Mode(w, "Woche");
+        var t = Tag("Treffen");
+        var d = await NewEvent(w, t, 10);
+        Ui.Type(Box(d, "Ort hinzufügen"), "Rathaus");
+        Ui.Type(Box(d, "Beschreibung hinzufügen"), "Akten mitbringen");
+        Times(d)[1].SelectedItem = "09:00";
+        Assert.Equal("10:30", Times(d)[1].SelectedItem);
+        Press(d, "Erinnerung hinzufügen");
+        Press(await Dialog("Erinnerung"), "10 Minuten vorher");
+        Press(d, "Rot");
+        Ui.Type(Box(d, "Benutzername oder E-Mail"), "bert");
+        Press(d, "Hinzufügen");
+        await Ui.Until(() => Ui.Text(d, "Bert"));
+        Press(d, "Speichern");
+        var o = (Occurrence)(await Block(w, t)).Tag!;
+        Assert.Equal(DateTime.Today.AddHours(10.5), o.End);
+        await Server(bert, es => es.Any(e => e.Title == t && e.Location == "Rathaus" && e.Description == "Akten mitbringen"
+            && e.Color == "#ef4444" && e.Reminders.SequenceEqual([10, 30]) && e.Attendees.Single().Username == "bert"));
+
+        int untitled = Svc.Store.Events.Count(e => e.Title == "(Ohne Titel)");
+        w.KeyPress(Key.C, RawInputModifiers.None, PhysicalKey.C, "c");
+        Press(await Dialog("Neuer Termin"), "Speichern");
+        await Ui.Until(() => Svc.Store.Events.Count(e => e.Title == "(Ohne Titel)") > untitled ? "" : null);
+
+        var canvas = Ui.All<Canvas>(w).First(c => c.GetType().Name == "DayCanvas");
+        var hh = DateRailApp.Settings.HourHeight;
+        canvas.FindAncestorOfType<ScrollViewer>()!.Offset = new Vector(0, 2 * hh);
+        Tap(w, canvas, new Point(10, 3.25 * hh));
+        d = await Dialog("Neuer Termin");
+        Assert.Equal(Format.StartOfWeek(DateTime.Today, DateRailApp.Settings.WeekStart), Ui.All<CalendarDatePicker>(d).First().SelectedDate);
+        Assert.Equal("03:00", Times(d)[0].SelectedItem);
+        Press(d, "Abbrechen");
+
+        var strip = Ui.All<Border>(w).Where(b => b.MinHeight == 18 && b.Background == Avalonia.Media.Brushes.Transparent).ToList();
+        var chips = strip[0].GetVisualParent()!.GetVisualChildren().OfType<Border>().Where(c => c.Height == 22).ToList();
+        var free = strip.First(b => !chips.Any(c => Grid.GetColumn(c) <= Grid.GetColumn(b) && Grid.GetColumn(c) + Grid.GetColumnSpan(c) > Grid.GetColumn(b)));
+        Tap(w, free);
+        d = await Dialog("Neuer Termin");
+        Assert.True(Ui.All<ToggleSwitch>(d).First().IsChecked);
+        Press(d, "Abbrechen");
+
+        Mode(w, "Monat");
+        var cell = await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => b.Child is Border { Child: TextBlock { Text: "15" } }));
+        Tap(w, cell, new Point(cell.Bounds.Width / 2, cell.Bounds.Height - 3));
+        d = await Dialog("Neuer Termin");
+        Assert.Equal(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15), Ui.All<CalendarDatePicker>(d).First().SelectedDate);
+        Assert.True(Ui.All<ToggleSwitch>(d).First().IsChecked);
+        Press(d, "Abbrechen");
+        Mode(w, "Woche");
+    }
+}
