@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -10,6 +11,7 @@ using DateRail.App.Views;
 using DateRail.Core.Model;
 using DateRail.Core.Recurrence;
 using DateRail.Core.Sync;
+using DateRail.Core.Time;
 using Peldevio.Ui;
 
 namespace DateRail.Tests.App;
@@ -37,11 +39,11 @@ public class JobsBTests
         Ui.Pump();
     }
 
-    static Task<Border> Block(Window w, string title)
-        => Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => b.Tag is Occurrence o && o.Event.Title == title));
+    static Task<Border> Block(Window w, string title, bool pushed = true)
+        => Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => b.Tag is Occurrence o && o.Event.Title == title && (o.Event.Version > 0 || !pushed)));
 
-    /// <summary>Clicks the event's block in the time grid; returns the details sheet.</summary>
-    static async Task<Grid> Details(Window w, string title) { Tap(w, await Block(w, title)); return await Dialog(title); }
+    /// <summary>Clicks the event's block (once it is back from the server) in the time grid; returns the details sheet.</summary>
+    static async Task<Grid> Details(Window w, string title, bool pushed = true) { Tap(w, await Block(w, title, pushed)); return await Dialog(title); }
 
     static async Task<Grid> NewEvent(Window w, string title, int hour)
     {
@@ -121,5 +123,45 @@ public class JobsBTests
         Assert.True(Ui.All<ToggleSwitch>(d).First().IsChecked);
         Press(d, "Abbrechen");
         Mode(w, "Woche");
+    }
+
+    [AvaloniaFact]
+    public async Task DetailsEditDuplicateDeleteAndAnswer()
+    {
+        var bert = await Session.DeviceAsync("bert");
+        var anna = await Session.DeviceAsync("anna");
+        var w = await Session.OpenAsync();
+        Mode(w, "Woche");
+        var t = Tag("Probe");
+        var d = await NewEvent(w, t, 7);
+        Press(d, "Erinnerung entfernen");
+        Press(d, "Speichern");
+        Press(await Details(w, t, false), "Bearbeiten");
+        d = await Dialog("Termin bearbeiten");
+        Assert.Null(Ui.Button(d, "Erinnerung entfernen"));
+        Ui.Type(Box(d, "Titel hinzufügen"), t += " neu");
+        Press(d, "Speichern");
+        Press(await Details(w, t), "Duplizieren");
+        Press(await Dialog("Neuer Termin"), "Speichern");
+        await Ui.Until(() => Ui.All<Border>(w).Count(b => b.Tag is Occurrence o && o.Event.Title == t) == 2 ? "" : null);
+        await Server(anna, es => es.Count(e => e.Title == t) == 2 && es.Any(e => e.Title == t && e.Reminders.Count == 0) && !es.Any(e => e.Title == t[..^4]));
+        Press(await Details(w, t), "Löschen");
+        Press(await Dialog("Termin löschen"), "Löschen");
+        await Server(anna, es => es.Count(e => e.Title == t) == 1);
+
+        var me = Svc.Store.Me!;
+        var inv = new CalEvent { Id = CalEvent.NewId(), CalendarId = bert.Store.DefaultCalendar!.Id, Title = Tag("Einladung"),
+            Timezone = Tz.LocalId, Attendees = [new Attendee { UserId = me.Id, Username = me.Username, Display = me.Display }] };
+        inv.SetTimed(DateTime.Today.AddHours(6), DateTime.Today.AddHours(7));
+        bert.Store.SaveEvent(inv);
+        await bert.Store.SyncAsync(bert.Api);
+        Ui.Click(Ui.All<Button>(w).First(b => AutomationProperties.GetName(b) == "Abgleichen"));
+        d = await Details(w, inv.Title);
+        foreach (var (chip, status) in new[] { ("Zusagen", "accepted"), ("Vielleicht", "tentative"), ("Absagen", "declined") })
+        {
+            Press(d, chip);
+            await Server(bert, es => es.Single(e => e.Id == inv.Id).Attendees.Single().Status == status);
+        }
+        Press(d, "Schließen");
     }
 }

@@ -108,8 +108,9 @@ public static partial class EventEditor
             _e = e;
             _occ = occ;
             _calendars = calendars;
-            // Version 0 marks an event not yet saved.
-            _isNew = e.Version == 0;
+            // Only an existing event comes with its occurrence; an event saved but not yet synced
+            // still has version 0.
+            _isNew = occ == null;
             _allDay = e.AllDay;
             if (_allDay)
             {
