@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -53,6 +54,12 @@ public class JobsBTests
         Ui.All<CalendarDatePicker>(d).First().SelectedDate = DateTime.Today;
         Times(d)[0].SelectedItem = $"{hour:00}:00";
         return d;
+    }
+
+    static void Pick(Visual d, string prefix)
+    {
+        var box = Ui.All<ComboBox>(d).First(c => c.ItemsSource is List<string> l && l.Any(x => x.StartsWith(prefix)));
+        box.SelectedItem = ((List<string>)box.ItemsSource!).First(x => x.StartsWith(prefix));
     }
 
     /// <summary>Syncs the device's store until its events satisfy <paramref name="ok"/>.</summary>
@@ -163,5 +170,52 @@ public class JobsBTests
             await Server(bert, es => es.Single(e => e.Id == inv.Id).Attendees.Single().Status == status);
         }
         Press(d, "Schließen");
+    }
+
+    [AvaloniaFact]
+    public async Task RecurrencePresetCustomRuleAndSeriesEdits()
+    {
+        var anna = await Session.DeviceAsync("anna");
+        var w = await Session.OpenAsync();
+        Mode(w, "Woche");
+        var c = Tag("Kurs");
+        var d = await NewEvent(w, c, 4);
+        Pick(d, "Benutzerdefiniert");
+        var r = await Dialog("Benutzerdefinierte Wiederholung");
+        Ui.Type(Ui.All<TextBox>(r).First(), "2");
+        Tap(w, Ui.All<ToggleButton>(r).First(b => b is not RadioButton && b.IsChecked == true));
+        Press(r, "Fertig");
+        Assert.True(Top == r && Ui.Text(r, "Wähle mindestens einen Wochentag.") != null);
+        Assert.True(Ui.All<RadioButton>(r).First(b => b.Content as string == "Nie").IsChecked);
+        foreach (var day in new[] { "Mo", "Mi" }) Tap(w, Ui.All<ToggleButton>(r).First(b => b.Content as string == day));
+        Ui.All<CalendarDatePicker>(r).First().SelectedDate = DateTime.Today.AddDays(40);
+        await Ui.Until(() => Ui.Text(r, "Alle 2 Wochen am Montag und Mittwoch, bis " + DateTime.Today.AddDays(40).ToString("d. MMM yyyy", Format.De)));
+        Ui.Type(Ui.All<TextBox>(r).Last(), "5");
+        await Ui.Until(() => Ui.Text(r, "Alle 2 Wochen am Montag und Mittwoch, 5 Mal"));
+        Press(r, "Fertig");
+        Press(d, "Speichern");
+        await Server(anna, es => es.Any(e => e.Title == c && e.Rrule == "FREQ=WEEKLY;INTERVAL=2;BYDAY=MO,WE;COUNT=5"));
+
+        var s = Tag("Serie");
+        d = await NewEvent(w, s, 5);
+        Pick(d, "Wöchentlich");
+        Press(d, "Speichern");
+        Press(w, "Weiter");
+        Press(await Details(w, s), "Bearbeiten");
+        Ui.Type(Box(await Dialog("Termin bearbeiten"), "Titel hinzufügen"), s + " x");
+        Press(Top!, "Speichern");
+        Press(await Dialog("Serientermin ändern"), "OK");
+        await Block(w, s + " x");
+        Press(w, "Weiter");
+        Press(await Details(w, s), "Löschen");
+        Tap(w, Ui.All<RadioButton>(await Dialog("Termin löschen")).First(b => b.Content as string == "Diesen und alle folgenden"));
+        Press(Top!, "OK");
+        await Ui.Until(() => Ui.All<Border>(w).Any(b => b.Tag is Occurrence o && o.Event.Title == s) ? null : "");
+        await Server(anna, es => es.Any(e => e.Title == s && e.Rrule.StartsWith("FREQ=WEEKLY;BYDAY=") && e.Rrule.Contains(";UNTIL=")));
+        Press(w, "Heute");
+        Press(await Details(w, s), "Löschen");
+        Tap(w, Ui.All<RadioButton>(await Dialog("Termin löschen")).First(b => b.Content as string == "Alle Termine"));
+        Press(Top!, "OK");
+        await Server(anna, es => !es.Any(e => e.Title.StartsWith(s)));
     }
 }

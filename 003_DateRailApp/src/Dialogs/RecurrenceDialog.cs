@@ -129,7 +129,8 @@ public static class RecurrenceDialog
             Content = "Nach", GroupName = "end", IsChecked = rule.Count is not null,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        count.TextChanged += (_, _) => { afterN.IsChecked = true; update(); };
+        // TextChanged comes posted, so the initial text arrives here too; only typing selects "Nach".
+        count.TextChanged += (_, _) => { if (count.IsFocused) afterN.IsChecked = true; update(); };
 
         foreach (var r in new[] { keepGoing, onDate, afterN })
             r.IsCheckedChanged += (_, _) => update();
