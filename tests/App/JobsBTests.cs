@@ -218,4 +218,29 @@ public class JobsBTests
         Press(Top!, "OK");
         await Server(anna, es => !es.Any(e => e.Title.StartsWith(s)));
     }
+
+    [AvaloniaFact]
+    public async Task SearchByTitlePlaceAndGuest()
+    {
+        var bert = (await Session.DeviceAsync("bert")).Store.Me!;
+        var w = await Session.OpenAsync();
+        var t = Tag("Zahnarzt");
+        var ev = new CalEvent { Id = CalEvent.NewId(), CalendarId = Svc.Store.DefaultCalendar!.Id, Title = t, Location = t + " Praxis",
+            Timezone = Tz.LocalId, Attendees = [new Attendee { UserId = bert.Id, Username = bert.Username, Display = bert.Display }] };
+        ev.SetTimed(DateTime.Today.AddDays(3).AddHours(8), DateTime.Today.AddDays(3).AddHours(9));
+        Svc.SaveEvent(ev);
+        var box = Box(w, "Suchen");
+        foreach (var (q, n) in new[] { (t, "(1)"), (t + " Praxis", "(1)"), (bert.Display, "") })
+        {
+            Ui.Type(box, q);
+            w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "");
+            var list = await Ui.Until(() => Ui.All<AgendaView>(w).FirstOrDefault(a => a.Title.StartsWith($"Suche: „{q}“ {n}")));
+            Assert.NotNull(Ui.Text(list, t));
+        }
+        w.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, "");
+        var plain = await Ui.Until(() => Ui.All<AgendaView>(w).FirstOrDefault(a => a.Title.StartsWith("Ab ")));
+        Assert.Equal("", box.Text);
+        Assert.NotNull(Ui.Button(plain, "Weitere Termine laden"));
+        Mode(w, "Woche");
+    }
 }
