@@ -366,8 +366,8 @@ public sealed class MainView : UserControl, ICalHost
             var rb = new RadioButton { Content = label, GroupName = "ansicht",
                 Tag = key }; rb.Classes.Add("tab");
             // The `_mode != key` check stops a loop: SetMode sets IsChecked on every tab, which
-            // raises this event again for the selected tab.
-            rb.IsCheckedChanged += (_, _) => { if (rb.IsChecked == true && _mode != key) SetMode(key); };
+            // raises this event again for the selected tab. During a search, the list tab leaves the hits.
+            rb.IsCheckedChanged += (_, _) => { if (rb.IsChecked == true && (_mode != key || _searchActive)) SetMode(key, true); };
             _viewTabs.Children.Add(rb);
         }
         bar.Child = dock;

@@ -230,17 +230,21 @@ public class JobsBTests
         ev.SetTimed(DateTime.Today.AddDays(3).AddHours(8), DateTime.Today.AddDays(3).AddHours(9));
         Svc.SaveEvent(ev);
         var box = Box(w, "Suchen");
+        Task<AgendaView> List(string title) => Ui.Until(() => Ui.All<AgendaView>(w).FirstOrDefault(a => a.Title.StartsWith(title)));
         foreach (var (q, n) in new[] { (t, "(1)"), (t + " Praxis", "(1)"), (bert.Display, "") })
         {
             Ui.Type(box, q);
             w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "");
-            var list = await Ui.Until(() => Ui.All<AgendaView>(w).FirstOrDefault(a => a.Title.StartsWith($"Suche: „{q}“ {n}")));
-            Assert.NotNull(Ui.Text(list, t));
+            Assert.NotNull(Ui.Text(await List($"Suche: „{q}“ {n}"), t));
         }
         w.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, "");
-        var plain = await Ui.Until(() => Ui.All<AgendaView>(w).FirstOrDefault(a => a.Title.StartsWith("Ab ")));
+        Assert.NotNull(Ui.Button(await List("Ab "), "Weitere Termine laden"));
         Assert.Equal("", box.Text);
-        Assert.NotNull(Ui.Button(plain, "Weitere Termine laden"));
+        Ui.Type(box, t);
+        w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "");
+        await List("Suche: ");
+        Mode(w, "Terminübersicht");
+        await List("Ab ");
         Mode(w, "Woche");
     }
 }
