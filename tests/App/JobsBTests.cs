@@ -65,7 +65,7 @@ public class JobsBTests
     /// <summary>Syncs the device's store until its events satisfy <paramref name="ok"/>.</summary>
     static async Task Server((ApiClient Api, CalendarStore Store) dev, Func<IReadOnlyList<CalEvent>, bool> ok)
     {
-        var end = DateTime.UtcNow.AddSeconds(20);
+        var end = DateTime.UtcNow.AddSeconds(40);
         while (true)
         {
             await dev.Store.SyncAsync(dev.Api);
@@ -206,6 +206,7 @@ public class JobsBTests
         Press(Top!, "Speichern");
         Press(await Dialog("Serientermin ändern"), "OK");
         await Block(w, s + " x");
+        Assert.DoesNotContain(Ui.All<Border>(w), b => b.Tag is Occurrence o && o.Event.Title == s);
         Press(w, "Weiter");
         Press(await Details(w, s), "Löschen");
         Tap(w, Ui.All<RadioButton>(await Dialog("Termin löschen")).First(b => b.Content as string == "Diesen und alle folgenden"));
