@@ -29,6 +29,14 @@ public class JobsBTests
     static List<ComboBox> Times(Visual d) => Ui.All<ComboBox>(d).Where(c => c.GetType().Name == "TimeBox").ToList();
     static void Mode(Window w, string m) { Ui.All<RadioButton>(w).First(r => r.Content as string == m).IsChecked = true; Ui.Pump(); }
 
+    /// <summary>Waits until the outbox is delivered and the view has redrawn, so found controls stay in place.</summary>
+    static async Task Settle()
+    {
+        await Ui.Until(() => Svc.Store.PendingCount == 0 && !Svc.Syncing ? "" : null);
+        await Task.Delay(300);
+        Ui.Pump();
+    }
+
     /// <summary>A mouse click as the user makes it, at a point of the control (its middle by default).</summary>
     static void Tap(Window w, Control c, Point? at = null)
     {
@@ -104,6 +112,7 @@ public class JobsBTests
         w.KeyPress(Key.C, RawInputModifiers.None, PhysicalKey.C, "c");
         Press(await Dialog("Neuer Termin"), "Speichern");
         await Ui.Until(() => Svc.Store.Events.Count(e => e.Title == "(Ohne Titel)") > untitled ? "" : null);
+        await Settle();
 
         var canvas = Ui.All<Canvas>(w).First(c => c.GetType().Name == "DayCanvas");
         var hh = DateRailApp.Settings.HourHeight;
