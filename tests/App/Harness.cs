@@ -47,6 +47,8 @@ public static class Harness
     public static string Root { get; private set; } = "";
     public static string Server { get; private set; } = "";
     static object? _app;
+    /// <summary>While set, the stand-in drops every request unanswered, as a stopped server would.</summary>
+    public static bool Down;
 
     public static void Init()
     {
@@ -57,6 +59,7 @@ public static class Harness
         Server = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
         l.Stop();
         var app = DateRail.Stubs.StubServer.Create(["--urls", Server, "--static", Directory.CreateDirectory(Path.Combine(Root, "static")).FullName, "--user", "anna", "--Logging:LogLevel:Default", "Warning"]);
+        app.Use(next => ctx => { if (!Down) return next(ctx); ctx.Abort(); return Task.CompletedTask; });
         app.StartAsync().GetAwaiter().GetResult();
         _app = app;
         foreach (var v in new[] { "DATERAIL_SERVER", "DATERAIL_AUTH", "DATERAIL_UPDATES" }) Environment.SetEnvironmentVariable(v, Server);
