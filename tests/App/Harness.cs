@@ -14,6 +14,8 @@ using DateRail.Core.Sync;
 [assembly: AvaloniaTestApplication(typeof(DateRail.Tests.App.TestAppBuilder))]
 // One app, one CalendarService and process-wide DATERAIL_* variables: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One dispatcher for the run as well: the service's 30 s timer (reminders, retries) belongs to it.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DateRail.Tests.App;
 

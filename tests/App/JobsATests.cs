@@ -1,4 +1,4 @@
-#pragma warning disable xUnit1051 // calls against the local stand-in; no test cancellation needed
+#pragma warning disable xUnit1051, CS0618 // calls against the local stand-in; TextBox.Watermark as the app uses it
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -45,6 +45,37 @@ public class JobsATests
         await Until(() => !Svc.Syncing);
         if (edit != null) Svc.SaveEvent(edit);
         Ui.Click(SyncButton(w));
+    }
+
+    static Visual Top => DialogHost.Instance.Children.OfType<Grid>().Last();
+
+    static ComboBox Combo(string label) => Ui.All<Grid>(Top)
+        .First(g => g.Children.OfType<TextBlock>().Any(t => t.Text == label)).Children.OfType<ComboBox>().Single();
+
+    static ToggleSwitch Switch(string text) => Ui.All<ToggleSwitch>(Top).Single(t => t.Content as string == text);
+
+    /// <summary>The week view once laid out, with the header's texts ("KW 23", weekday, day number, …).</summary>
+    static async Task<(TimeGridView View, List<string> Head)> Week(Visual w)
+    {
+        var v = await Ui.Until(() => Ui.All<TimeGridView>(w).LastOrDefault(v => Ui.All<TextBlock>(v).Any()));
+        return (v, ((Grid)((Grid)v.Content!).Children[0]).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList());
+    }
+
+    static string Day(DayOfWeek d) => Format.WeekdayShort(d).ToUpperInvariant();
+
+    static void Tap(Window w, Control c)
+    {
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+    }
+
+    /// <summary>Types a title into the open event editor, saves and returns the stored event.</summary>
+    static async Task<CalEvent> SaveNew(string title)
+    {
+        Ui.Type(await Ui.Until(() => Ui.All<TextBox>(Top).FirstOrDefault(t => t.Watermark == "Titel hinzufügen")), title);
+        Ui.Click(await InTop("Speichern"));
+        return await Ui.Until(() => Svc.Store.Events.FirstOrDefault(e => e.Title == title));
     }
 
     /// <summary>The desktop platform with a browser that never answers.</summary>
@@ -128,6 +159,91 @@ public class JobsATests
             await bob.UnshareCalendarAsync(shared, Svc.Store.Me!.Id);
             await bob.DeleteEventAsync(theirs.Id, default);
             Svc.Store.DeleteEvent(mine.Id);
+            await Svc.SyncNowAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsChangeViewsAndNewEventsAndSurviveRestart()
+    {
+        var s = DateRailApp.Settings;
+        var old = (s.Theme, s.WeekStart, s.ShowWeekNumbers, s.ShowWeekends, s.ShowDeclined, s.DefaultDuration, s.DefaultReminder, s.DefaultAllDayReminder);
+        var w = await Session.OpenAsync();
+        var (bob, bobStore) = await Session.DeviceAsync("bob");
+        var declined = Ev(bobStore.DefaultCalendar!.Id, "Abgesagt", DateTime.Today.AddHours(8));
+        declined.Attendees.Add(new Attendee { UserId = Svc.Store.Me!.Id, Status = "declined" });
+        await bob.PutEventAsync(declined, null, default);
+        await ClickSync(w);
+        await Until(() => Shows(Ui.All<TimeGridView>(w).Single(), "Abgesagt"));
+        try
+        {
+            Ui.Click(Ui.Button(w, "Einstellungen")!);
+            await InTop("Schließen");
+            var view = Ui.All<MainView>(w).Single();
+            Combo("Farbschema").SelectedIndex = 1;
+            Assert.Equal(Palette.Dark.Bg0, ((ISolidColorBrush)view.Background!).Color);
+            Combo("Farbschema").SelectedIndex = 0;
+            Assert.NotEqual(Palette.Dark.Bg0, ((ISolidColorBrush)view.Background!).Color);
+
+            Switch("Abgelehnte Termine anzeigen").IsChecked = false;
+            var week = await Week(w);
+            Assert.False(Shows(week.View, "Abgesagt"));
+            Assert.Contains(week.Head, t => t.StartsWith("KW "));
+            Switch("Kalenderwochen anzeigen").IsChecked = false;
+            Assert.DoesNotContain((await Week(w)).Head, t => t.StartsWith("KW "));
+            Combo("Woche beginnt am").SelectedIndex = 1;
+            Assert.Equal(Day(DayOfWeek.Sunday), (await Week(w)).Head[0]);
+            Switch("Wochenenden anzeigen").IsChecked = false;
+            Assert.Equal([Day(DayOfWeek.Monday), Day(DayOfWeek.Tuesday), Day(DayOfWeek.Wednesday), Day(DayOfWeek.Thursday), Day(DayOfWeek.Friday)],
+                (await Week(w)).Head.Where(t => t.Length == 2 && char.IsLetter(t[0])));
+            Combo("Standarddauer").SelectedIndex = 1;
+            Combo("Erinnerung").SelectedIndex = 3;
+            Combo("Erinnerung (ganztägig)").SelectedIndex = 1;
+            Ui.Click(await InTop("Schließen"));
+            var l = AppSettings.Load();
+            Assert.Equal(("Neon", DayOfWeek.Sunday, false, false, false, 30, 10, 1440),
+                (l.Theme, l.WeekStart, l.ShowWeekNumbers, l.ShowWeekends, l.ShowDeclined, l.DefaultDuration, l.DefaultReminder, l.DefaultAllDayReminder));
+
+            Ui.Click(Ui.Button(w, "Erstellen")!);
+            var timed = await SaveNew("Standardtermin");
+            Assert.Equal((TimeSpan.FromMinutes(30), 10), (timed.End - timed.Start, timed.Reminders.Single()));
+            Ui.Pump();
+            Tap(w, Ui.All<Border>((await Week(w)).View).First(b => b.MinHeight == 18));
+            var allDay = await SaveNew("Ganztagstermin");
+            Assert.Equal((true, 1440), (allDay.AllDay, allDay.Reminders.Single()));
+        }
+        finally
+        {
+            (s.Theme, s.WeekStart, s.ShowWeekNumbers, s.ShowWeekends, s.ShowDeclined, s.DefaultDuration, s.DefaultReminder, s.DefaultAllDayReminder) = old;
+            s.Save();
+            DateRailApp.ApplyTheme();
+            DialogHost.Instance.CancelTop();
+            await bob.DeleteEventAsync(declined.Id, default);
+            foreach (var e in Svc.Store.Events.Where(e => e.Title.EndsWith("termin")).ToList()) Svc.Store.DeleteEvent(e.Id);
+            await Svc.SyncNowAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task DueReminderShowsItsToastOnce()
+    {
+        var w = await Session.OpenAsync();
+        var start = DateTime.Now.AddMinutes(2);
+        start = start.AddTicks(-(start.Ticks % TimeSpan.TicksPerSecond));
+        var e = Ev(Svc.Store.DefaultCalendar!.Id, "Zahnarzt", start, 30);
+        e.Reminders = [2];
+        Svc.SaveEvent(e);
+        try
+        {
+            // Reminders are checked on the service's 30-second tick.
+            var text = $"🔔 Zahnarzt\n{(start.Date == DateTime.Today ? "Heute" : "Morgen")} um {start:H:mm} Uhr";
+            await Ui.Until(() => Ui.Text(w, text), 35);
+            Ui.Pump();
+            Assert.Single(Ui.All<TextBlock>(w), t => t.Text == text);
+        }
+        finally
+        {
+            Svc.Store.DeleteEvent(e.Id);
             await Svc.SyncNowAsync();
         }
     }
