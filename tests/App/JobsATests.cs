@@ -247,4 +247,21 @@ public class JobsATests
             await Svc.SyncNowAsync();
         }
     }
+
+    [AvaloniaFact]
+    public async Task SignOutDuringSyncLeavesNoAccountData()
+    {
+        await Session.OpenAsync();
+        Task<DateRail.Core.Sync.SyncReport?> sync;
+        do
+        {
+            await Until(() => !Svc.Syncing);
+            sync = Svc.SyncNowAsync();
+        } while (sync.IsCompleted); // the loopback stand-in may answer before the call returns
+        Svc.SignOut();
+        await sync;
+        Assert.Null(Svc.Store.Me);
+        Assert.DoesNotContain(Svc.Store.Calendars, c => !c.IsLocal);
+        await Session.OpenAsync();
+    }
 }

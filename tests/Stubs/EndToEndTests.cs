@@ -20,6 +20,7 @@ public sealed class EndToEndTests : IAsyncLifetime
     private readonly string _dir = Directory.CreateTempSubdirectory("daterail-e2e").FullName;
     private WebApplication _app = null!;
     private string _url = "";
+    private readonly string? _auth = Environment.GetEnvironmentVariable("DATERAIL_AUTH");
 
     public async ValueTask InitializeAsync()
     {
@@ -35,6 +36,7 @@ public sealed class EndToEndTests : IAsyncLifetime
     public async ValueTask DisposeAsync()
     {
         await _app.DisposeAsync();
+        Environment.SetEnvironmentVariable("DATERAIL_AUTH", _auth);
         Directory.Delete(_dir, true);
     }
 

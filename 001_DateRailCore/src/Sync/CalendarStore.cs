@@ -275,6 +275,7 @@ public sealed class CalendarStore
             return report; // another sync is already running — it will pick everything up
         try
         {
+            var state = _s;
             var rejected = await PushAsync(api, report, ct);
             if (report.Offline) return report;
 
@@ -286,6 +287,8 @@ public sealed class CalendarStore
             // This is cleared only after the request succeeds, so a failed request leaves the flag
             // set for the next run.
             _forceFull = false;
+            // Signed out or switched accounts meanwhile: the answer belongs to the state that was dropped.
+            if (state != _s) return report;
             Merge(resp);
             _s.LastSync = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             Notify();
