@@ -21,9 +21,9 @@ public class JobsATests
 
     static Task<Button> Btn(Visual root, string text) => Ui.Until(() => Ui.Button(root, text));
 
-    /// <summary>A button of the topmost dialog.</summary>
-    static Task<Button> InTop(string text) => Ui.Until(() =>
-        DialogHost.Instance.Children.OfType<Grid>().LastOrDefault() is { } top ? Ui.Button(top, text) : null);
+    /// <summary>The topmost dialog and one of its buttons.</summary>
+    static Visual? Top => DialogHost.Instance.Children.OfType<Grid>().LastOrDefault();
+    static Task<Button> InTop(string text) => Ui.Until(() => Top is { } top ? Ui.Button(top, text) : null);
 
     static bool Shows(Visual root, string text) => Ui.All<TextBlock>(root).Any(t => t.Text?.StartsWith(text) == true);
 
@@ -47,12 +47,10 @@ public class JobsATests
         Ui.Click(SyncButton(w));
     }
 
-    static Visual Top => DialogHost.Instance.Children.OfType<Grid>().Last();
-
-    static ComboBox Combo(string label) => Ui.All<Grid>(Top)
+    static ComboBox Combo(string label) => Ui.All<Grid>(Top!)
         .First(g => g.Children.OfType<TextBlock>().Any(t => t.Text == label)).Children.OfType<ComboBox>().Single();
 
-    static ToggleSwitch Switch(string text) => Ui.All<ToggleSwitch>(Top).Single(t => t.Content as string == text);
+    static ToggleSwitch Switch(string text) => Ui.All<ToggleSwitch>(Top!).Single(t => t.Content as string == text);
 
     /// <summary>The week view once laid out, with the header's texts ("KW 23", weekday, day number, …).</summary>
     static async Task<(TimeGridView View, List<string> Head)> Week(Visual w)
@@ -73,7 +71,7 @@ public class JobsATests
     /// <summary>Types a title into the open event editor, saves and returns the stored event.</summary>
     static async Task<CalEvent> SaveNew(string title)
     {
-        Ui.Type(await Ui.Until(() => Ui.All<TextBox>(Top).FirstOrDefault(t => t.Watermark == "Titel hinzufügen")), title);
+        Ui.Type(await Ui.Until(() => Top is { } top ? Ui.All<TextBox>(top).FirstOrDefault(t => t.Watermark == "Titel hinzufügen") : null), title);
         Ui.Click(await InTop("Speichern"));
         return await Ui.Until(() => Svc.Store.Events.FirstOrDefault(e => e.Title == title));
     }
@@ -208,7 +206,9 @@ public class JobsATests
             var timed = await SaveNew("Standardtermin");
             Assert.Equal((TimeSpan.FromMinutes(30), 10), (timed.End - timed.Start, timed.Reminders.Single()));
             Ui.Pump();
-            Tap(w, Ui.All<Border>((await Week(w)).View).First(b => b.MinHeight == 18));
+            var days = Ui.All<Border>((await Week(w)).View).Where(b => b.MinHeight == 18).ToList();
+            int Col(Control c) => Grid.GetColumn(c);
+            Tap(w, days.First(d => !((Grid)d.Parent!).Children.Any(c => !days.Contains(c) && Col(c) <= Col(d) && Col(d) < Col(c) + Grid.GetColumnSpan(c))));
             var allDay = await SaveNew("Ganztagstermin");
             Assert.Equal((true, 1440), (allDay.AllDay, allDay.Reminders.Single()));
         }
