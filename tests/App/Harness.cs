@@ -14,6 +14,8 @@ using DateRail.Core.Sync;
 [assembly: AvaloniaTestApplication(typeof(DateRail.Tests.App.TestAppBuilder))]
 // One app, one CalendarService and process-wide DATERAIL_* variables: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One dispatcher for the run as well: the service's 30 s timer (reminders, retries) belongs to it.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DateRail.Tests.App;
 
@@ -47,6 +49,8 @@ public static class Harness
     public static string Root { get; private set; } = "";
     public static string Server { get; private set; } = "";
     static object? _app;
+    /// <summary>While set, the stand-in drops every request unanswered, as a stopped server would.</summary>
+    public static bool Down;
 
     public static void Init()
     {
@@ -57,6 +61,7 @@ public static class Harness
         Server = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
         l.Stop();
         var app = DateRail.Stubs.StubServer.Create(["--urls", Server, "--static", Directory.CreateDirectory(Path.Combine(Root, "static")).FullName, "--user", "anna", "--Logging:LogLevel:Default", "Warning"]);
+        app.Use(next => ctx => { if (!Down) return next(ctx); ctx.Abort(); return Task.CompletedTask; });
         app.StartAsync().GetAwaiter().GetResult();
         _app = app;
         foreach (var v in new[] { "DATERAIL_SERVER", "DATERAIL_AUTH", "DATERAIL_UPDATES" }) Environment.SetEnvironmentVariable(v, Server);
