@@ -116,6 +116,17 @@ public static class Ui
 
     public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
+    /// <summary>A mouse click as the user makes it, at a point of the control (its middle by default).</summary>
+    public static void Tap(Window w, Control c, Point? at = null)
+    {
+        c.BringIntoView();
+        Pump();
+        var p = c.TranslatePoint(at ?? new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, Avalonia.Input.MouseButton.Left);
+        w.MouseUp(p, Avalonia.Input.MouseButton.Left);
+        Pump();
+    }
+
     public static void Type(TextBox box, string text) { box.Focus(); box.Text = text; }
 
     public static void Pump()

@@ -61,12 +61,6 @@ public class JobsATests
 
     static string Day(DayOfWeek d) => Format.WeekdayShort(d).ToUpperInvariant();
 
-    static void Tap(Window w, Control c)
-    {
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-    }
 
     /// <summary>Types a title into the open event editor, saves and returns the stored event.</summary>
     static async Task<CalEvent> SaveNew(string title)
@@ -208,7 +202,7 @@ public class JobsATests
             Ui.Pump();
             var days = Ui.All<Border>((await Week(w)).View).Where(b => b.MinHeight == 18).ToList();
             int Col(Control c) => Grid.GetColumn(c);
-            Tap(w, days.First(d => !((Grid)d.Parent!).Children.Any(c => !days.Contains(c) && Col(c) <= Col(d) && Col(d) < Col(c) + Grid.GetColumnSpan(c))));
+            Ui.Tap(w, days.First(d => !((Grid)d.Parent!).Children.Any(c => !days.Contains(c) && Col(c) <= Col(d) && Col(d) < Col(c) + Grid.GetColumnSpan(c))));
             var allDay = await SaveNew("Ganztagstermin");
             Assert.Equal((true, 1440), (allDay.AllDay, allDay.Reminders.Single()));
         }

@@ -39,14 +39,7 @@ public class JobsBTests
 
     /// <summary>A mouse click as the user makes it, at a point of the control (its middle by default).</summary>
     static void Tap(Window w, Control c, Point? at = null)
-    {
-        c.BringIntoView();
-        Ui.Pump();
-        var p = c.TranslatePoint(at ?? new Point(c.Bounds.Width / 2, Math.Min(c.Bounds.Height / 2, 8)), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-        Ui.Pump();
-    }
+        => Ui.Tap(w, c, at ?? new Point(c.Bounds.Width / 2, Math.Min(c.Bounds.Height / 2, 8)));
 
     static Task<Border> Block(Window w, string title, bool pushed = true)
         => Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => b.Tag is Occurrence o && o.Event.Title == title && (o.Event.Version > 0 || !pushed)));

@@ -95,13 +95,6 @@ public class JobsCTests
 
     static void Key(Window w, Key k, PhysicalKey pk, string? s = null) { w.KeyPress(k, RawInputModifiers.None, pk, s); Ui.Pump(); }
 
-    static void Tap(Window w, Control c)
-    {
-        var p = At(c, c.Bounds.Width / 2, c.Bounds.Height / 2, w);
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-        Ui.Pump();
-    }
 
     [AvaloniaFact]
     public async Task ViewsNavigationShortcutsMiniMonthAndZoom()
@@ -113,7 +106,7 @@ public class JobsCTests
             var w = await Session.OpenAsync();
             var today = DateTime.Today;
             void Title(string t) => Assert.Equal("DateRail – " + t, w.Title);
-            void Tab(string label) => Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == label));
+            void Tab(string label) => Ui.Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == label));
             int Days() => Ui.All<TimeGridView>(w).Single().DayList.Count;
 
             Tab("Tag");

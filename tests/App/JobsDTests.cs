@@ -34,16 +34,6 @@ public class JobsDTests
     /// <summary>The gear of a calendar's row in the sidebar.</summary>
     static Task Gear(Visual w, string name) => Click(Ui.Button(w, name)!, "Einstellungen und Freigabe");
 
-    /// <summary>A mouse click in the middle of a control.</summary>
-    static void Tap(Window w, Control c)
-    {
-        c.BringIntoView();
-        Ui.Pump();
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-        Ui.Pump();
-    }
 
     static async Task<string> NewCalendar(Window w, (ApiClient Api, CalendarStore Store) d, string name)
     {
@@ -163,7 +153,7 @@ public class JobsDTests
         Assert.Contains("SUMMARY:" + title, Exported(name));
         await Press("Abbrechen");
 
-        Tap(w, await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => ToolTip.GetTip(b) is string s && s.StartsWith(title))));
+        Ui.Tap(w, await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => ToolTip.GetTip(b) is string s && s.StartsWith(title))));
         await Press("Als .ics teilen");
         await Wait(() => Shows(w, "Exportieren ist hier nicht möglich.") && File.Exists(Path.Combine(Harness.Root, "cache", title + ".ics")));
         Assert.Contains("SUMMARY:" + title, Exported(title));
@@ -196,7 +186,7 @@ public class JobsDTests
 
         await Subscribe(Harness.Server + "/" + name + ".ics");
         var block = await Ui.Until(() => Ui.All<Border>(w).FirstOrDefault(b => ToolTip.GetTip(b) is string s && s.StartsWith(name + " alt")));
-        Tap(w, block);
+        Ui.Tap(w, block);
         await Wait(() => Ui.Text(Top, name + " alt") != null);
         Assert.Null(Ui.Button(Top, "Bearbeiten"));
         Assert.Null(Ui.Button(Top, "Löschen"));
@@ -217,7 +207,7 @@ public class JobsDTests
         var w = await Session.OpenAsync();
         try
         {
-            Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == "Monat"));
+            Ui.Tap(w, Ui.All<RadioButton>(w).Single(r => r.Content as string == "Monat"));
             var nov = new DateTime(DateTime.Today.Month < 12 ? DateTime.Today.Year : DateTime.Today.Year + 1, 11, 1);
             while (Ui.Text(w, Format.MonthYear(nov)) == null) await Click(w, "Weiter");
             Task Holidays(bool by, bool sn) => Wait(() => Shows(w, "Allerheiligen") == by && Shows(w, "Buß- und Bettag") == sn);
