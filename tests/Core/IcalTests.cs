@@ -67,7 +67,7 @@ public class IcalTests
         var text = string.Concat(Enumerable.Repeat("Grüße, 🎉 ÄÖÜ; ", 12)) + "\nEnde\\";
         var day = new CalEvent { Id = "a", Title = "Urlaub", Rrule = "FREQ=YEARLY", Exdates = ["2026-07-01"] };
         day.SetAllDay(new DateOnly(2025, 7, 1), new DateOnly(2025, 7, 3));
-        var timed = new CalEvent { Id = "b", Title = "Treffen", Location = "Büro", Description = text, Timezone = Tz.LocalId,
+        var timed = new CalEvent { Id = "b", Title = "Treffen", Location = "Büro", Description = text, Timezone = "America/New_York",
             Start = DateTimeOffset.Parse("2025-05-05T08:00:00Z"), End = DateTimeOffset.Parse("2025-05-05T09:00:00Z"),
             Rrule = "FREQ=DAILY;UNTIL=20250510T080000Z", Exdates = ["2025-05-06T08:00:00Z", "2025-05-07T08:00:00Z"] };
         var ov = new CalEvent { Id = "c", Title = "Später", RecurringEventId = "b", OriginalStart = "2025-05-08T08:00:00Z",

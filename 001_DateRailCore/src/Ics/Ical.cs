@@ -155,6 +155,9 @@ public static class Ical
         // "yyyy-MM-dd" → "yyyyMMdd", "yyyy-MM-ddTHH:mm:ssZ" → "yyyyMMddTHHmmssZ"
         static string Ics(string s) => s.Replace("-", "").Replace(":", "");
         static string Value(string s) => s.Length == 10 ? ";VALUE=DATE:" : ":";
+        // Timed starts and ends keep their zone, so a series keeps its wall-clock time where it is read.
+        static string Zoned(DateTimeOffset i, string zone) => zone.Length == 0 ? ":" + Ics(Tz.FormatInstant(i))
+            : ";TZID=" + zone + ":" + TimeZoneInfo.ConvertTime(i, Tz.Find(zone)).ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
 
         Add("BEGIN:VCALENDAR");
         Add("VERSION:2.0");
@@ -166,11 +169,16 @@ public static class Ical
             Add("BEGIN:VEVENT");
             Add("UID:" + (e.IsException ? e.RecurringEventId : e.Id));
             Add("DTSTAMP:" + stamp);
-            var (start, end) = e.AllDay
-                ? (Tz.FormatDate(e.StartDate()), Tz.FormatDate(e.EndDateExclusive()))
-                : (Tz.FormatInstant(e.Start), Tz.FormatInstant(e.End));
-            Add("DTSTART" + Value(start) + Ics(start));
-            Add("DTEND" + Value(end) + Ics(end));
+            if (e.AllDay)
+            {
+                Add("DTSTART;VALUE=DATE:" + Ics(Tz.FormatDate(e.StartDate())));
+                Add("DTEND;VALUE=DATE:" + Ics(Tz.FormatDate(e.EndDateExclusive())));
+            }
+            else
+            {
+                Add("DTSTART" + Zoned(e.Start, e.Timezone));
+                Add("DTEND" + Zoned(e.End, e.Timezone));
+            }
             Add("SUMMARY:" + Escape(e.Title));
             if (e.Location.Length > 0) Add("LOCATION:" + Escape(e.Location));
             if (e.Description.Length > 0) Add("DESCRIPTION:" + Escape(e.Description));
