@@ -210,6 +210,8 @@ public static class CalendarApi
         {
             var f = Fam(Me(c), id, admin: true);
             f.Name = b.Name ?? f.Name;
+            // The family calendar carries the family's name, as it got it at creation.
+            if (b.Name != null && s.Calendars.TryGetValue(f.CalendarId, out var cal)) { cal.Name = b.Name; cal.Version++; }
             return Ok(f);
         }));
 

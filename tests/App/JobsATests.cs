@@ -222,22 +222,30 @@ public class JobsATests
     public async Task DueReminderShowsItsToastOnce()
     {
         var w = await Session.OpenAsync();
-        var start = DateTime.Now.AddMinutes(2);
-        start = start.AddTicks(-(start.Ticks % TimeSpan.TicksPerSecond));
-        var e = Ev(Svc.Store.DefaultCalendar!.Id, "Zahnarzt", start, 30);
-        e.Reminders = [2];
-        Svc.SaveEvent(e);
+        var now = DateTime.Now.AddTicks(-(DateTime.Now.Ticks % TimeSpan.TicksPerSecond));
+        // Two minutes ahead with a reminder 2 minutes before, and a few seconds ahead with one "zum Beginn".
+        var events = new[] { ("Zahnarzt", now.AddMinutes(2), 2), ("Anruf", now.AddSeconds(5), 0) }.Select(x =>
+        {
+            var e = Ev(Svc.Store.DefaultCalendar!.Id, x.Item1, x.Item2, 30);
+            e.Reminders = [x.Item3];
+            Svc.SaveEvent(e);
+            return e;
+        }).ToList();
         try
         {
             // Reminders are checked on the service's 30-second tick.
-            var text = $"🔔 Zahnarzt\n{(start.Date == DateTime.Today ? "Heute" : "Morgen")} um {start:H:mm} Uhr";
-            await Ui.Until(() => Ui.Text(w, text), 35);
-            Ui.Pump();
-            Assert.Single(Ui.All<TextBlock>(w), t => t.Text == text);
+            foreach (var e in events)
+            {
+                var start = Tz.ToDisplay(e.Start);
+                var text = $"🔔 {e.Title}\n{(start.Date == DateTime.Today ? "Heute" : "Morgen")} um {start:H:mm} Uhr";
+                await Ui.Until(() => Ui.Text(w, text), 65);
+                Ui.Pump();
+                Assert.Single(Ui.All<TextBlock>(w), t => t.Text == text);
+            }
         }
         finally
         {
-            Svc.Store.DeleteEvent(e.Id);
+            foreach (var e in events) Svc.Store.DeleteEvent(e.Id);
             await Svc.SyncNowAsync();
         }
     }

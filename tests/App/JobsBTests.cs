@@ -111,10 +111,15 @@ public class JobsBTests
         var hh = DateRailApp.Settings.HourHeight;
         canvas.FindAncestorOfType<ScrollViewer>()!.Offset = new Vector(0, 2 * hh);
         Tap(w, canvas, new Point(10, 3.25 * hh));
+        // A double click's second click can be hit-tested before the new dialog is drawn, and so reach the grid.
+        var (at, mouse) = (canvas.TranslatePoint(new Point(10, 3.25 * hh), w)!.Value, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true));
+        canvas.RaiseEvent(new PointerPressedEventArgs(canvas, mouse, w, at, 0, new(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 2));
+        canvas.RaiseEvent(new PointerReleasedEventArgs(canvas, mouse, w, at, 0, new(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
         d = await Dialog("Neuer Termin");
         Assert.Equal(Format.StartOfWeek(DateTime.Today, DateRailApp.Settings.WeekStart), Ui.All<CalendarDatePicker>(d).First().SelectedDate);
         Assert.Equal("03:00", Times(d)[0].SelectedItem);
         Press(d, "Abbrechen");
+        Assert.False(DialogHost.Instance.HasOpenDialog);
 
         var strip = Ui.All<Border>(w).Where(b => b.MinHeight == 18 && b.Background == Avalonia.Media.Brushes.Transparent).ToList();
         var chips = strip[0].GetVisualParent()!.GetVisualChildren().OfType<Border>().Where(c => c.Height == 22).ToList();

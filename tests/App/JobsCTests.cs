@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using DateRail.App;
 using DateRail.App.Services;
 using DateRail.App.Views;
@@ -182,6 +183,8 @@ public class JobsCTests
         Ui.Click(Ui.Button(host, "Herunterladen und installieren")!);
         var status = await Ui.Until(() => Ui.All<TextBlock>(host).Select(t => t.Text)
             .FirstOrDefault(t => t is not null && (t.StartsWith("Fehlgeschlagen") || t.StartsWith("Update bereit"))));
+        Ui.Pump();
+        Assert.NotNull(Ui.Text(host, status));
         Ui.Click(Ui.Button(host, "Schließen")!);
         return status;
     }
@@ -193,7 +196,7 @@ public class JobsCTests
         var skipped = st.SkippedUpdate;
         var dir = Directory.CreateDirectory(Path.Combine(Harness.Root, "static", "download")).FullName;
         var cached = Path.Combine(Directory.CreateDirectory(Platform.Current.CacheDirectory).FullName, "daterail-9.0.0.deb");
-        byte[] deb = [1, 2, 3, 4, 5];
+        var deb = new byte[1 << 20];
         File.WriteAllBytes(Path.Combine(dir, "x.deb"), deb);
         void Manifest(string sha) => File.WriteAllText(Path.Combine(dir, "latest.json"), $$"""
             {"DateRail-Linux": {"version": "9.0.0", "files": {"deb": {"url": "{{Harness.Server}}/download/x.deb", "sha256": "{{sha}}", "size": {{deb.Length}} } } } }
@@ -204,7 +207,10 @@ public class JobsCTests
             st.SkippedUpdate = null;
             await Session.OpenAsync();
             await Ui.Until(() => Ui.Text(DialogHost.Instance, "Update verfügbar"));
-            Ui.Click(Ui.Button(DialogHost.Instance, "Diese Version überspringen")!);
+            var skip = Ui.Button(DialogHost.Instance, "Diese Version überspringen")!;
+            var card = skip.GetVisualAncestors().OfType<Border>().First(b => b.Child is DockPanel);
+            Assert.True(new Rect(card.Bounds.Size).Contains(skip.TranslatePoint(new Point(skip.Bounds.Width, skip.Bounds.Height), card)!.Value));
+            Ui.Click(skip);
             Assert.Equal("9.0.0", AppSettings.Load().SkippedUpdate);
 
             var opened = DateTime.UtcNow;

@@ -91,6 +91,11 @@ public class JobsDTests
         await Press("Speichern");
         await AtServer(anna, s => Cal(s)?.Color == "#ef4444");
         var id = Cal(anna.Store)!.Id;
+        await Click(w, "Erstellen");
+        var box = Ui.All<ComboBox>(Top).Single(c => c.ItemsSource is IEnumerable<Calendar>);
+        box.SelectedItem = ((IEnumerable<Calendar>)box.ItemsSource!).Single(c => c.Id == id);
+        await Wait(() => Shows(box, name));
+        await Press("Abbrechen");
 
         await PutEvent(anna, id, "Job9 Termin");
         await Pulled(() => Shows(w, "Job9 Termin"));
@@ -259,7 +264,7 @@ public class JobsDTests
         await Press("Neuer Code");
         await Press("Neuen Code erzeugen");
         await Wait(() => Code() != code);
-        await AtServer(bert, s => s.Families.Any(f => f.Name == name + "!" && f.InviteCode == Code()));
+        await AtServer(bert, s => s.Families.Any(f => f.Name == name + "!" && f.InviteCode == Code()) && s.Calendars.Any(c => c.FamilyId == fid && c.Name == name + "!"));
         await Press("Zum Verwalter machen");
         await AtServer(bert, s => s.Families.Single(f => f.Id == fid).Members.All(m => m.IsAdmin));
         await Press("Zum Mitglied machen");

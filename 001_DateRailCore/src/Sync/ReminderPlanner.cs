@@ -11,7 +11,7 @@ public static class ReminderPlanner
 {
     static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
 
-    /// <summary>Reminders of occurrences not yet started that are due by now + window (also those just due),
+    /// <summary>Reminders of occurrences not started more than a minute ago (so one at the start is still raised) that are due by now + window (also those just due),
     /// sorted by When; hidden and declined events left out. Times are display wall-clock.</summary>
     public static List<ReminderInfo> Upcoming(IEnumerable<CalEvent> events, Func<CalEvent, bool> isShown,
         Func<CalEvent, string?> myStatus, DateTime now, TimeSpan window, int max)
@@ -19,7 +19,7 @@ public static class ReminderPlanner
         var shown = events.Where(isShown).ToList();
         var lead = TimeSpan.FromMinutes(shown.SelectMany(e => e.Reminders).DefaultIfEmpty(0).Max());
         return Expander.Expand(shown, now, now + window + lead)
-            .Where(o => o.Start > now && myStatus(o.Event) != "declined")
+            .Where(o => o.Start > now.AddMinutes(-1) && myStatus(o.Event) != "declined")
             .SelectMany(o => o.Event.Reminders.Distinct().Select(m => new ReminderInfo(
                 $"{o.Event.Id}|{o.Start.Ticks}|{m}", o.Start.AddMinutes(-m), o.Event.Title, Text(o, now))))
             .Where(r => r.When <= now + window)

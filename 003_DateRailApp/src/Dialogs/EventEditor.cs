@@ -169,7 +169,7 @@ public static partial class EventEditor
             {
                 ItemsSource = _calendars,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
-                ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Calendar>((c, _) => DialogKit.DotLabel(c.Color, DialogKit.CalendarLabel(c)), true)
+                ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Calendar>((c, _) => DialogKit.DotLabel(c.Color, DialogKit.CalendarLabel(c)), false)
             };
             // Selection falls back from the event's calendar to the default one, then to the
             // first. The list is never empty here.

@@ -60,6 +60,8 @@ public static class UpdateService
                 if (offer.Size > 0) progress?.Report(Math.Min(1, (double)done / offer.Size));
             }
         }
+        // Reports are posted to the caller's thread; yielding once lets them run before the caller writes its next text.
+        await Task.Yield();
         if (done != offer.Size || !Convert.ToHexString(sha.GetHashAndReset()).Equals(offer.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             try { File.Delete(tmp); } catch { }

@@ -537,7 +537,7 @@ public sealed class TimeGridView : CalView
         private void OnEmptyPressed(object? sender, PointerPressedEventArgs e)
         {
             if (e.Handled || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
-            if (e.Pointer.Type != PointerType.Mouse) return;
+            if (e.Pointer.Type != PointerType.Mouse || DialogHost.Instance.HasOpenDialog) return;
             var p = TimeAt(e.GetPosition(this));
             // The ghost starts at the half hour at or before the pressed quarter, so 10:45 becomes
             // 10:30.

@@ -154,7 +154,8 @@ public sealed class DialogHost : Panel
         head.Children.Add(new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }.Clazz("h2"));
         DockPanel.SetDock(head, Dock.Top);
 
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
+        // Zu breite Knöpfe brechen in eine neue Zeile um, statt über die Karte hinauszuragen.
+        var row = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, ItemsAlignment = WrapPanelItemsAlignment.End, HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 16, 0, 0) };
         for (var i = 0; i < buttons.Count; i++)
         {
