@@ -222,12 +222,13 @@ public class JobsATests
     public async Task DueReminderShowsItsToastOnce()
     {
         var w = await Session.OpenAsync();
-        var now = DateTime.Now.AddTicks(-(DateTime.Now.Ticks % TimeSpan.TicksPerSecond));
+        var now = DateTime.Now;
+        now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
         // Two minutes ahead with a reminder 2 minutes before, and a few seconds ahead with one "zum Beginn".
-        var events = new[] { ("Zahnarzt", now.AddMinutes(2), 2), ("Anruf", now.AddSeconds(5), 0) }.Select(x =>
+        var events = new (string Title, DateTime Start, int Before)[] { ("Zahnarzt", now.AddMinutes(2), 2), ("Anruf", now.AddSeconds(5), 0) }.Select(x =>
         {
-            var e = Ev(Svc.Store.DefaultCalendar!.Id, x.Item1, x.Item2, 30);
-            e.Reminders = [x.Item3];
+            var e = Ev(Svc.Store.DefaultCalendar!.Id, x.Title, x.Start, 30);
+            e.Reminders = [x.Before];
             Svc.SaveEvent(e);
             return e;
         }).ToList();

@@ -110,9 +110,10 @@ public class JobsBTests
         var canvas = Ui.All<Canvas>(w).First(c => c.GetType().Name == "DayCanvas");
         var hh = DateRailApp.Settings.HourHeight;
         canvas.FindAncestorOfType<ScrollViewer>()!.Offset = new Vector(0, 2 * hh);
-        Tap(w, canvas, new Point(10, 3.25 * hh));
+        var slot = new Point(10, 3.25 * hh);
+        Tap(w, canvas, slot);
         // A double click's second click can be hit-tested before the new dialog is drawn, and so reach the grid.
-        var (at, mouse) = (canvas.TranslatePoint(new Point(10, 3.25 * hh), w)!.Value, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true));
+        var (at, mouse) = (canvas.TranslatePoint(slot, w)!.Value, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true));
         canvas.RaiseEvent(new PointerPressedEventArgs(canvas, mouse, w, at, 0, new(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 2));
         canvas.RaiseEvent(new PointerReleasedEventArgs(canvas, mouse, w, at, 0, new(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
         d = await Dialog("Neuer Termin");
