@@ -469,7 +469,8 @@ public sealed class MainView : UserControl, ICalHost
     {
         // An unknown key, for example a stale saved view, falls back to the week view.
         if (!_views.ContainsKey(mode)) mode = "Woche";
-        if (mode == _mode && !force) return;
+        // During a search the list shows the hits, so choosing the list again leaves them.
+        if (mode == _mode && !force && !_searchActive) return;
         _mode = mode;
         _searchActive = false;
         // Every mode change is saved immediately as the start view.

@@ -8,6 +8,9 @@ public class CompanyThemeTests
     public void ParseReadsSchemaOneAndItsValidColors()
     {
         Assert.Null(CompanyTheme.Parse("""{"schema":2,"colors":{"primary":"#112233"}}"""));
+        // A cut-off pack and a schema given as text are junk: null, not an exception.
+        Assert.Null(CompanyTheme.Parse("""{"schema":1,"colors":{"prim"""));
+        Assert.Null(CompanyTheme.Parse("""{"schema":"1"}"""));
         var t = CompanyTheme.Parse("""
             {"schema":1,"version":3,"company":{"id":"acme","name":"ACME"},
              "colors":{"primary":"#112233","accent":"80AABBCC","bad":"xyz","num":5}}
@@ -28,6 +31,8 @@ public class CompanyThemeTests
         Assert.Null(Feed(sha: 63));
         Assert.Null(Feed(size: 0));
         Assert.Null(Feed(size: CompanyTheme.MaxPackSize + 1));
+        Assert.Null(CompanyTheme.ParseFeed("<html>502</html>"));
+        Assert.Null(CompanyTheme.ParseFeed($$"""{"pack":"{{url}}","sha256":"{{new string('a', 64)}}","size":"10"}"""));
     }
 
     [Fact]

@@ -27,8 +27,8 @@ public static class CompanyTheme
     /// <summary>Liest den vollen Inhalt (fail-soft: null bei defektem Paket).</summary>
     public static CompanyThemeData? Parse(string json)
     {
-        using var doc = JsonDocument.Parse(json);
-        var root = doc.RootElement;
+        using var doc = Doc(json);
+        var root = doc?.RootElement ?? default;
         if (root.ValueKind != JsonValueKind.Object || Int(root, "schema", 0) != 1) return null;
         var colors = new Dictionary<string, uint>(StringComparer.Ordinal);
         if (root.TryGetProperty("colors", out var c) && c.ValueKind == JsonValueKind.Object)
@@ -47,12 +47,12 @@ public static class CompanyTheme
     /// null bei Datenmüll oder ungültigen Werten.</summary>
     public static CompanyThemeFeed? ParseFeed(string json)
     {
-        using var doc = JsonDocument.Parse(json);
-        var root = doc.RootElement;
+        using var doc = Doc(json);
+        var root = doc?.RootElement ?? default;
         if (root.ValueKind != JsonValueKind.Object) return null;
         string pack = Str(root, "pack");
         string sha = Str(root, "sha256").ToLowerInvariant();
-        long size = root.TryGetProperty("size", out var sv) && sv.TryGetInt64(out long sn) ? sn : 0;
+        long size = root.TryGetProperty("size", out var sv) && sv.ValueKind == JsonValueKind.Number && sv.TryGetInt64(out long sn) ? sn : 0;
         if (!Uri.TryCreate(pack, UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps) return null;
         if (sha.Length != 64 || size <= 0 || size > MaxPackSize) return null;
         return new CompanyThemeFeed(Int(root, "version", 0), pack, sha, size);
@@ -112,11 +112,15 @@ public static class CompanyTheme
         return (int)Math.Sqrt(dr * dr + dg * dg + db * db);
     }
 
-    // ---- JSON-Hilfen (fail-soft: fehlende Felder → Vorgabe) ----
+    // ---- JSON-Hilfen (fail-soft: fehlende Felder → Vorgabe, kein gültiges JSON → null) ----
+    private static JsonDocument? Doc(string json)
+    {
+        try { return JsonDocument.Parse(json); } catch (JsonException) { return null; }
+    }
     private static string Str(JsonElement e, string name)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) &&
            v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
     private static int Int(JsonElement e, string name, int fallback)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt32(out int i)
-            ? i : fallback;
+        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) &&
+           v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int i) ? i : fallback;
 }

@@ -138,9 +138,10 @@ public sealed class CalendarStore
         foreach (var id in ids.Distinct())
         {
             var cached = _s.Events.FirstOrDefault(x => x.Id == id);
-            // Version 0 means the server never had the event, so only local removal is needed. A
+            // Version 0 means the server never had the event, so only local removal is needed,
+            // unless its first put is on the way (a running sync sends the head of the queue). A
             // missing event queues nothing.
-            var localOnly = cached?.Version == 0;
+            var localOnly = cached?.Version == 0 && !(_syncLock.CurrentCount == 0 && _s.Outbox.FirstOrDefault()?.Id == id);
             // Deleting a series also drops its stored occurrences.
             _s.Events.RemoveAll(x => x.Id == id || x.RecurringEventId == id);
             // A queued RSVP for a deleted event would only fail, so it goes too.

@@ -153,7 +153,7 @@ public sealed class MiniMonth : UserControl
             var day = start.AddDays(i);
             // If the sixth row starts in the next month, the whole row belongs to it and is
             // dropped, leaving five rows.
-            if (i >= 35 && day.Month != _month.Month) break;
+            if (i == 35 && day.Month != _month.Month) break;
             var inMonth = day.Month == _month.Month;
             var isToday = day == DateTime.Today;
             var isSelected = day == _selected;
