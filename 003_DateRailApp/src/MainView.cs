@@ -367,7 +367,7 @@ public sealed class MainView : UserControl, ICalHost
                 Tag = key }; rb.Classes.Add("tab");
             // The `_mode != key` check stops a loop: SetMode sets IsChecked on every tab, which
             // raises this event again for the selected tab. During a search, the list tab leaves the hits.
-            rb.IsCheckedChanged += (_, _) => { if (rb.IsChecked == true && (_mode != key || _searchActive)) SetMode(key, true); };
+            rb.IsCheckedChanged += (_, _) => { if (rb.IsChecked == true && (_mode != key || _searchActive)) SetMode(key); };
             _viewTabs.Children.Add(rb);
         }
         bar.Child = dock;
