@@ -18,4 +18,4 @@ for _ in $(seq 1 100); do
   sleep 0.2
 done
 cd "$root"
-DATERAIL_SERVER="$url" DATERAIL_AUTH="$url" DATERAIL_UPDATES="$url" PATH="$stubs:$PATH" dotnet run --project 002_DateRailWindows "$@"
+DATERAIL_SERVER="$url" DATERAIL_AUTH="$url" DATERAIL_UPDATES="$url" PATH="$stubs:$PATH" dotnet run --project DateRail.Windows "$@"
