@@ -63,7 +63,7 @@ internal sealed class WindowsPlatform : DesktopPlatform
             return Task.FromResult<string?>("Die laufende Programmdatei wurde nicht gefunden. Bitte die neue Version von der Download-Seite laden.");
         // The timestamp suffix matches CleanupOldVersions' "<name>.old-*" pattern, so the
         // set-aside file is deleted on a later start.
-        var before = current + ".old-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+        var aside = current + ".old-" + DateTime.Now.ToString("yyyyMMddHHmmss");
         // Windows erlaubt das Umbenennen einer laufenden Programmdatei, nicht das Überschreiben.
         var target = string.Equals(Path.GetFileName(current), "PeldevioCalendar.exe", StringComparison.OrdinalIgnoreCase)
             ? Path.Combine(Path.GetDirectoryName(current)!, "DateRail.exe") : current;
@@ -72,9 +72,9 @@ internal sealed class WindowsPlatform : DesktopPlatform
             // The running file is renamed aside first and the new file moved into its place; if
             // that move fails, the rename is undone so a launchable program stays at the original
             // path. Only access denial becomes a message; other exceptions propagate.
-            File.Move(current, before);
+            File.Move(current, aside);
             try { File.Move(file, target); }
-            catch { File.Move(before, current); throw; }
+            catch { File.Move(aside, current); throw; }
         }
         catch (UnauthorizedAccessException)
         {
@@ -140,7 +140,7 @@ internal sealed class WindowsPlatform : DesktopPlatform
         catch
         {
             // z. B. Programm unter „C:\Programme“ → Daten im Profil des Nutzers.
-            var profile = LegacyData.Adopt(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeldevioCalendar"),
+            var profile = LegacyData.Adopt(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), LegacyData.OldName),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DateRail"));
             Directory.CreateDirectory(profile);
             return profile;

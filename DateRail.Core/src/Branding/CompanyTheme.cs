@@ -98,8 +98,8 @@ public static class CompanyTheme
         // Verschiebt jeden Kanal um die Differenz zwischen Basis- und Firmenfarbe.
         uint Shift(int shift)
         {
-            int ch(uint g) => (int)((g >> shift) & 0xFF);
-            return (uint)(Math.Clamp(ch(rgb) + ch(best.To) - ch(best.From), 0, 255) << shift);
+            int Channel(uint color) => (int)((color >> shift) & 0xFF);
+            return (uint)(Math.Clamp(Channel(rgb) + Channel(best.To) - Channel(best.From), 0, 255) << shift);
         }
         return a | Shift(16) | Shift(8) | Shift(0);
     }

@@ -28,8 +28,8 @@ public static class GermanHolidays
     /// <summary>Feiertage eines Jahrs für eine Region (Tag, Name).</summary>
     public static List<(DateOnly Date, string Name)> For(int year, string region)
     {
-        var out_ = new List<(DateOnly Date, string Name)>();
-        void Add(DateOnly d, string n) => out_.Add((d, n));
+        var holidays = new List<(DateOnly Date, string Name)>();
+        void Add(DateOnly d, string n) => holidays.Add((d, n));
         bool In(params string[] rs) => rs.Contains(region);
         var easter = EasterSunday(year);
 
@@ -42,7 +42,7 @@ public static class GermanHolidays
             Add(new(year, 10, 26), "Nationalfeiertag"); Add(new(year, 11, 1), "Allerheiligen");
             Add(new(year, 12, 8), "Mariä Empfängnis"); Add(new(year, 12, 25), "Christtag");
             Add(new(year, 12, 26), "Stefanitag");
-            return out_;
+            return holidays;
         }
         if (region == "CH")
         {
@@ -50,7 +50,7 @@ public static class GermanHolidays
             Add(easter.AddDays(1), "Ostermontag"); Add(easter.AddDays(39), "Auffahrt");
             Add(easter.AddDays(50), "Pfingstmontag"); Add(new(year, 8, 1), "Bundesfeiertag");
             Add(new(year, 12, 25), "Weihnachten"); Add(new(year, 12, 26), "Stephanstag");
-            return out_;
+            return holidays;
         }
 
         Add(new(year, 1, 1), "Neujahr");
@@ -79,8 +79,8 @@ public static class GermanHolidays
         }
         Add(new(year, 12, 25), "1. Weihnachtstag");
         Add(new(year, 12, 26), "2. Weihnachtstag");
-        out_.Sort((x, y) => x.Date.CompareTo(y.Date));
-        return out_;
+        holidays.Sort((x, y) => x.Date.CompareTo(y.Date));
+        return holidays;
     }
 
     /// <summary>Schreibgeschützte Feiertags-Ereignisse über die Jahre [fromYear, toYear] einer Region.</summary>

@@ -88,7 +88,7 @@ public sealed class Calendar
     public Calendar Clone()
     {
         var c = (Calendar)MemberwiseClone();
-        c.Shares = Shares.Select(s => s.MemberwiseCloneShare()).ToList();
+        c.Shares = Shares.Select(s => s.Clone()).ToList();
         return c;
     }
 }
@@ -101,7 +101,7 @@ public sealed class CalendarShare
     /// <summary>"read" or "write".</summary>
     public string Role { get; set; } = "read";
 
-    internal CalendarShare MemberwiseCloneShare() => (CalendarShare)MemberwiseClone();
+    internal CalendarShare Clone() => (CalendarShare)MemberwiseClone();
 }
 
 public sealed class Family

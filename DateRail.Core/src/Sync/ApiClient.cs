@@ -18,15 +18,15 @@ public sealed class ApiClient
     public const string DefaultBase = "https://calendar.daterail.example";
 
     private readonly HttpClient _http;
-    private readonly Func<bool, CancellationToken, Task<string>> _token;
+    private readonly Func<bool, CancellationToken, Task<string>> _getToken;
     /// <summary>Per-device push-token id (X-Push-Device) for the targeted sync wake. Empty = omit.</summary>
     public string DeviceId { get; set; } = "";
-    public ApiClient(HttpClient http, Func<bool, CancellationToken, Task<string>> token,
+    public ApiClient(HttpClient http, Func<bool, CancellationToken, Task<string>> getToken,
         string baseUrl = DefaultBase)
     {
         // The trailing '/' is trimmed so that joining with "/api/v1" or "/ics/" never produces
         // "//".
-        _http = http; _token = token; BaseUrl = baseUrl.TrimEnd('/');
+        _http = http; _getToken = getToken; BaseUrl = baseUrl.TrimEnd('/');
     }
     public string BaseUrl { get; }
 
@@ -39,7 +39,7 @@ public sealed class ApiClient
         {
             // The flag is true only on the retry, so the provider refreshes the token just once
             // per call.
-            var token = await _token(attempt > 0, ct);
+            var token = await _getToken(attempt > 0, ct);
             // The request is rebuilt on every pass because HttpClient will not send the same
             // HttpRequestMessage twice.
             using var req = new HttpRequestMessage(method, BaseUrl + "/api/v1" + path);
@@ -53,7 +53,7 @@ public sealed class ApiClient
                 // base_version. Other bodies use their runtime type, so anonymous objects
                 // serialize their properties.
                 var json = body is JsonNode jn ? jn.ToJsonString()
-                    : JsonSerializer.Serialize(body, body.GetType(), Model.Json.Api);
+                    : JsonSerializer.Serialize(body, body.GetType(), Json.Api);
                 req.Content = new StringContent(json, Encoding.UTF8, "application/json");
             }
             using var resp = await _http.SendAsync(req, ct);
@@ -116,74 +116,74 @@ public sealed class ApiClient
             _ => $"Anfrage abgelehnt (HTTP {status}{(code.Length > 0 ? ", " + code : "")}).",
         };
     }
-    private async Task<T> GetAsync<T>(HttpMethod m, string path, object? body, CancellationToken ct)
-        => JsonSerializer.Deserialize<T>(await SendAsync(m, path, body, ct), Model.Json.Api)!;
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
+        => JsonSerializer.Deserialize<T>(await SendAsync(method, path, body, ct), Json.Api)!;
     /// <summary>
     /// Escapes ids and query values so '/', '?' or '&amp;' cannot change the path or query.
     /// </summary>
-    private static string E(string s) => Uri.EscapeDataString(s);
+    private static string Escape(string s) => Uri.EscapeDataString(s);
 
     public Task<SyncResponse> SyncAsync(long since, CancellationToken ct)
-        => GetAsync<SyncResponse>(HttpMethod.Get, "/sync?since=" + since, null, ct);
+        => SendAsync<SyncResponse>(HttpMethod.Get, "/sync?since=" + since, null, ct);
     public Task<CalEvent> PutEventAsync(CalEvent e, long? baseVersion, CancellationToken ct)
     {
-        var obj = JsonSerializer.SerializeToNode(e, Model.Json.Api)!.AsObject();
+        var obj = JsonSerializer.SerializeToNode(e, Json.Api)!.AsObject();
         // Added only for versions above zero, so null or 0 sends no lost-update guard. It is set
         // on the node because CalEvent itself has no such field.
         if (baseVersion is > 0) obj["base_version"] = baseVersion.Value;
-        return GetAsync<CalEvent>(HttpMethod.Put, "/events/" + E(e.Id), obj, ct);
+        return SendAsync<CalEvent>(HttpMethod.Put, "/events/" + Escape(e.Id), obj, ct);
     }
     public Task PutPushAsync(string endpoint, CancellationToken ct)
         => SendAsync(HttpMethod.Put, "/push", new { endpoint }, ct);
     public Task DeletePushAsync(string endpoint, CancellationToken ct)
         => SendAsync(HttpMethod.Delete, "/push", new { endpoint }, ct);
     public Task DeleteEventAsync(string id, CancellationToken ct)
-        => SendAsync(HttpMethod.Delete, "/events/" + E(id), null, ct);
+        => SendAsync(HttpMethod.Delete, "/events/" + Escape(id), null, ct);
     /// <summary>Set your PARTSTAT on an invited event; null = clear (back to "needs-action").</summary>
     public Task<CalEvent> RsvpAsync(string id, string? status, CancellationToken ct)
-        => GetAsync<CalEvent>(HttpMethod.Post, "/events/" + E(id) + "/rsvp", new { status }, ct);
+        => SendAsync<CalEvent>(HttpMethod.Post, "/events/" + Escape(id) + "/rsvp", new { status }, ct);
     /// <summary>
     /// Only these fields are sent; other Calendar properties are left out of the body.
     /// </summary>
     public Task<Calendar> PutCalendarAsync(Calendar c, CancellationToken ct = default)
-        => GetAsync<Calendar>(HttpMethod.Put, "/calendars/" + E(c.Id),
+        => SendAsync<Calendar>(HttpMethod.Put, "/calendars/" + Escape(c.Id),
             new { id = c.Id, name = c.Name, color = c.Color, description = c.Description, timezone = c.Timezone, family_share = c.FamilyShare }, ct);
     public Task DeleteCalendarAsync(string id, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, "/calendars/" + E(id), null, ct);
+        => SendAsync(HttpMethod.Delete, "/calendars/" + Escape(id), null, ct);
     /// <summary>Set or remove (role null / empty) one person's access; returns the refreshed calendar.</summary>
     public Task<Calendar> ShareCalendarAsync(string id, string user, string? role, CancellationToken ct = default)
-        => GetAsync<Calendar>(HttpMethod.Put, "/calendars/" + E(id) + "/shares", new { user, role }, ct);
+        => SendAsync<Calendar>(HttpMethod.Put, "/calendars/" + Escape(id) + "/shares", new { user, role }, ct);
     /// <summary>Remove one person's access (self-remove by anyone; admins may remove anyone).</summary>
     public Task<Calendar> UnshareCalendarAsync(string id, string userId, CancellationToken ct = default)
-        => GetAsync<Calendar>(HttpMethod.Delete, "/calendars/" + E(id) + "/shares/" + E(userId), null, ct);
+        => SendAsync<Calendar>(HttpMethod.Delete, "/calendars/" + Escape(id) + "/shares/" + Escape(userId), null, ct);
     /// <summary>Turn the calendar's ICS import URL on or off (owner/admin). Returns the updated calendar.</summary>
     public Task<Calendar> SetIcsTokenAsync(string id, bool enabled, CancellationToken ct = default)
-        => GetAsync<Calendar>(HttpMethod.Post, "/calendars/" + E(id) + "/ics-token", new { enabled }, ct);
+        => SendAsync<Calendar>(HttpMethod.Post, "/calendars/" + Escape(id) + "/ics-token", new { enabled }, ct);
     public Task<Family> CreateFamilyAsync(string id, string name, CancellationToken ct = default)
-        => GetAsync<Family>(HttpMethod.Post, "/families", new { id, name }, ct);
+        => SendAsync<Family>(HttpMethod.Post, "/families", new { id, name }, ct);
     public Task<Family> JoinFamilyAsync(string code, CancellationToken ct = default)
-        => GetAsync<Family>(HttpMethod.Post, "/families/join", new { code }, ct);
+        => SendAsync<Family>(HttpMethod.Post, "/families/join", new { code }, ct);
     public Task<Family> RenameFamilyAsync(string id, string name, CancellationToken ct = default)
-        => GetAsync<Family>(HttpMethod.Patch, "/families/" + E(id), new { name }, ct);
+        => SendAsync<Family>(HttpMethod.Patch, "/families/" + Escape(id), new { name }, ct);
     /// <summary>
     /// An empty object still makes the POST carry a JSON body.
     /// </summary>
     public Task<Family> NewFamilyCodeAsync(string id, CancellationToken ct = default)
-        => GetAsync<Family>(HttpMethod.Post, "/families/" + E(id) + "/code", new { }, ct);
+        => SendAsync<Family>(HttpMethod.Post, "/families/" + Escape(id) + "/code", new { }, ct);
     /// <summary>Set a family member's role ("admin"/"member"). Owner/admin only.</summary>
     public Task<Family> SetMemberRoleAsync(string id, string userId, string role, CancellationToken ct = default)
-        => GetAsync<Family>(HttpMethod.Post, "/families/" + E(id) + "/members/" + E(userId) + "/role", new { role }, ct);
+        => SendAsync<Family>(HttpMethod.Post, "/families/" + Escape(id) + "/members/" + Escape(userId) + "/role", new { role }, ct);
     /// <summary>Remove a member from a family (self-remove, or admin/owner removing anyone).</summary>
     public Task RemoveMemberAsync(string id, string userId, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, "/families/" + E(id) + "/members/" + E(userId), null, ct);
+        => SendAsync(HttpMethod.Delete, "/families/" + Escape(id) + "/members/" + Escape(userId), null, ct);
     public Task DeleteFamilyAsync(string id, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, "/families/" + E(id), null, ct);
+        => SendAsync(HttpMethod.Delete, "/families/" + Escape(id), null, ct);
 
     public async Task<UserInfo?> LookupUserAsync(string q, CancellationToken ct)
     {
         try
         {
-            return await GetAsync<UserInfo>(HttpMethod.Get, "/users/lookup?q=" + E(q), null, ct);
+            return await SendAsync<UserInfo>(HttpMethod.Get, "/users/lookup?q=" + Escape(q), null, ct);
         }
         catch (ApiException ex) when (ex.Status == 404)
         {
