@@ -32,14 +32,14 @@ public sealed class MainView : UserControl, ICalHost
 {
     private CalendarService Svc => CalendarService.Instance;
     /// <summary>Der Titel ändert sich</summary>
-    public event System.EventHandler<string>? TitleChanged;
+    public event EventHandler<string>? TitleChanged;
     /// <summary>Die Anwendung soll beendet werden.</summary>
-    public event System.EventHandler? QuitRequested;
+    public event EventHandler? QuitRequested;
 
     readonly AppSettings _settings;
     readonly bool _mobile;
     readonly Grid _root;
-    readonly Peldevio.Ui.DialogHost Dialogs;
+    readonly DialogHost Dialogs;
     readonly Grid _shell;
     readonly Grid _body;
     readonly Border _sidebarHost;
@@ -78,7 +78,7 @@ public sealed class MainView : UserControl, ICalHost
         _settings = DateRailApp.Settings;
         _mobile = Platform.Current.IsMobile;
         _root = new Grid();
-        Dialogs = new Peldevio.Ui.DialogHost();
+        Dialogs = new DialogHost();
         _shell = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         _body = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         _sidebarHost = new Border { BorderThickness = new Thickness(0, 0, 1, 0) };
@@ -108,7 +108,7 @@ public sealed class MainView : UserControl, ICalHost
         _drawerLayer.Children.Add(scrim);
         _drawerLayer.Children.Add(_drawerHost);
 
-        _syncButton = Peldevio.Ui.UiKit.Tool(MaterialIconKind.Sync, "Abgleichen", () => SyncWithFeedbackAsync());
+        _syncButton = Tool(MaterialIconKind.Sync, "Abgleichen", () => SyncWithFeedbackAsync());
         _fab = new Button { Width = 58, Height = 58, CornerRadius = new CornerRadius(18),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 18, 22) };
@@ -251,7 +251,7 @@ public sealed class MainView : UserControl, ICalHost
         box.Children.Add(Logo(84));
         box.Children.Add(new TextBlock { Text = "DateRail", FontSize = 30, FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center });
-        box.Children.Add(new TextBlock { Text = "Kalender für dich und deine Familie", FontSize = 15,
+        box.Children.Add(new TextBlock { Text = AppInfo.Tagline, FontSize = 15,
             Classes = { "accent" }, HorizontalAlignment = HorizontalAlignment.Center });
         var points = new StackPanel { Spacing = 8, Margin = new Thickness(0, 10) };
         foreach (var (kind, text) in new (MaterialIconKind Kind, string Text)[]
@@ -704,7 +704,7 @@ public sealed class MainView : UserControl, ICalHost
 
     // --- Zurück-Taste / Schließen ---------------------------------------
 
-    async void OnBackRequested(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    async void OnBackRequested(object? sender, RoutedEventArgs e)
     {
         // The back event is marked handled before anything else. Back then closes, in order: the
         // top dialog, the drawer, and an active search. Only when none of these is open does it
@@ -751,7 +751,7 @@ public sealed class MainView : UserControl, ICalHost
         catch (Exception ex)
         {
             await Dialogs.MessageAsync("Update", "Das Update ist fehlgeschlagen: " + ex.Message,
-                Peldevio.Ui.DialogKind.Warning);
+                DialogKind.Warning);
         }
     }
 
@@ -883,7 +883,7 @@ public sealed class MainView : UserControl, ICalHost
             box.Children.Add(Row(MaterialIconKind.SyncCircle, "Jetzt abgleichen",
                 onClick: () => { CloseDrawer(); _ = SyncWithFeedbackAsync(); }));
         }
-        return new ScrollViewer { Content = box, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        return new ScrollViewer { Content = box, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     }
 
     static string Initial(string name)
@@ -918,8 +918,8 @@ public sealed class MainView : UserControl, ICalHost
 
     Control CalendarRow(Calendar? c, string? subtitle)
     {
-        // The invitations row uses the fixed id "einladungen" for its visibility toggle.
-        string id = c?.Id ?? "einladungen";
+        // The invitations row uses the fixed id InvitationsId for its visibility toggle.
+        string id = c?.Id ?? CalendarService.InvitationsId;
         string name = c != null ? Svc.NameOf(c) : "Einladungen";
         string colorText = c != null ? Svc.ColorOf(c) : Svc.Store.DefaultCalendar?.Color ?? "#4f8cff";
         var color = Format.ParseColor(colorText, "#4f8cff");
@@ -930,7 +930,7 @@ public sealed class MainView : UserControl, ICalHost
             Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
         if (visible)
             dot.Child = new MaterialIcon { Kind = MaterialIconKind.Check, Width = 14, Height = 14,
-                Foreground = Peldevio.Ui.Palette.Luminance(color) > 0.42 ? new SolidColorBrush(Color.Parse("#0B1220")) : Brushes.White };
+                Foreground = Palette.Luminance(color) > 0.42 ? new SolidColorBrush(Color.Parse("#0B1220")) : Brushes.White };
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(new TextBlock { Text = name, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 13.5 });
         string? sub = subtitle;

@@ -115,7 +115,7 @@ public static class CalendarDialog
         private readonly bool _editable;
         private readonly bool _isFamily;
         private readonly bool _isSubscription;
-        private bool _closed;
+        private bool _deleted;
         private string _color;
         private readonly TextBox _name;
         private readonly TextBox _description;
@@ -173,9 +173,9 @@ public static class CalendarDialog
             // form.
             var choice = await Host.ShowAsync(title, Mount(ref holder, content), buttons, 0, buttons.Length - 1,
                 i => i != 0 || !_editable || Validate(), MaterialIconKind.Calendar, width: 520);
-            // _closed is set when the calendar was deleted from inside this dialog. Saving
+            // _deleted is set when the calendar was deleted from inside this dialog. Saving
             // afterwards would write it back.
-            if (choice != 0 || !_editable || _closed) return;
+            if (choice != 0 || !_editable || _deleted) return;
             // Name is non-null because Validate passed before choice 0 could be returned.
             _cal.Name = _name.Text!.Trim();
             _cal.Color = _color;
@@ -260,7 +260,7 @@ public static class CalendarDialog
             Service.DeleteCalendar(_cal);
             // Set before CancelTop so RunAsync sees it once the dialog returns and skips
             // SaveCalendar.
-            _closed = true;
+            _deleted = true;
             Host.CancelTop();
         }
 
@@ -339,16 +339,16 @@ public static class CalendarDialog
             }
 
             var user = new TextBox { Watermark = "Benutzername oder E-Mail" };
-            var role2 = Combo(["Ansehen", "Bearbeiten"], 0, _ => { });
+            var roleBox = Combo(["Ansehen", "Bearbeiten"], 0, _ => { });
             // Combo index 1 is "Bearbeiten" and maps to "write". Anything else maps to "read".
-            var add = UiKit.Primary("Teilen", () => ShareAsync(user.Text, role2.SelectedIndex == 1 ? "write" : "read"));
-            DialogKit.OnEnter(user, () => ShareAsync(user.Text, role2.SelectedIndex == 1 ? "write" : "read"));
-            var add2 = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto"), RowSpacing = 6, ColumnSpacing = 8 };
-            add2.Children.Add(user);
-            Grid.SetRow(role2, 1); add2.Children.Add(role2);
-            Grid.SetColumn(add, 1); Grid.SetRow(add, 1); add2.Children.Add(add);
+            var add = UiKit.Primary("Teilen", () => ShareAsync(user.Text, roleBox.SelectedIndex == 1 ? "write" : "read"));
+            OnEnter(user, () => ShareAsync(user.Text, roleBox.SelectedIndex == 1 ? "write" : "read"));
+            var addRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto"), RowSpacing = 6, ColumnSpacing = 8 };
+            addRow.Children.Add(user);
+            Grid.SetRow(roleBox, 1); addRow.Children.Add(roleBox);
+            Grid.SetColumn(add, 1); Grid.SetRow(add, 1); addRow.Children.Add(add);
             Grid.SetColumnSpan(user, 2);
-            _shares.Children.Add(add2);
+            _shares.Children.Add(addRow);
         }
 
         private async Task ShareAsync(string? user, string role)
@@ -409,7 +409,7 @@ public static class CalendarDialog
 
         private async Task ImportAsync()
         {
-            var sp = Avalonia.Controls.TopLevel.GetTopLevel(Host)?.StorageProvider;
+            var sp = TopLevel.GetTopLevel(Host)?.StorageProvider;
             // Some platforms provide no storage provider or cannot open files.
             if (sp == null || !sp.CanOpen) { Host.Toast("Importieren ist hier nicht möglich."); return; }
             try
@@ -429,7 +429,7 @@ public static class CalendarDialog
                 // before parsing.
                 if (!text.Contains("BEGIN:VCALENDAR", StringComparison.OrdinalIgnoreCase))
                 {
-                    await Host.MessageAsync("Import", "Das ist keine Kalender-Datei (.ics).", Peldevio.Ui.DialogKind.Warning);
+                    await Host.MessageAsync("Import", "Das ist keine Kalender-Datei (.ics).", DialogKind.Warning);
                     return;
                 }
                 // The live store instance is preferred over the form's clone so imported events
@@ -442,7 +442,7 @@ public static class CalendarDialog
             {
                 // Any failure while picking, reading or importing is reported with the exception
                 // message instead of being thrown.
-                await Host.MessageAsync("Import", "Die Datei konnte nicht gelesen werden: " + ex.Message, Peldevio.Ui.DialogKind.Warning);
+                await Host.MessageAsync("Import", "Die Datei konnte nicht gelesen werden: " + ex.Message, DialogKind.Warning);
             }
         }
     }

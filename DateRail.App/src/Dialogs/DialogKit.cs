@@ -39,7 +39,7 @@ internal static class DialogKit
         glyph.Margin = new(0, 2, 0, 0);
         // The foreground is bound to the resource rather than read once, so it follows theme
         // changes.
-        glyph.Bind(Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty,
+        glyph.Bind(TemplatedControl.ForegroundProperty,
             glyph.GetResourceObservable("TextDim"));
         row.Children.Add(glyph);
         Grid.SetColumn(content, 1);
@@ -133,7 +133,7 @@ internal static class DialogKit
         box.MaxLines = 1;
         box.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
-            if (e.Key != Avalonia.Input.Key.Enter) return;
+            if (e.Key != Key.Enter) return;
             e.Handled = true;
             submit();
         }, RoutingStrategies.Tunnel);
@@ -226,7 +226,7 @@ internal static class DialogKit
     /// <summary>Copies text to the clipboard and confirms it with a toast.</summary>
     public static async Task CopyAsync(Control from, string text, string toast)
     {
-        Avalonia.Input.Platform.IClipboard? clip = TopLevel.GetTopLevel(from)?.Clipboard;
+        IClipboard? clip = TopLevel.GetTopLevel(from)?.Clipboard;
         // Without a clipboard nothing is copied and no toast is shown.
         if (clip == null) return;
         await clip.SetTextAsync(text);
@@ -256,7 +256,7 @@ internal static class DialogKit
     }
 
     /// <summary>The file type offered when saving iCalendar files.</summary>
-    public static readonly Avalonia.Platform.Storage.FilePickerFileType IcsType = new("iCalendar (.ics)")
+    public static readonly FilePickerFileType IcsType = new("iCalendar (.ics)")
     {
         Patterns = new[] { "*.ics" },
         MimeTypes = new[] { "text/calendar" },

@@ -28,7 +28,7 @@ public static class EventDetails
 
         // Actions are only recorded here and run after the sheet has closed, so the editor or
         // delete prompt never opens on top of this sheet.
-        System.Action? action = null;
+        Action? action = null;
         var sheet = new StackPanel { Spacing = 12 };
         sheet.Children.Add(DialogKit.IconRow(MaterialIconKind.ClockOutline,
             new TextBlock { Text = Format.When(occ), TextWrapping = TextWrapping.Wrap }));
@@ -70,7 +70,7 @@ public static class EventDetails
         if (mine != null) sheet.Children.Add(RsvpRow(ev, mine));
 
         var actions = new WrapPanel { Margin = new Avalonia.Thickness(0, 4, 0, 0) };
-        void Add(MaterialIconKind icon, string text, System.Action what)
+        void Add(MaterialIconKind icon, string text, Action what)
         {
             // Closing the sheet makes ShowAsync return, which then invokes the recorded action.
             var b = UiKit.Tool(icon, text, () => { action = what; DialogKit.Host.CancelTop(); }, text);
@@ -104,7 +104,7 @@ public static class EventDetails
         link.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
         link.TextDecorations = TextDecorations.Underline;
         link.PointerPressed += (_, _) => Platform.Current.OpenUrl(
-            "https://www.openstreetmap.org/search?query=" + System.Uri.EscapeDataString(location));
+            "https://www.openstreetmap.org/search?query=" + Uri.EscapeDataString(location));
         return link;
     }
 

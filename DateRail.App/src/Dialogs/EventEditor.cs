@@ -7,7 +7,6 @@ using DateRail.Core.Recurrence;
 using DateRail.Core.Time;
 using Material.Icons;
 using Peldevio.Ui;
-using UiKit = Peldevio.Ui.UiKit;
 using Calendar = DateRail.Core.Model.Calendar;
 
 namespace DateRail.App.Dialogs;
@@ -74,7 +73,7 @@ public static partial class EventEditor
 
     sealed partial class Form
     {
-        readonly CalEvent _e;
+        readonly CalEvent _event;
         readonly Occurrence? _occ;
         readonly List<Calendar> _calendars;
         readonly bool _isNew;
@@ -105,7 +104,7 @@ public static partial class EventEditor
 
         public Form(CalEvent e, Occurrence? occ, List<Calendar> calendars)
         {
-            _e = e;
+            _event = e;
             _occ = occ;
             _calendars = calendars;
             // Only an existing event comes with its occurrence; an event saved but not yet synced
@@ -211,7 +210,7 @@ public static partial class EventEditor
             when.Children.Add(allDay);
             when.Children.Add(DialogKit.Field("Beginn", _startTimeRow));
             when.Children.Add(DialogKit.Field("Ende", _endTimeRow));
-            when.Children.Add(new TextBlock { Text = "Zeitzone: " + _e.Timezone }.Apply(t => { t.Classes.Add("mute"); t.Classes.Add("small"); }));
+            when.Children.Add(new TextBlock { Text = "Zeitzone: " + _event.Timezone }.Apply(t => { t.Classes.Add("mute"); t.Classes.Add("small"); }));
 
             var repeat = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 4 };
             repeat.Children.Add(_recurrence);
@@ -297,7 +296,7 @@ public static partial class EventEditor
         /// <summary>Felder → Termin.</summary>
         CalEvent Build()
         {
-            var e = _e;
+            var e = _event;
             // A blank title is saved as "(Ohne Titel)".
             e.Title = string.IsNullOrWhiteSpace(_title.Text) ? "(Ohne Titel)" : _title.Text.Trim();
             e.Location = (_location.Text ?? "").Trim();
@@ -563,7 +562,7 @@ public static partial class EventEditor
                 var row = new Grid { ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 8 };
                 row.Children.Add(UiKit.Icon(MaterialIconKind.Account, 18));
                 var text = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-                text.Children.Add(new TextBlock { Text = g.Display, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis });
+                text.Children.Add(new TextBlock { Text = g.Display, TextTrimming = TextTrimming.CharacterEllipsis });
                 // The username is shown only when it adds something beyond the display name.
                 if (g.Username.Length > 0 && g.Username != g.Display)
                     text.Children.Add(new TextBlock { Text = "@" + g.Username }.Apply(t

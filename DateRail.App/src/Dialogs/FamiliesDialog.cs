@@ -10,7 +10,7 @@ using Peldevio.Ui;
 
 namespace DateRail.App.Dialogs;
 
-// Familien (Roadmap §4.3): Mitglieder, Einladungscode, gemeinsamer Familienkalender.
+// Familien: Mitglieder, Einladungscode, gemeinsamer Familienkalender.
 // Das Verwalten bleibt online.
 public static class FamiliesDialog
 {

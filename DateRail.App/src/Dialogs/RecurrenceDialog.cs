@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input.TextInput;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -115,7 +114,7 @@ public static class RecurrenceDialog
         else if (rule.UntilUtc is { } uu) until = Tz.ToDisplay(uu).Date;
 
         // Choosing a date or typing a count selects the matching end option.
-        var untilPicker = DialogKit.DatePicker(until, __ => { onDate.IsChecked = true; update(); });
+        var untilPicker = DialogKit.DatePicker(until, _ => { onDate.IsChecked = true; update(); });
         untilPicker.Width = 150;
 
         var count = new TextBox
@@ -202,20 +201,20 @@ public static class RecurrenceDialog
             error.IsVisible = err is not null;
         };
 
-        var f = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var intervalRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var endRows = new StackPanel { Spacing = 2 };
         var onRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var afterRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        f.Children.Add(new TextBlock { Text = "Wiederholen alle", VerticalAlignment = VerticalAlignment.Center });
-        f.Children.Add(interval);
-        f.Children.Add(unit);
+        intervalRow.Children.Add(new TextBlock { Text = "Wiederholen alle", VerticalAlignment = VerticalAlignment.Center });
+        intervalRow.Children.Add(interval);
+        intervalRow.Children.Add(unit);
         onRow.Children.Add(onDate);
         onRow.Children.Add(untilPicker);
         afterRow.Children.Add(afterN);
         afterRow.Children.Add(count);
         afterRow.Children.Add(new TextBlock { Text = "Terminen", VerticalAlignment = VerticalAlignment.Center });
         var body = new StackPanel { Spacing = 14 };
-        body.Children.Add(f);
+        body.Children.Add(intervalRow);
         body.Children.Add(weekly);
         body.Children.Add(monthly);
         body.Children.Add(yearly);

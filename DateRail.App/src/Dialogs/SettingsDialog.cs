@@ -7,7 +7,6 @@ using Avalonia.Media;
 using DateRail.App.Services;
 using DateRail.Core.Updates;
 using Material.Icons;
-using Material.Icons.Avalonia;
 using Peldevio.Ui;
 
 namespace DateRail.App.Dialogs;
@@ -19,8 +18,8 @@ public static class SettingsDialog
     /// <summary>
     /// Array order is the combo order. The selected index maps straight back into this array.
     /// </summary>
-    private static readonly System.DayOfWeek[] WeekStarts =
-        [System.DayOfWeek.Monday, System.DayOfWeek.Sunday, System.DayOfWeek.Saturday];
+    private static readonly DayOfWeek[] WeekStarts =
+        [DayOfWeek.Monday, DayOfWeek.Sunday, DayOfWeek.Saturday];
 
     private static readonly int[] Durations = [15, 30, 45, 60, 90, 120];
 
@@ -41,15 +40,15 @@ public static class SettingsDialog
         (-1, "Keine"), (1440, "Am Vortag"), (2880, "2 Tage vorher"), (10080, "1 Woche vorher"),
     ];
 
-    public static event System.EventHandler? SettingsChanged;
+    public static event EventHandler? SettingsChanged;
 
     // ---- gemeinsamer Bauteil --------------------------------------
 
-    private static void Changed(System.Action apply)
+    private static void Changed(Action apply)
     {
         apply();
         DialogKit.Settings.Save();
-        SettingsChanged?.Invoke(null, System.EventArgs.Empty);
+        SettingsChanged?.Invoke(null, EventArgs.Empty);
     }
 
     private static Control Row(string label, Control control)
@@ -69,8 +68,8 @@ public static class SettingsDialog
         return grid;
     }
 
-    private static ComboBox Choice(System.Collections.Generic.IEnumerable<string> items, int selected,
-        System.Action<int> changed)
+    private static ComboBox Choice(IEnumerable<string> items, int selected,
+        Action<int> changed)
     {
         var combo = DialogKit.Combo(items, selected, changed);
         combo.HorizontalAlignment = HorizontalAlignment.Right;
@@ -94,7 +93,7 @@ public static class SettingsDialog
 
     // ---- Ansicht + Standards + Über + Konto ----------------------
 
-    public static async System.Threading.Tasks.Task ShowAsync()
+    public static async Task ShowAsync()
     {
         var settings = DialogKit.Settings;
         var content = new StackPanel { Spacing = 14 };
@@ -111,7 +110,7 @@ public static class SettingsDialog
                     DateRailApp.ApplyTheme();
                 }))),
             Row("Woche beginnt am", Choice(WeekStarts.Select(Format.WeekdayLong),
-                System.Math.Max(0, System.Array.IndexOf(WeekStarts, settings.WeekStart)), i =>
+                Math.Max(0, Array.IndexOf(WeekStarts, settings.WeekStart)), i =>
                 Changed(() => settings.WeekStart = WeekStarts[i]))),
             DialogKit.Switch("Kalenderwochen anzeigen", settings.ShowWeekNumbers,
                 v => Changed(() => settings.ShowWeekNumbers = v)),
@@ -127,25 +126,25 @@ public static class SettingsDialog
         content.Children.Add(Section("Neue Termine",
             Row("Standarddauer", Choice(
                 Durations.Select(d => d >= 60 && d % 60 == 0 ? $"{d / 60} Std." : $"{d} Min."),
-                System.Math.Max(0, System.Array.IndexOf(Durations, settings.DefaultDuration)),
+                Math.Max(0, Array.IndexOf(Durations, settings.DefaultDuration)),
                 i => Changed(() => settings.DefaultDuration = Durations[i]))),
             Row("Erinnerung", Choice(Reminders.Select(r => r.Label),
-                System.Math.Max(0, System.Array.FindIndex(Reminders, r => r.Minutes == settings.DefaultReminder)),
+                Math.Max(0, Array.FindIndex(Reminders, r => r.Minutes == settings.DefaultReminder)),
                 i => Changed(() => settings.DefaultReminder = Reminders[i].Minutes))),
             Row("Erinnerung (ganztägig)", Choice(AllDayReminders.Select(r => r.Label),
-                System.Math.Max(0, System.Array.FindIndex(AllDayReminders,
+                Math.Max(0, Array.FindIndex(AllDayReminders,
                     r => r.Minutes == settings.DefaultAllDayReminder)),
                 i => Changed(() => settings.DefaultAllDayReminder = AllDayReminders[i].Minutes)))));
 
         content.Children.Add(Section("Feiertage",
             Row("Region", Choice(new[] { "Aus" }.Concat(regions.Select(r => r.Name)),
-                System.Math.Max(0, regions.ToList().FindIndex(r => r.Code == settings.HolidayRegion) + 1), i =>
+                Math.Max(0, regions.ToList().FindIndex(r => r.Code == settings.HolidayRegion) + 1), i =>
             {
                 Changed(() => settings.HolidayRegion = i == 0 ? "" : regions[i - 1].Code);
-                // Only choosing a region makes this entry visible. Switching back to "Aus" leaves
-                // it as it is.
+                // Only choosing a region makes the holiday calendar visible. Switching back to "Aus"
+                // leaves it as it is.
                 if (i > 0)
-                    DialogKit.Service.SetVisible("00000000-0000-4000-8000-00000000f7e1", true);
+                    DialogKit.Service.SetVisible(CalendarService.HolidayCalendarId, true);
             }))));
 
         content.Children.Add(AccountSection());
@@ -201,7 +200,7 @@ public static class SettingsDialog
 
     private static Control AboutSection()
     {
-        var rows = new System.Collections.Generic.List<Control>
+        var rows = new List<Control>
         {
             new TextBlock
             {
@@ -211,7 +210,7 @@ public static class SettingsDialog
             },
             new TextBlock
             {
-                Text = "Kalender für dich und deine Familie",
+                Text = AppInfo.Tagline,
                 Classes = { "dim" },
                 TextWrapping = TextWrapping.Wrap,
             },
@@ -263,7 +262,7 @@ public static class SettingsDialog
         // next click retries the download instead of checking again.
         UpdateOffer? offer = null;
         // Reported values are fractions. P0 turns 0.42 into 42 percent.
-        System.Action<double> progress = v => status.Text = $"Wird heruntergeladen … {v:P0}";
+        Action<double> progress = v => status.Text = $"Wird heruntergeladen … {v:P0}";
 
         button.Click += async (_, _) =>
         {
@@ -285,13 +284,13 @@ public static class SettingsDialog
                 }
 
                 status.Text = "Wird heruntergeladen …";
-                var path = await UpdateService.DownloadAsync(offer, new System.Progress<double>(progress));
+                var path = await UpdateService.DownloadAsync(offer, new Progress<double>(progress));
                 status.Text = "Wird installiert …";
                 // A non-null result from the installer replaces the default success text.
                 status.Text = await Platform.Current.InstallUpdateAsync(path) ??
                               "Update bereit. Die App startet gleich neu.";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure in check, download or install lands here. Only the message is shown,
                 // and offer keeps its value.

@@ -17,7 +17,7 @@ namespace DateRail.App.Services;
 /// </summary>
 public sealed class CalendarService
 {
-    private static readonly System.Net.Http.HttpClient Http = CreateHttp();
+    private static readonly HttpClient Http = CreateHttp();
     public static CalendarService Instance { get; } = new();
 
     private readonly OidcClient _oidc = new(Http);
@@ -72,9 +72,9 @@ public sealed class CalendarService
 
     // ---------- Account ----------
 
-    private static System.Net.Http.HttpClient CreateHttp()
+    private static HttpClient CreateHttp()
     {
-        var c = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(40) };
+        var c = new HttpClient { Timeout = TimeSpan.FromSeconds(40) };
         c.DefaultRequestHeaders.UserAgent.ParseAdd($"DateRail/{typeof(CalendarService).Assembly.GetName().Version?.ToString(3)} ({Platform.Current.Name})");
         return c;
     }
@@ -245,7 +245,7 @@ public sealed class CalendarService
             // Returned families and calendars are stored right away, so the UI shows them before
             // the next sync.
             if (result is Family f) Store.UpsertFamily(f);
-            else if (result is DateRail.Core.Model.Calendar c) Store.UpsertCalendar(c);
+            else if (result is Calendar c) Store.UpsertCalendar(c);
             _ = SyncNowAsync(); // pick up whatever else changed around it
             return result;
         }
@@ -257,7 +257,7 @@ public sealed class CalendarService
         {
             await Peldevio.Ui.DialogHost.Instance.MessageAsync("Anmeldung", ex.Message, Peldevio.Ui.DialogKind.Warning);
         }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException or System.IO.IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
             await Peldevio.Ui.DialogHost.Instance.MessageAsync("Kalender-Server nicht erreichbar",
                 "calendar.example antwortet gerade nicht. Bitte die Internetverbindung prüfen oder es in ein paar Minuten erneut versuchen.",
@@ -289,14 +289,14 @@ public sealed class CalendarService
         SyncSoon();
     }
 
-    public void SaveCalendar(DateRail.Core.Model.Calendar c)
+    public void SaveCalendar(Calendar c)
     {
         Store.SaveCalendar(c);
         // Local calendars never reach the server, so no upload is scheduled for them.
         if (!c.IsLocal) SyncSoon();
     }
 
-    public void DeleteCalendar(DateRail.Core.Model.Calendar c)
+    public void DeleteCalendar(Calendar c)
     {
         Store.DeleteCalendar(c.Id);
         if (!c.IsLocal) SyncSoon();
@@ -317,9 +317,9 @@ public sealed class CalendarService
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
-    public IReadOnlyList<DateRail.Core.Model.Calendar> Calendars => Store.Calendars;
+    public IReadOnlyList<Calendar> Calendars => Store.Calendars;
 
-    public DateRail.Core.Model.Calendar? CalendarOf(CalEvent e) => Store.FindCalendar(e.CalendarId);
+    public Calendar? CalendarOf(CalEvent e) => Store.FindCalendar(e.CalendarId);
 
     /// <summary>
     /// Events are coloured by their calendar, so pointing an event at a different calendar
@@ -340,7 +340,7 @@ public sealed class CalendarService
     /// by one of those gets a free colour instead, chosen deterministically from the calendar, so
     /// restarting the app (or a second window) does not shuffle anything.
     /// </summary>
-    public string ColorOf(DateRail.Core.Model.Calendar c)
+    public string ColorOf(Calendar c)
     {
         if (c.IsOwner || c.IsLocal || c.Kind == "family") return c.Color;
 
@@ -369,7 +369,7 @@ public sealed class CalendarService
     /// A calendar's name as it is shown: another person's default personal calendar is shown under
     /// that family member's name.
     /// </summary>
-    public string NameOf(DateRail.Core.Model.Calendar c)
+    public string NameOf(Calendar c)
     {
         // Only another person's default personal calendar is renamed. If the owner is in several
         // families, the first family listed decides the name.
@@ -434,14 +434,14 @@ public sealed class CalendarService
     /// The calendar holding the generated holidays. Only the calendar itself is stored; its events
     /// are generated when they are shown.
     /// </summary>
-    public const string HolidayCalendarId = "00000000-0000-4000-8000-00000000f7e1";
+    public const string HolidayCalendarId = DateRail.Core.Holidays.GermanHolidays.CalendarId;
 
     private void EnsureHolidayCalendar()
     {
         // The holiday calendar has a fixed id, so it is created once and found again on every
         // later start.
         if (Store.FindCalendar(HolidayCalendarId) != null) return;
-        Store.SaveCalendar(new DateRail.Core.Model.Calendar
+        Store.SaveCalendar(new Calendar
         {
             Id = HolidayCalendarId, Kind = "holidays", Name = "Feiertage", Color = "#22c55e",
             Access = "read", FamilyShare = "none"
@@ -463,7 +463,7 @@ public sealed class CalendarService
             return false;
         }
 
-        var cal = new DateRail.Core.Model.Calendar
+        var cal = new Calendar
         {
             Id = DateRail.Core.Ics.Ical.StableId("abo|" + url), Kind = "subscription",
             Name = name, Color = color, SourceUrl = url, Access = "read", FamilyShare = "none"
@@ -511,15 +511,15 @@ public sealed class CalendarService
     private static async Task<List<CalEvent>> FetchIcsAsync(string url, string calendarId)
     {
         // Reading only the headers first lets the size check run before the body is loaded.
-        using var resp = await Http.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+        using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();
         // This limit applies only when the server sends a Content-Length. Without one, the body is
         // read whatever its size.
         if (resp.Content.Headers.ContentLength is > 20_000_000)
-            throw new System.IO.InvalidDataException("Die Datei ist zu groß.");
+            throw new InvalidDataException("Die Datei ist zu groß.");
         var text = await resp.Content.ReadAsStringAsync();
         if (!text.Contains("BEGIN:VCALENDAR", StringComparison.OrdinalIgnoreCase))
-            throw new System.IO.InvalidDataException("Das ist kein iCalendar-Kalender.");
+            throw new InvalidDataException("Das ist kein iCalendar-Kalender.");
         return DateRail.Core.Ics.Ical.Parse(text, calendarId);
     }
 
@@ -530,7 +530,7 @@ public sealed class CalendarService
     /// calendar, so importing the same file twice updates rather than duplicates. Returns how many
     /// events came in.
     /// </summary>
-    public int Import(string icsText, DateRail.Core.Model.Calendar target)
+    public int Import(string icsText, Calendar target)
     {
         var events = DateRail.Core.Ics.Ical.Parse(icsText, target.Id);
         foreach (var e in events)

@@ -79,7 +79,7 @@ public abstract class CalView : UserControl
             // Punkt in der Kalenderfarbe, Text im festen Textton.
             var text = (TextBlock)content;
             text.Foreground = Palette.Brush("Text");
-            var dot = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), Background = (IBrush)textBrush, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center };
+            var dot = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), Background = textBrush, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(dot, Dock.Left); var leading = new DockPanel(); leading.Children.Add(dot); leading.Children.Add(text); content = leading;
         }
         else ((TextBlock)content).Foreground = border;
@@ -198,9 +198,8 @@ public sealed class MiniMonth : UserControl
         var set = new HashSet<DateTime>();
         foreach (var o in CalendarService.Instance.Occurrences(from, to))
         {
-            // Occurrences from the calendar with this fixed id are skipped, so they never mark a
-            // day.
-            if (o.Event.CalendarId == "00000000-0000-4000-8000-00000000f7e1") continue;
+            // Occurrences from the holiday calendar are skipped, so they never mark a day.
+            if (o.Event.CalendarId == CalendarService.HolidayCalendarId) continue;
             var day = o.FirstDay.ToDateTime(TimeOnly.MinValue);
             // Every day from FirstDay through LastDay is marked, cut off before `to`. For example,
             // a Mon to Wed event with `to` on Tue marks only Monday.

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using DateRail.App.Services;
 using DateRail.Core.Recurrence;
 using Peldevio.Ui;
-using MI = Material.Icons.MaterialIconKind;
 
 namespace DateRail.App.Views;
 
@@ -39,10 +38,9 @@ public sealed class TimeGridView : CalView
         _canvas = new DayCanvas(this);
         _lines = new GridLines(this);
 
-        var hours = new HourLabels(this) { Width = Gutter };
-        _hours = hours;
+        _hours = new HourLabels(this) { Width = Gutter };
         var body = new Grid { ColumnDefinitions = new ColumnDefinitions($"{Gutter},*") };
-        body.Children.Add(hours);
+        body.Children.Add(_hours);
         Grid.SetColumn(_lines, 1); body.Children.Add(_lines);
         Grid.SetColumn(_canvas, 1); body.Children.Add(_canvas);
         _scroll.Content = body;
