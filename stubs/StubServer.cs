@@ -4,7 +4,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DateRail.Core.Model;
 using Microsoft.Extensions.FileProviders;
 
 namespace DateRail.Stubs;

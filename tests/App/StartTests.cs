@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using DateRail.App;
 using DateRail.App.Services;
 using DateRail.App.Views;
 

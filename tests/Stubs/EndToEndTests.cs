@@ -85,13 +85,13 @@ public sealed class EndToEndTests : IAsyncLifetime
     [Fact]
     public async Task SavedEvent_ReachesServer_AndInviteeSeesIt()
     {
-        var (anna, a) = await Device("anna");
+        var (annaApi, a) = await Device("anna");
         var (bobApi, b) = await Device("bob");
-        var bob = await anna.LookupUserAsync("bob@example.org", default);
+        var bob = await annaApi.LookupUserAsync("bob@example.org", default);
         var e = Ev(a, "Kaffee");
         e.Attendees.Add(new Attendee { UserId = bob!.Id });
         a.SaveEvent(e);
-        Assert.Equal(1, (await a.SyncAsync(anna)).Pushed);
+        Assert.Equal(1, (await a.SyncAsync(annaApi)).Pushed);
         Assert.Equal(1, a.FindEvent(e.Id)!.Version);
         await b.SyncAsync(bobApi);
         Assert.Equal("attendee", b.FindEvent(e.Id)?.Access);
@@ -121,9 +121,9 @@ public sealed class EndToEndTests : IAsyncLifetime
     [Fact]
     public async Task FamilyJoined_JoinerSeesFamilyCalendar()
     {
-        var (anna, _) = await Device("anna");
+        var (annaApi, _) = await Device("anna");
         var (bobApi, b) = await Device("bob");
-        var f = await anna.CreateFamilyAsync(CalEvent.NewId(), "Familie Test");
+        var f = await annaApi.CreateFamilyAsync(CalEvent.NewId(), "Familie Test");
         Assert.Matches("^[A-Z2-9]{4}-[A-Z2-9]{4}$", f.InviteCode);
         var joined = await bobApi.JoinFamilyAsync(f.InviteCode.Replace("-", "").ToLowerInvariant());
         await b.SyncAsync(bobApi);

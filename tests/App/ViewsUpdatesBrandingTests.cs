@@ -17,7 +17,7 @@ using Peldevio.Ui;
 
 namespace DateRail.Tests.App;
 
-public class JobsCTests
+public class ViewsUpdatesBrandingTests
 {
     static CalendarService Svc => CalendarService.Instance;
     static (ApiClient Api, CalendarStore Store)? _anna;
@@ -94,7 +94,7 @@ public class JobsCTests
         Assert.Equal(today.AddDays(-7).AddHours(15), Tz.ToDisplay(Svc.Store.Events.Single(e => e.Id == series.Id).Start));
     }
 
-    static void Key(Window w, Key k, PhysicalKey pk, string? s = null) { w.KeyPress(k, RawInputModifiers.None, pk, s); Ui.Pump(); }
+    static void PressKey(Window w, Key k, PhysicalKey pk, string? s = null) { w.KeyPress(k, RawInputModifiers.None, pk, s); Ui.Pump(); }
 
 
     [AvaloniaFact]
@@ -137,22 +137,22 @@ public class JobsCTests
             Title("Ab " + Format.DayShort(day));
             Assert.Single(Ui.All<AgendaView>(w));
 
-            Key(w, Avalonia.Input.Key.M, PhysicalKey.M, "m");
-            Key(w, Avalonia.Input.Key.Right, PhysicalKey.ArrowRight);
+            PressKey(w, Key.M, PhysicalKey.M, "m");
+            PressKey(w, Key.Right, PhysicalKey.ArrowRight);
             Title(Format.MonthYear(day.AddMonths(1)));
-            Key(w, Avalonia.Input.Key.T, PhysicalKey.T, "t");
+            PressKey(w, Key.T, PhysicalKey.T, "t");
             Title(Format.MonthYear(today));
-            Key(w, Avalonia.Input.Key.Y, PhysicalKey.Y, "y");
-            Key(w, Avalonia.Input.Key.Left, PhysicalKey.ArrowLeft);
+            PressKey(w, Key.Y, PhysicalKey.Y, "y");
+            PressKey(w, Key.Left, PhysicalKey.ArrowLeft);
             Title((today.Year - 1).ToString());
-            Key(w, Avalonia.Input.Key.T, PhysicalKey.T, "t");
-            Key(w, Avalonia.Input.Key.D, PhysicalKey.D, "d");
+            PressKey(w, Key.T, PhysicalKey.T, "t");
+            PressKey(w, Key.D, PhysicalKey.D, "d");
             Title(Format.DayLong(today));
-            Key(w, Avalonia.Input.Key.X, PhysicalKey.X, "x");
+            PressKey(w, Key.X, PhysicalKey.X, "x");
             Assert.Equal(3, Days());
-            Key(w, Avalonia.Input.Key.A, PhysicalKey.A, "a");
+            PressKey(w, Key.A, PhysicalKey.A, "a");
             Assert.Single(Ui.All<AgendaView>(w));
-            Key(w, Avalonia.Input.Key.W, PhysicalKey.W, "w");
+            PressKey(w, Key.W, PhysicalKey.W, "w");
             Assert.True(Ui.All<RadioButton>(w).Single(r => r.Content as string == "Woche").IsChecked);
 
             var grid = Ui.All<TimeGridView>(w).Single();
@@ -195,7 +195,7 @@ public class JobsCTests
         var st = DateRailApp.Settings;
         var skipped = st.SkippedUpdate;
         var dir = Directory.CreateDirectory(Path.Combine(Harness.Root, "static", "download")).FullName;
-        var cached = Path.Combine(Directory.CreateDirectory(Platform.Current.CacheDirectory).FullName, "daterail-9.0.0.deb");
+        var cached = Path.Combine(Directory.CreateDirectory(Platform.Current.CacheDirectory).FullName, $"{AppInfo.Low}-9.0.0.deb");
         var deb = new byte[1 << 20];
         File.WriteAllBytes(Path.Combine(dir, "x.deb"), deb);
         void Manifest(string sha) => File.WriteAllText(Path.Combine(dir, "latest.json"), $$"""

@@ -1,8 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Input.Platform;
 using DateRail.App;
 using DateRail.App.Services;
@@ -13,11 +11,11 @@ using Calendar = DateRail.Core.Model.Calendar;
 
 namespace DateRail.Tests.App;
 
-public class JobsDTests
+public class CalendarsAndFamiliesTests
 {
     static readonly HttpClient Http = new();
     static CalendarService Svc => CalendarService.Instance;
-    static Control Top => (Control)DialogHost.Instance.Children[^2];
+    static Control Top => DialogHost.Instance.Children[^2];
 
     static Task Wait(Func<bool> c) => Ui.Until(() => c() ? "" : null);
     static bool Shows(Visual root, string text) => Ui.All<TextBlock>(root).Any(t => t.Text?.StartsWith(text) == true);
@@ -81,7 +79,7 @@ public class JobsDTests
         var w = await Session.OpenAsync();
         var anna = await Session.DeviceAsync("anna");
         await Session.DeviceAsync("bert");
-        var name = "Job9-" + Guid.NewGuid().ToString("N")[..6];
+        var name = "Kalender-" + Guid.NewGuid().ToString("N")[..6];
         Calendar? Cal(CalendarStore s) => s.Calendars.FirstOrDefault(c => c.Name == name);
 
         await NewCalendar(w, anna, name + "x");
@@ -97,12 +95,12 @@ public class JobsDTests
         await Wait(() => Shows(box, name));
         await Press("Abbrechen");
 
-        await PutEvent(anna, id, "Job9 Termin");
-        await Pulled(() => Shows(w, "Job9 Termin"));
+        await PutEvent(anna, id, "Geteilter Termin");
+        await Pulled(() => Shows(w, "Geteilter Termin"));
         await Click(w, name);
-        await Wait(() => !Shows(w, "Job9 Termin") && !Svc.IsVisible(id));
+        await Wait(() => !Shows(w, "Geteilter Termin") && !Svc.IsVisible(id));
         await Click(w, name);
-        await Wait(() => Shows(w, "Job9 Termin"));
+        await Wait(() => Shows(w, "Geteilter Termin"));
 
         await Gear(w, name);
         Ui.Type(Box(Top, "Benutzername oder E-Mail"), "niemand");
@@ -121,7 +119,7 @@ public class JobsDTests
         Ui.All<ToggleSwitch>(Top).Single().IsChecked = true;
         var url = await Ui.Until(() => Ui.All<TextBox>(Top).FirstOrDefault(t => t.Text?.EndsWith(".ics") == true)?.Text);
         var ics = await Http.GetStringAsync(url);
-        Assert.Contains("Job9 Termin", ics);
+        Assert.Contains("Geteilter Termin", ics);
         Ui.All<ToggleSwitch>(Top).Single().IsChecked = false;
         await Wait(() => !Ui.All<TextBox>(Top).Any(t => t.Text == url));
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Http.GetAsync(url)).StatusCode);
@@ -137,7 +135,7 @@ public class JobsDTests
     {
         var w = await Session.OpenAsync();
         var anna = await Session.DeviceAsync("anna");
-        var name = "Job10-" + Guid.NewGuid().ToString("N")[..6];
+        var name = "Import-" + Guid.NewGuid().ToString("N")[..6];
         var title = name + " Termin";
         var id = await NewCalendar(w, anna, name);
         string Exported(string file) => File.ReadAllText(Path.Combine(Harness.Root, "cache", file + ".ics"));
@@ -169,7 +167,7 @@ public class JobsDTests
     public async Task SubscribeRefreshRemove()
     {
         var w = await Session.OpenAsync();
-        var name = "Job11-" + Guid.NewGuid().ToString("N")[..6];
+        var name = "Abo-" + Guid.NewGuid().ToString("N")[..6];
         var file = Path.Combine(Harness.Root, "static", name + ".ics");
         var t = DateTime.Today.AddHours(16);
         void Feed(string title) => File.WriteAllText(file, $"BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:{name}\r\nDTSTART:{t:yyyyMMdd'T'HHmmss}\r\n"
@@ -242,9 +240,9 @@ public class JobsDTests
     {
         var w = await Session.OpenAsync();
         var user = "fam" + Guid.NewGuid().ToString("N")[..6];
-        var bert = await Session.DeviceAsync(user);
-        var who = bert.Store.Me!.Display;
-        var name = "Job13-" + user;
+        var member = await Session.DeviceAsync(user);
+        var who = member.Store.Me!.Display;
+        var name = "Familie-" + user;
         string Code() => Ui.All<SelectableTextBlock>(Top).Single(t => t.FontSize == 32).Text!;
         async Task Input(string text, string ok) { Ui.Type(await Ui.Until(() => Ui.All<TextBox>(Top).SingleOrDefault()), text); await Press(ok); }
 
@@ -254,7 +252,7 @@ public class JobsDTests
         await Press("Code kopieren");
         var code = await TopLevel.GetTopLevel(w)!.Clipboard!.TryGetTextAsync();
         Assert.Equal(Code(), code);
-        var fid = (await bert.Api.JoinFamilyAsync(code!)).Id;
+        var fid = (await member.Api.JoinFamilyAsync(code!)).Id;
         await Pulled(() => Svc.Store.Families.Single(f => f.Id == fid).Members.Count == 2 && Ui.Button(w, name) != null);
         await Press("Zurück");
         await Press(name);
@@ -264,15 +262,15 @@ public class JobsDTests
         await Press("Neuer Code");
         await Press("Neuen Code erzeugen");
         await Wait(() => Code() != code);
-        await AtServer(bert, s => s.Families.Any(f => f.Name == name + "!" && f.InviteCode == Code()) && s.Calendars.Any(c => c.FamilyId == fid && c.Name == name + "!"));
+        await AtServer(member, s => s.Families.Any(f => f.Name == name + "!" && f.InviteCode == Code()) && s.Calendars.Any(c => c.FamilyId == fid && c.Name == name + "!"));
         await Press("Zum Verwalter machen");
-        await AtServer(bert, s => s.Families.Single(f => f.Id == fid).Members.All(m => m.IsAdmin));
+        await AtServer(member, s => s.Families.Single(f => f.Id == fid).Members.All(m => m.IsAdmin));
         await Press("Zum Mitglied machen");
-        await AtServer(bert, s => s.Families.Single(f => f.Id == fid).Members.Count(m => m.IsAdmin) == 1);
+        await AtServer(member, s => s.Families.Single(f => f.Id == fid).Members.Count(m => m.IsAdmin) == 1);
 
-        var cal = bert.Store.DefaultCalendar!.Clone();
-        await PutEvent(bert, cal.Id, user + " Termin");
-        async Task Share(string how) { cal.FamilyShare = how; await bert.Api.PutCalendarAsync(cal); }
+        var cal = member.Store.DefaultCalendar!.Clone();
+        await PutEvent(member, cal.Id, user + " Termin");
+        async Task Share(string how) { cal.FamilyShare = how; await member.Api.PutCalendarAsync(cal); }
         await Share("none");
         await Share("busy");
         await Pulled(() => Ui.Button(w, who) is { } row && Ui.Text(row, "nur frei/belegt") != null && Shows(w, "Belegt") && !Shows(w, user));
@@ -290,16 +288,16 @@ public class JobsDTests
             await Press("Sichtbarkeit meiner Termine");
             Pick(label);
             await Press("Speichern");
-            await AtServer(bert, s => s.FindCalendar(mine)?.Access == access);
+            await AtServer(member, s => s.FindCalendar(mine)?.Access == access);
             await Press(name + "!");
         }
 
         await Press("Aus der Familie entfernen");
         await Press("Entfernen");
-        await AtServer(bert, s => s.Families.All(f => f.Id != fid));
+        await AtServer(member, s => s.Families.All(f => f.Id != fid));
         await Pulled(() => Ui.Button(w, who) == null && !Shows(w, user));
 
-        var other = await bert.Api.CreateFamilyAsync(Guid.NewGuid().ToString("D"), name + "?");
+        var other = await member.Api.CreateFamilyAsync(Guid.NewGuid().ToString("D"), name + "?");
         await Press("Zurück");
         await Press("Familie beitreten");
         await Input("AAAA-AAAA", "Beitreten");
@@ -310,13 +308,13 @@ public class JobsDTests
         await Wait(() => Ui.Text(Top, name + "?") != null && Ui.Button(w, name + "?") != null);
         await Press("Familie verlassen");
         await Press("Verlassen");
-        await AtServer(bert, s => s.Families.Single().Members.Count == 1);
+        await AtServer(member, s => s.Families.Single().Members.Count == 1);
         await Pulled(() => Ui.Button(w, name + "?") == null);
 
         await Press(name + "!");
         await Press("Familie löschen");
         await Press("Endgültig löschen");
         await Pulled(() => Svc.Store.Families.All(f => f.Id != fid) && Ui.Button(w, name) == null && Ui.Text(Top, "Familie gründen") != null);
-        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => bert.Api.RenameFamilyAsync(fid, "x"))).Status);
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => member.Api.RenameFamilyAsync(fid, "x"))).Status);
     }
 }

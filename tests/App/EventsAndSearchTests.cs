@@ -17,11 +17,11 @@ using Peldevio.Ui;
 
 namespace DateRail.Tests.App;
 
-public class JobsBTests
+public class EventsAndSearchTests
 {
     static CalendarService Svc => CalendarService.Instance;
     static Grid? Top => DialogHost.Instance.Children.OfType<Grid>().LastOrDefault();
-    static string Tag(string s) => s + " " + Guid.NewGuid().ToString("N")[..6];
+    static string Unique(string s) => s + " " + Guid.NewGuid().ToString("N")[..6];
 
     static Task<Grid> Dialog(string title) => Ui.Until(() => Top is { } g && Ui.Text(g, title) != null ? g : null);
     static void Press(Visual v, string text) => Ui.Click(Ui.Button(v, text) ?? throw new InvalidOperationException(text));
@@ -37,7 +37,7 @@ public class JobsBTests
         Ui.Pump();
     }
 
-    /// <summary>A mouse click as the user makes it, at a point of the control (its middle by default).</summary>
+    /// <summary>A mouse click as the user makes it, at a point of the control (by default centred across, at most 8 px down).</summary>
     static void Tap(Window w, Control c, Point? at = null)
         => Ui.Tap(w, c, at ?? new Point(c.Bounds.Width / 2, Math.Min(c.Bounds.Height / 2, 8)));
 
@@ -64,7 +64,7 @@ public class JobsBTests
     }
 
     /// <summary>Syncs the device's store until its events satisfy <paramref name="ok"/>.</summary>
-    static async Task Server((ApiClient Api, CalendarStore Store) dev, Func<IReadOnlyList<CalEvent>, bool> ok)
+    static async Task AtServer((ApiClient Api, CalendarStore Store) dev, Func<IReadOnlyList<CalEvent>, bool> ok)
     {
         var end = DateTime.UtcNow.AddSeconds(40);
         while (true)
@@ -83,7 +83,7 @@ public class JobsBTests
         var bert = await Session.DeviceAsync("bert");
         var w = await Session.OpenAsync();
         Mode(w, "Woche");
-        var t = Tag("Treffen");
+        var t = Unique("Treffen");
         var d = await NewEvent(w, t, 10);
         Ui.Type(Box(d, "Ort hinzufügen"), "Rathaus");
         Ui.Type(Box(d, "Beschreibung hinzufügen"), "Akten mitbringen");
@@ -98,7 +98,7 @@ public class JobsBTests
         Press(d, "Speichern");
         var o = (Occurrence)(await Block(w, t)).Tag!;
         Assert.Equal(DateTime.Today.AddHours(10.5), o.End);
-        await Server(bert, es => es.Any(e => e.Title == t && e.Location == "Rathaus" && e.Description == "Akten mitbringen"
+        await AtServer(bert, es => es.Any(e => e.Title == t && e.Location == "Rathaus" && e.Description == "Akten mitbringen"
             && e.Color == "#ef4444" && e.Reminders.SequenceEqual([10, 30]) && e.Attendees.Single().Username == "bert"));
 
         int untitled = Svc.Store.Events.Count(e => e.Title == "(Ohne Titel)");
@@ -147,7 +147,7 @@ public class JobsBTests
         var anna = await Session.DeviceAsync("anna");
         var w = await Session.OpenAsync();
         Mode(w, "Woche");
-        var t = Tag("Probe");
+        var t = Unique("Probe");
         var d = await NewEvent(w, t, 7);
         Press(d, "Erinnerung entfernen");
         Press(d, "Speichern");
@@ -159,13 +159,13 @@ public class JobsBTests
         Press(await Details(w, t), "Duplizieren");
         Press(await Dialog("Neuer Termin"), "Speichern");
         await Ui.Until(() => Ui.All<Border>(w).Count(b => b.Tag is Occurrence o && o.Event.Title == t) == 2 ? "" : null);
-        await Server(anna, es => es.Count(e => e.Title == t) == 2 && es.Any(e => e.Title == t && e.Reminders.Count == 0) && !es.Any(e => e.Title == t[..^4]));
+        await AtServer(anna, es => es.Count(e => e.Title == t) == 2 && es.Any(e => e.Title == t && e.Reminders.Count == 0) && !es.Any(e => e.Title == t[..^4]));
         Press(await Details(w, t), "Löschen");
         Press(await Dialog("Termin löschen"), "Löschen");
-        await Server(anna, es => es.Count(e => e.Title == t) == 1);
+        await AtServer(anna, es => es.Count(e => e.Title == t) == 1);
 
         var me = Svc.Store.Me!;
-        var inv = new CalEvent { Id = CalEvent.NewId(), CalendarId = bert.Store.DefaultCalendar!.Id, Title = Tag("Einladung"),
+        var inv = new CalEvent { Id = CalEvent.NewId(), CalendarId = bert.Store.DefaultCalendar!.Id, Title = Unique("Einladung"),
             Timezone = Tz.LocalId, Attendees = [new Attendee { UserId = me.Id, Username = me.Username, Display = me.Display }] };
         inv.SetTimed(DateTime.Today.AddHours(6), DateTime.Today.AddHours(7));
         bert.Store.SaveEvent(inv);
@@ -175,7 +175,7 @@ public class JobsBTests
         foreach (var (chip, status) in new[] { ("Zusagen", "accepted"), ("Vielleicht", "tentative"), ("Absagen", "declined") })
         {
             Press(d, chip);
-            await Server(bert, es => es.Single(e => e.Id == inv.Id).Attendees.Single().Status == status);
+            await AtServer(bert, es => es.Single(e => e.Id == inv.Id).Attendees.Single().Status == status);
         }
         Press(d, "Schließen");
     }
@@ -186,7 +186,7 @@ public class JobsBTests
         var anna = await Session.DeviceAsync("anna");
         var w = await Session.OpenAsync();
         Mode(w, "Woche");
-        var c = Tag("Kurs");
+        var c = Unique("Kurs");
         var d = await NewEvent(w, c, 4);
         Pick(d, "Benutzerdefiniert");
         var r = await Dialog("Benutzerdefinierte Wiederholung");
@@ -202,9 +202,9 @@ public class JobsBTests
         await Ui.Until(() => Ui.Text(r, "Alle 2 Wochen am Montag und Mittwoch, 5 Mal"));
         Press(r, "Fertig");
         Press(d, "Speichern");
-        await Server(anna, es => es.Any(e => e.Title == c && e.Rrule == "FREQ=WEEKLY;INTERVAL=2;BYDAY=MO,WE;COUNT=5"));
+        await AtServer(anna, es => es.Any(e => e.Title == c && e.Rrule == "FREQ=WEEKLY;INTERVAL=2;BYDAY=MO,WE;COUNT=5"));
 
-        var s = Tag("Serie");
+        var s = Unique("Serie");
         d = await NewEvent(w, s, 5);
         Pick(d, "Wöchentlich");
         Press(d, "Speichern");
@@ -220,12 +220,12 @@ public class JobsBTests
         Tap(w, Ui.All<RadioButton>(await Dialog("Termin löschen")).First(b => b.Content as string == "Diesen und alle folgenden"));
         Press(Top!, "OK");
         await Ui.Until(() => Ui.All<Border>(w).Any(b => b.Tag is Occurrence o && o.Event.Title == s) ? null : "");
-        await Server(anna, es => es.Any(e => e.Title == s && e.Rrule.StartsWith("FREQ=WEEKLY;BYDAY=") && e.Rrule.Contains(";UNTIL=")));
+        await AtServer(anna, es => es.Any(e => e.Title == s && e.Rrule.StartsWith("FREQ=WEEKLY;BYDAY=") && e.Rrule.Contains(";UNTIL=")));
         Press(w, "Heute");
         Press(await Details(w, s), "Löschen");
         Tap(w, Ui.All<RadioButton>(await Dialog("Termin löschen")).First(b => b.Content as string == "Alle Termine"));
         Press(Top!, "OK");
-        await Server(anna, es => !es.Any(e => e.Title.StartsWith(s)));
+        await AtServer(anna, es => !es.Any(e => e.Title.StartsWith(s)));
     }
 
     [AvaloniaFact]
@@ -233,7 +233,7 @@ public class JobsBTests
     {
         var bert = (await Session.DeviceAsync("bert")).Store.Me!;
         var w = await Session.OpenAsync();
-        var t = Tag("Zahnarzt");
+        var t = Unique("Zahnarzt");
         var ev = new CalEvent { Id = CalEvent.NewId(), CalendarId = Svc.Store.DefaultCalendar!.Id, Title = t, Location = t + " Praxis",
             Timezone = Tz.LocalId, Attendees = [new Attendee { UserId = bert.Id, Username = bert.Username, Display = bert.Display }] };
         ev.SetTimed(DateTime.Today.AddDays(3).AddHours(8), DateTime.Today.AddDays(3).AddHours(9));

@@ -1,9 +1,7 @@
 #pragma warning disable xUnit1051, CS0618 // calls against the local stand-in; TextBox.Watermark as the app uses it
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using DateRail.App;
@@ -15,7 +13,7 @@ using Peldevio.Ui;
 
 namespace DateRail.Tests.App;
 
-public class JobsATests
+public class AccountSyncSettingsTests
 {
     static CalendarService Svc => CalendarService.Instance;
 
