@@ -82,15 +82,15 @@ public sealed class MonthView : CalView
     /// <summary>One week: 7 day cells + multi-day lanes + "+n" buttons for days with overflow.</summary>
     private sealed class WeekRow : Canvas
     {
-        private readonly MonthView _v;
+        private readonly MonthView _view;
         private readonly DateTime _start;
         private readonly int _month;
         private readonly List<Occurrence> _items;
         private Size _built;
 
-        public WeekRow(MonthView v, DateTime start, int month, List<Occurrence> items)
+        public WeekRow(MonthView view, DateTime start, int month, List<Occurrence> items)
         {
-            _v = v; _start = start; _month = month; _items = items;
+            _view = view; _start = start; _month = month; _items = items;
             ClipToBounds = true;
             Background = Brushes.Transparent;
             // Week rows only know their real size after layout — rebuild then.
@@ -131,7 +131,7 @@ public sealed class MonthView : CalView
                     !(lane < maxLanes && !_items.Any(x => !ReferenceEquals(x, o) && Overlap(x, s, e) && Later(x, o))))
                 { for (int i = s; i <= e; i++) overflow[i]++; continue; }
 
-                var chip = _v.Chip(o, showTime: true, ChipHeight);
+                var chip = _view.Chip(o, showTime: true, ChipHeight);
                 // Together with the 2 px left offset, this leaves a 2 px inset on both sides.
                 chip.Width = (e - s + 1) * cw - 4;
                 SetLeft(chip, s * cw + 2);
@@ -145,7 +145,7 @@ public sealed class MonthView : CalView
                     var day = _start.AddDays(i);
                     var more = new Button { Content = $"+{overflow[i]} weitere", FontSize = 11.5,
                         Padding = new Thickness(6, 0), Height = ChipHeight, Classes = { "tool" } };
-                    more.Click += (_, _) => _v.Host.ShowDay(day);
+                    more.Click += (_, _) => _view.Host.ShowDay(day);
                     SetLeft(more, i * cw + 2);
                     // Placed in the last lane's slot, or in the first lane when no lanes fit.
                     SetTop(more, DayHeader + Math.Max(0, maxLanes - 1) * (ChipHeight + ChipGap));
@@ -195,11 +195,11 @@ public sealed class MonthView : CalView
                 numText.Bind(TextBlock.ForegroundProperty, num.GetResourceObservable(day.Month == _month ? "Text" : "TextMute"));
             }
             // Marking the event handled stops the cell's handler from also creating an event.
-            num.PointerReleased += (_, e) => { e.Handled = true; _v.Host.ShowDay(day); }; // day number switches, never creates
+            num.PointerReleased += (_, e) => { e.Handled = true; _view.Host.ShowDay(day); }; // day number switches, never creates
             cell.Child = num; // accent drawn first (clicks stay in the row), chips later (always on top)
             cell.PointerReleased += (_, e) =>
             { if (e.Handled || e.InitialPressMouseButton != MouseButton.Left) return;
-              _v.Host.CreateAt(day, allDay: true); };
+              _view.Host.CreateAt(day, allDay: true); };
             SetLeft(cell, i * cw);
             Children.Add(cell);
         }

@@ -270,9 +270,9 @@ public sealed class TimeGridView : CalView
 
     // ── Stunden-Spalte ───────────────────────────────────────────
 
-    private sealed class HourLabels(TimeGridView v) : Control
+    private sealed class HourLabels(TimeGridView view) : Control
     {
-        protected override Size MeasureOverride(Size _) => new(Gutter, 24 * v.HourHeight);
+        protected override Size MeasureOverride(Size _) => new(Gutter, 24 * view.HourHeight);
         public override void Render(DrawingContext ctx)
         {
             var ft = Palette.Brush("TextMute");
@@ -281,7 +281,7 @@ public sealed class TimeGridView : CalView
                 var t = new FormattedText($"{h:00}:00", Format.De, FlowDirection.LeftToRight,
                     Typeface.Default, 11, ft);
                 // Each label is centred on its hour line. 00:00 and 24:00 have no label.
-                ctx.DrawText(t, new Point(Gutter - t.Width - 8, h * v.HourHeight - t.Height / 2));
+                ctx.DrawText(t, new Point(Gutter - t.Width - 8, h * view.HourHeight - t.Height / 2));
             }
         }
     }
@@ -290,10 +290,10 @@ public sealed class TimeGridView : CalView
 
     private sealed class GridLines : Control
     {
-        private readonly TimeGridView _v;
-        public GridLines(TimeGridView v)
+        private readonly TimeGridView _view;
+        public GridLines(TimeGridView view)
         {
-            _v = v;
+            _view = view;
             IsHitTestVisible = false;
         }
         public override void Render(DrawingContext ctx)
@@ -303,9 +303,9 @@ public sealed class TimeGridView : CalView
             var half = new Pen(new SolidColorBrush(Palette.WithAlpha(((ISolidColorBrush)Palette.Brush("Line")).Color, 0x70)),
                 1, DashStyle.Dash);
             var w = Bounds.Width;
-            var hh = _v.HourHeight;
+            var hh = _view.HourHeight;
             var cw = ColWidth;
-            var days = _v.DayList;
+            var days = _view.DayList;
             // Heute-Spalte hervorheben, Wochenende dezent.
             for (var i = 0; i < days.Count; i++)
             {
@@ -333,14 +333,14 @@ public sealed class TimeGridView : CalView
             ctx.DrawLine(new Pen(accent, 2), new Point(ix * cw, now), new Point((ix + 1) * cw, now));
             ctx.DrawEllipse(accent, null, new Point(ix * cw + 1, now), 5, 5);
         }
-        private double ColWidth => Bounds.Width / Math.Max(1, _v.DayList.Count);
+        private double ColWidth => Bounds.Width / Math.Max(1, _view.DayList.Count);
     }
 
     // ── Canvas: ein Block pro Termin und Spalte ──────────────────
 
     private sealed class DayCanvas : Canvas
     {
-        private readonly TimeGridView _v;
+        private readonly TimeGridView _view;
         private List<Occurrence> _items = [];
         private Border? _dragBlock;
         private Occurrence? _dragOcc;
@@ -353,9 +353,9 @@ public sealed class TimeGridView : CalView
 
         private record Seg(Occurrence O, int Day, DateTime S, DateTime E);
 
-        public DayCanvas(TimeGridView v)
+        public DayCanvas(TimeGridView view)
         {
-            _v = v;
+            _view = view;
             Background = Brushes.Transparent;
             ClipToBounds = true;
             PointerPressed += OnEmptyPressed;
@@ -370,10 +370,10 @@ public sealed class TimeGridView : CalView
             base.MeasureOverride(availableSize);
             // Höhe fest aus den Stunden — ein Canvas bliebe sonst 0 hoch.
             var w = double.IsInfinity(availableSize.Width) ? 400 : availableSize.Width;
-            return new Size(w, 24 * _v.HourHeight);
+            return new Size(w, 24 * _view.HourHeight);
         }
 
-        private double ColWidth => Bounds.Width / Math.Max(1, _v.DayList.Count);
+        private double ColWidth => Bounds.Width / Math.Max(1, _view.DayList.Count);
 
         public void SetItems(List<Occurrence> items) { _items = items; InvalidateMeasure(); Layout(); }
 
@@ -383,7 +383,7 @@ public sealed class TimeGridView : CalView
             // With no width yet nothing is placed. SizeChanged lays out again once the width is
             // known.
             if (Bounds.Width <= 0) return;
-            var days = _v.DayList;
+            var days = _view.DayList;
             var segs = new List<Seg>();
             foreach (var o in _items)
                 for (var i = 0; i < days.Count; i++)
@@ -397,7 +397,7 @@ public sealed class TimeGridView : CalView
                     // one block per shown day.
                     segs.Add(new Seg(o, i, o.Start < d0 ? d0 : o.Start, o.End > d1 ? d1 : o.End));
                 }
-            var cw = ColWidth; var hh = _v.HourHeight;
+            var cw = ColWidth; var hh = _view.HourHeight;
             // Überlappende Termine pro Tag nebeneinander; das greedy-
             // Interval-Coloring behandelt beliebig viele Cluster
             // hintereinander.
@@ -527,9 +527,9 @@ public sealed class TimeGridView : CalView
             // The column is clamped to the shown days. Minutes are clamped to 0..1425 and floored
             // to the quarter hour, so the result stays on that day, at 23:45 at the latest. At 60
             // px per hour, y 95 gives 01:30.
-            var col = Math.Clamp((int)(p.X / ColWidth), 0, _v.DayList.Count - 1);
-            var t = Math.Clamp(p.Y / _v.HourHeight * 60, 0, 24 * 60 - 15);
-            return _v.DayList[col].AddMinutes(Math.Floor(t / 15) * 15);
+            var col = Math.Clamp((int)(p.X / ColWidth), 0, _view.DayList.Count - 1);
+            var t = Math.Clamp(p.Y / _view.HourHeight * 60, 0, 24 * 60 - 15);
+            return _view.DayList[col].AddMinutes(Math.Floor(t / 15) * 15);
         }
 
         private void OnEmptyPressed(object? sender, PointerPressedEventArgs e)
@@ -556,11 +556,11 @@ public sealed class TimeGridView : CalView
         private void UpdateGhost(DateTime end)
         {
             if (_ghost == null) return;
-            var col = _v.DayList.ToList().FindIndex(d => d == _ghostStart.Date);
+            var col = _view.DayList.ToList().FindIndex(d => d == _ghostStart.Date);
             _ghost.Width = ColWidth - 8;
             Canvas.SetLeft(_ghost, col * ColWidth + 1);
-            Canvas.SetTop(_ghost, (_ghostStart - _ghostStart.Date).TotalHours * _v.HourHeight);
-            _ghost.Height = Math.Max(_v.HourHeight / 4, (end - _ghostStart).TotalHours * _v.HourHeight);
+            Canvas.SetTop(_ghost, (_ghostStart - _ghostStart.Date).TotalHours * _view.HourHeight);
+            _ghost.Height = Math.Max(_view.HourHeight / 4, (end - _ghostStart).TotalHours * _view.HourHeight);
             // The end is kept in Tag for OnReleased.
             _ghost.Tag = end;
         }
@@ -590,7 +590,7 @@ public sealed class TimeGridView : CalView
                 _dragBlock.Opacity = .8;
                 _dragBlock.ZIndex = 10;
             }
-            var step = _v.HourHeight / 4;
+            var step = _view.HourHeight / 4;
             var dt = Math.Round(d.Y / step) * step;
             // Resizing changes only the preview height, never below one quarter hour. The actual
             // times are computed on release.
@@ -611,7 +611,7 @@ public sealed class TimeGridView : CalView
                 var drag = Math.Abs(e.GetPosition(this).Y - _dragStart.Y) > 6;
                 Children.Remove(_ghost);
                 _ghost = null;
-                _v.Create(_ghostStart, drag ? end : null);
+                _view.Create(_ghostStart, drag ? end : null);
                 return;
             }
             var o = _dragOcc; var block = _dragBlock;
@@ -623,25 +623,25 @@ public sealed class TimeGridView : CalView
                 if (!e.Handled && e.Pointer.Type != PointerType.Mouse && e.InitialPressMouseButton == MouseButton.Left)
                 {
                     var p = TimeAt(e.GetPosition(this));
-                    _v.Create(p.AddMinutes(-(p.Minute % 30)), null);
+                    _view.Create(p.AddMinutes(-(p.Minute % 30)), null);
                 }
                 return;
             }
             e.Handled = true;
-            if (!_dragging) { _v.Open(o); return; }
+            if (!_dragging) { _view.Open(o); return; }
             _dragging = false;
             const double stepMin = 15;
             var d = e.GetPosition(this) - _dragStart;
             // Minutes are recomputed from the raw pointer delta and rounded to 15. Since one step
             // is HourHeight / 4, this matches the preview. At 60 px per hour, dy 38 gives
             // round(2.53) × 15 = 45 min.
-            var dMin = Math.Round(d.Y / _v.HourHeight * 60 / stepMin) * stepMin;
+            var dMin = Math.Round(d.Y / _view.HourHeight * 60 / stepMin) * stepMin;
             if (_resize)
             {
                 var end = o.End.AddMinutes(dMin);
                 // An end pulled above the start is raised to start + 15 minutes.
                 if (end <= o.Start) end = o.Start.AddMinutes(stepMin);
-                _v.Move(o, o.Start, end);
+                _view.Move(o, o.Start, end);
                 return;
             }
             var dDays = (int)Math.Round(d.X / ColWidth);
@@ -649,7 +649,7 @@ public sealed class TimeGridView : CalView
             // With no net shift, no move is sent and nothing re-renders. Layout resets the dragged
             // block's position, opacity and ZIndex.
             if (delta == TimeSpan.Zero) Layout();
-            else _v.Move(o, o.Start + delta, o.End + delta);
+            else _view.Move(o, o.Start + delta, o.End + delta);
         }
     }
 }
