@@ -16,7 +16,7 @@ public static class CalendarApi
 {
     public static void Map(WebApplication app, Store s)
     {
-        app.MapGet("/ics/{token}.ics", (string token) => s.Read(() =>
+        app.MapGet("/ics/{token}.ics", (string token) => s.Locked(() =>
         {
             var cal = s.Calendars.Values.FirstOrDefault(c => c.IcsToken.Length > 0 && c.IcsToken == token)
                 ?? throw new ApiError(404, "not_found", "Nicht (mehr) vorhanden.");
@@ -29,7 +29,7 @@ public static class CalendarApi
         {
             var header = c.HttpContext.Request.Headers.Authorization.ToString();
             var token = header.StartsWith("Bearer ") ? header[7..] : "";
-            var user = s.Read(() => s.AccessTokens.TryGetValue(token, out var t) && t.Until > DateTimeOffset.UtcNow ? t.User : null);
+            var user = s.Locked(() => s.AccessTokens.TryGetValue(token, out var t) && t.Until > DateTimeOffset.UtcNow ? t.User : null);
             if (user == null) return Results.Json(new { error = "unauthorized", message = "Nicht angemeldet." }, statusCode: 401);
             c.HttpContext.Items["user"] = user;
             return await next(c);
@@ -43,14 +43,14 @@ public static class CalendarApi
         {
             var u = Me(c);
             // A user's first sync finds their default personal calendar.
-            if (!s.Read(() => u.Started))
+            if (!s.Locked(() => u.Started))
                 s.Change(() =>
                 {
                     u.Started = true;
                     var id = CalEvent.NewId();
                     return s.Calendars[id] = new Calendar { Id = id, Name = "Mein Kalender", Color = "#4f8cff", OwnerId = u.Id, IsDefault = true, Version = 1 };
                 });
-            return s.Read(() =>
+            return s.Locked(() =>
             {
                 // A sequence number from before a restart of this stand-in also gets everything.
                 var full = since <= 0 || since > s.Seq;
@@ -255,6 +255,6 @@ public static class CalendarApi
         // ---------- users ----------
 
         api.MapGet("/users/lookup", (string q) =>
-            s.Read(() => s.FindUser(q) is { } u ? Ok(u.Info) : throw new ApiError(404, "user_not_found", "")));
+            s.Locked(() => s.FindUser(q) is { } u ? Ok(u.Info) : throw new ApiError(404, "user_not_found", "")));
     }
 }

@@ -35,7 +35,8 @@ public sealed class Store
     public readonly Dictionary<string, User> RefreshTokens = new();
     public readonly Dictionary<string, (User User, string Challenge, string Redirect)> Codes = new();
 
-    public T Read<T>(Func<T> f) { lock (_lock) return f(); }
+    /// <summary>Runs under the lock without raising the sequence: reads, and the sign-in's token bookkeeping.</summary>
+    public T Locked<T>(Func<T> f) { lock (_lock) return f(); }
 
     /// <summary>Runs a change under the lock, raises the sequence and records, per user, what their view gained, changed or lost.</summary>
     public T Change<T>(Func<T> f)

@@ -45,7 +45,7 @@ public static class StubServer
         {
             var user = store.EnsureUser(login_hint is { Length: > 0 } ? login_hint : defaultUser);
             var code = Store.Token();
-            store.Read(() => store.Codes[code] = (user, code_challenge, redirect_uri));
+            store.Locked(() => store.Codes[code] = (user, code_challenge, redirect_uri));
             return Results.Redirect(redirect_uri + (redirect_uri.Contains('?') ? "&" : "?") +
                 "code=" + code + "&state=" + Uri.EscapeDataString(state ?? ""));
         });
@@ -53,7 +53,7 @@ public static class StubServer
         app.MapPost("/token", (HttpRequest r) =>
         {
             var f = r.Form;
-            var user = store.Read<User?>(() =>
+            var user = store.Locked<User?>(() =>
             {
                 switch ((string?)f["grant_type"])
                 {
@@ -72,7 +72,7 @@ public static class StubServer
             if (user == null) return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
             var access = Store.Token();
             var refresh = Store.Token();
-            store.Read(() =>
+            store.Locked(() =>
             {
                 store.AccessTokens[access] = (user, DateTimeOffset.UtcNow.AddSeconds(tokenSeconds));
                 return store.RefreshTokens[refresh] = user;
